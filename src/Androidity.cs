@@ -1,0 +1,894 @@
+using System;
+using System.Linq;
+using System.Text;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Runtime;
+using Android.Views;
+using Android.Widget;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using System.IO;
+using Android.Preferences;
+using Android.Graphics;
+using Android.Util;
+using Android.Hardware;
+using Android.Bluetooth;
+using Java.Util;
+
+using System.Net.Sockets;
+using System.Net.NetworkInformation;
+using Android.Content.PM;
+using Android.Graphics.Drawables;
+using System.Timers;
+using Android.Content.Res;
+using CyclopsLoggerAndroid;
+using Android.Locations;
+using Android.Animation;
+
+
+using Android.Media;
+
+using Android.Database;
+using Android.Provider;
+
+using System.Runtime.Serialization.Formatters.Binary;
+
+namespace CyclopsLoggerAndroid
+{
+    [Serializable]
+    public class ActivationData
+    {
+        public string ActivationCode;
+        public string CompanyName;
+        public string CompanyAddress;
+        public bool ActivationValid;
+        public bool TrialMode;
+        public DateTime LastCheck;
+        public DateTime LastTrialDialog;
+
+        public ActivationData()
+        {
+            ActivationCode = "";
+            CompanyName = "";
+            CompanyAddress = "";
+            ActivationValid = false;
+            TrialMode = false;
+            LastCheck = DateTime.MinValue;
+            LastTrialDialog = DateTime.MinValue;
+        }
+    }
+
+    [Activity(Label = "Edit Data", ScreenOrientation = ScreenOrientation.Portrait)]
+    public class ActivityDataEdit : Activity
+    {
+        public const string EXTRA_STRING_READING_OBJECT = "extraTempRdgObj";
+        public const string EXTRA_STRING_READING_INDEX = "extraTempRdgIndex";
+
+        TemperatureReading _tempReading;
+        int _tempIndex;
+
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            RequestWindowFeature(WindowFeatures.ActionBar);
+            ActionBar.SetDisplayUseLogoEnabled(false);
+            ActionBar.SetDisplayShowHomeEnabled(true);
+            ActionBar.Title = this.Resources.GetString(Resource.String.title_add_data);
+            ActionBar.SetDisplayShowTitleEnabled(false);
+            ActionBar.SetBackgroundDrawable(this.Resources.GetDrawable(Resource.Drawable.ActionBarGradientWhite));
+            // Configure layout
+            SetContentView(Resource.Layout.layout_activity_data_edit);
+            _tempIndex = Intent.GetIntExtra(EXTRA_STRING_READING_INDEX, -1);
+            if (_tempIndex == -1)
+            {
+                Finish();
+                return;
+            }
+
+            byte[] receivedBytes = Intent.GetByteArrayExtra(EXTRA_STRING_READING_OBJECT);
+
+            BinaryFormatter formatter = new BinaryFormatter();
+            MemoryStream inStream = new MemoryStream(receivedBytes);
+
+            TemperatureReading rdgReceivedObj = (TemperatureReading)formatter.Deserialize(inStream);
+            inStream.Close();
+
+            if(rdgReceivedObj == null)
+            {
+                Finish();
+            }
+            else
+            {
+                _tempReading = rdgReceivedObj;
+            }
+
+            PopulateGui();
+        }
+
+        public override bool OnCreateOptionsMenu(IMenu menu)
+        {
+            this.MenuInflater.Inflate(Resource.Menu.menu_data_edit, menu);
+            return true;
+        }
+
+        public override bool OnOptionsItemSelected(IMenuItem item)
+        {
+            EditText notesTextBox = (EditText)FindViewById(Resource.Id.textNotesEdit);
+            _tempReading.Notes = notesTextBox.Text.Trim();
+            Intent resultData = new Intent();
+            resultData.PutExtra(EXTRA_STRING_READING_INDEX, _tempIndex);
+            if (item.ItemId == Resource.Id.menu_data_edit_save)
+            {
+                BinaryFormatter formatter = new BinaryFormatter();
+                MemoryStream outStream = new MemoryStream();
+                formatter.Serialize(outStream, _tempReading);
+                byte[] retVal = outStream.ToArray();
+                outStream.Close();
+
+
+                resultData.PutExtra(EXTRA_STRING_READING_OBJECT, retVal);
+                SetResult(Android.App.Result.Ok, resultData);
+                Finish();
+            }
+            if (item.ItemId == Resource.Id.menu_data_edit_delete)
+            {
+                resultData.PutExtra(EXTRA_STRING_READING_OBJECT, new byte[0]);
+                SetResult(Android.App.Result.Ok, resultData);
+                Finish();
+            }
+            return true;
+        }
+
+        private void PopulateGui()
+        {
+            TextView dateTimeTextView = (TextView)FindViewById(Resource.Id.textViewDateTimeEdit);
+            dateTimeTextView.Text = _tempReading.ReadingTime.ToString("G");
+            TextView temperatureTextView = (TextView)FindViewById(Resource.Id.textViewTemperatureEdit);
+            temperatureTextView.Text = _tempReading.ReadingTemperature.ToString("F1");
+            TextView locationTextView = (TextView)FindViewById(Resource.Id.textViewLocationEdit);
+            locationTextView.Text = _tempReading.LocationName;
+            TextView gpsTextView = (TextView)FindViewById(Resource.Id.textViewGPSEdit);
+            gpsTextView.Visibility = ViewStates.Gone;
+            TextView gpsTextViewLabel = (TextView)FindViewById(Resource.Id.textViewGpsEditLabel);
+            gpsTextViewLabel.Visibility = ViewStates.Gone;
+
+            if (StaticData.PRO_MODE)
+            {
+                if (_tempReading.hasGpsLocation == false)
+                {
+                    gpsTextViewLabel.Text = this.Resources.GetString(Resource.String.label_no_gps);
+                }
+                else
+                {
+                    gpsTextViewLabel.Text = _tempReading.GpsLocationString;
+                    if (StaticData.GPSActive)
+                    {
+                        float accuracy = 0;
+                        gpsTextViewLabel.Text += String.Format("\n(" + this.Resources.GetString(Resource.String.label_location_accuracy) + ")", accuracy.ToString("F0"));
+                    }
+                }
+            }
+            else
+            {
+                gpsTextViewLabel.Text = this.Resources.GetString(Resource.String.label_buy_pro);
+            }
+            EditText notesEditText = (EditText)FindViewById(Resource.Id.textNotesEdit);
+            notesEditText.Text = _tempReading.Notes;
+        }
+    }
+
+    [Activity(Label = "Cyclops Data Manager", ScreenOrientation = ScreenOrientation.Sensor, ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.KeyboardHidden | Android.Content.PM.ConfigChanges.ScreenSize)]
+    public class ActivityDataManager : Activity
+    {
+        protected override void OnCreate(Bundle bundle)
+        {
+            base.OnCreate(bundle);
+            RequestWindowFeature(WindowFeatures.ActionBar);
+            ActionBar.SetDisplayUseLogoEnabled(false);
+            ActionBar.SetDisplayShowHomeEnabled(true);
+            ActionBar.Title = this.Resources.GetString(Resource.String.menu_data);
+            ActionBar.SetDisplayShowTitleEnabled(true);
+            ActionBar.SetBackgroundDrawable(this.Resources.GetDrawable(Resource.Drawable.ActionBarGradientWhite));
+            SetupLayout();
+        }
+
+        public override void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)
+        {
+            base.OnConfigurationChanged(newConfig);
+            SetupLayout();
+        }
+
+        private void SetupLayout()
+        {
+            // Configure layout
+            SetContentView(Resource.Layout.layout_activity_data_manager);
+
+            Button downloadAllButton = (Button)FindViewById(Resource.Id.ButtonDataDownloadAll);
+            downloadAllButton.Click += (s, e) =>
+            {
+                Intent downloadProgressIntent = new Intent(this, typeof(ActivityDownloads));
+                downloadProgressIntent.PutExtra(ActivityDownloads.ExtraIntDownloadMode, ActivityDownloads.DownloadModeAll);
+                StartActivity(downloadProgressIntent);
+            };
+
+            Button downloadRouteButton = (Button)FindViewById(Resource.Id.ButtonDataDownloadRoutes);
+            downloadRouteButton.Click += (s, e) =>
+            {
+                Intent downloadProgressIntent = new Intent(this, typeof(ActivityDownloads));
+                downloadProgressIntent.PutExtra(ActivityDownloads.ExtraIntDownloadMode, ActivityDownloads.DownloadModeRoutes);
+                StartActivity(downloadProgressIntent);
+            };
+
+            Button downloadDataButton = (Button)FindViewById(Resource.Id.ButtonDataDownloadData);
+            downloadDataButton.Click += (s, e) =>
+            {
+                Intent downloadProgressIntent = new Intent(this, typeof(ActivityDownloads));
+                downloadProgressIntent.PutExtra(ActivityDownloads.ExtraIntDownloadMode, ActivityDownloads.DownloadModeData);
+                StartActivity(downloadProgressIntent);
+            };
+
+            Button eraseDataButton = (Button)FindViewById(Resource.Id.ButtonDataClearAll);
+            eraseDataButton.Click += ClearAllButton_Click;
+        }
+
+        private void ClearAllButton_Click(object sender, EventArgs e)
+        {
+            AlertDialog.Builder builder1 = new AlertDialog.Builder(this);
+            builder1.SetIcon(Resource.Drawable.alert);
+            builder1.SetTitle(Resource.String.title_data_clear_all);
+            builder1.SetMessage(Resource.String.message_data_clear_all);
+            builder1.SetPositiveButton(Resource.String.dialog_data_cancel, (ss, ee) => { /* nothing */ });
+            builder1.SetNegativeButton(Resource.String.dialog_data_erase, (ss, ee) => {
+                EraseData();
+            });
+            builder1.Show();
+        }
+
+        private void EraseData()
+        {
+            ProgressDialog progDialog = new ProgressDialog(this);
+            progDialog.SetIcon(Resource.Drawable.alert);
+            progDialog.SetTitle(Resource.String.title_data_clear_all);
+            progDialog.SetMessage(this.Resources.GetString(Resource.String.label_data_downloading));
+            progDialog.SetProgressStyle(ProgressDialogStyle.Spinner);
+            progDialog.SetCancelable(false);
+            progDialog.Show();
+
+            Task t = new Task(() =>
+            {
+                StaticData.ActiveCyclops.EraseMemory();
+                for(int i=1;i<5;i++)
+                {
+                    Thread.Sleep(100);
+                    StaticData.ActiveCyclops.EraseRoute(i);
+                    StaticData.ActiveCyclops.SetRouteID(i, ".NONE");
+                }
+
+                RunOnUiThread(() =>
+                {
+                    progDialog.Dismiss();
+                });
+            });
+            t.Start();
+        }
+    }
+
+    [Activity(Label = "Download Process", ScreenOrientation = ScreenOrientation.Sensor, ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.KeyboardHidden | Android.Content.PM.ConfigChanges.ScreenSize)]
+    public class ActivityDownloads : Activity
+    {
+        public const string ExtraIntDownloadMode = "ExtraDownloadMode";
+
+        public const int DownloadModeAll = 1;
+        public const int DownloadModeRoutes = 2;
+        public const int DownloadModeData = 3;
+
+        private enum DownloadMode
+        {
+            All,
+            Route,
+            Data
+        }
+
+        private DownloadMode _dlMode;
+
+        private int _activeRouteDownload = -1;
+        private int _internalRouteNumber = -1;
+
+        private string _activeRouteId = "";
+        private string _dataFileName = "";
+
+        Android.Content.Res.Orientation _orientation;
+
+        private bool[] _downloadRoutes = new bool[StaticData.ActiveCyclops.MaxStoredRoutes];
+        private int[] _downloadedRouteSize = new int[StaticData.ActiveCyclops.MaxStoredRoutes];
+        private string[] _routeFileNames = new string[StaticData.ActiveCyclops.MaxStoredRoutes];
+
+        private int _downloadCounter;
+        private int _downloadSize;
+
+        private int _polledRetryCount;
+        private const int _polledRetryMax = 5;
+        private bool _polledDownloadRead;
+
+        private bool _polledDownload;
+
+        private bool _eraseOnComplete;
+        private bool _allDownload;
+
+        private TemperatureData _downloadedData;
+
+        // Progress dialog
+        ProgressDialog _progressDialog;
+
+        protected override void OnCreate(Bundle bundle)
+        {
+            base.OnCreate(bundle);
+
+            switch (Intent.GetIntExtra(ExtraIntDownloadMode, DownloadModeAll))
+            {
+                case DownloadModeAll:
+                    _dlMode = DownloadMode.All;
+                    break;
+                case DownloadModeData:
+                    _dlMode = DownloadMode.Data;
+                    break;
+                case DownloadModeRoutes:
+                    _dlMode = DownloadMode.Route;
+                    break;
+                default:
+                    Finish();
+                    return;
+            }
+
+            RequestWindowFeature(WindowFeatures.ActionBar);
+            ActionBar.SetDisplayUseLogoEnabled(false);
+            ActionBar.SetDisplayShowHomeEnabled(true);
+            switch (_dlMode)
+            {
+                case DownloadMode.All:
+                    ActionBar.Title = this.Resources.GetString(Resource.String.title_download_all);
+                    break;
+                case DownloadMode.Data:
+                    ActionBar.Title = this.Resources.GetString(Resource.String.title_download_data);
+                    break;
+                case DownloadMode.Route:
+                    ActionBar.Title = this.Resources.GetString(Resource.String.title_download_route);
+                    break;
+            }
+            ActionBar.SetDisplayShowTitleEnabled(true);
+            ActionBar.SetBackgroundDrawable(this.Resources.GetDrawable(Resource.Drawable.ActionBarGradientWhite));
+
+            _orientation = this.Resources.Configuration.Orientation;
+
+            SetupLayout();
+
+            StaticData.ActiveCyclops.NewDownloadedReading += ActiveCyclops_NewDownloadedReading;
+            StaticData.ActiveCyclops.DownloadComplete += ActiveCyclops_DownloadComplete;
+            StaticData.ActiveCyclops.ConnectionChanged += ActiveCyclops_ConnectionChanged;
+            
+        }
+
+        private void ActiveCyclops_ConnectionChanged()
+        {
+            if (StaticData.ActiveCyclops.ConnectionState == CyclopsDevice.ConnectionStates.Disconnected ||
+                StaticData.ActiveCyclops.ConnectionState == CyclopsDevice.ConnectionStates.Lost)
+            {
+                if (_polledDownload == true)
+                {
+                    _polledDownload = false;
+                    _polledDownloadRead = false;
+                    ActiveCyclops_DownloadComplete();
+                }
+            }
+        }
+
+        private void ActiveCyclops_NewDownloadedReading(TemperatureReading downloadedReading, int memorySlot, int downloadLength)
+        {
+            if (_polledDownload == true)
+            {
+                _downloadedData.AddReading(downloadedReading);
+                if (memorySlot == _downloadCounter)
+                {
+                    _polledDownloadRead = true;
+                }
+                return;
+            }
+
+            if (_internalRouteNumber > -1 && memorySlot < StaticData.RoutesList[_internalRouteNumber].LocationList.Count)
+            {
+                downloadedReading.LocationName = StaticData.RoutesList[_internalRouteNumber].LocationList[memorySlot].Name;
+                downloadedReading.RouteName = StaticData.RoutesList[_internalRouteNumber].RouteName;
+            }
+
+            _downloadedData.AddReading(downloadedReading);
+            _downloadSize = downloadLength;
+
+            _downloadCounter++;
+
+            _progressDialog.Max = downloadLength;
+            _progressDialog.Progress = _downloadCounter;
+        }
+
+        private void ActiveCyclops_DownloadComplete()
+        {
+            _internalRouteNumber = -1;
+            if (_polledDownload == true)
+            {
+                _progressDialog.Progress = _downloadCounter;
+
+                if (_downloadCounter == _downloadSize)
+                {
+                    _polledDownload = false;
+                    _polledDownloadRead = false;
+                }
+                else
+                {
+                    if (_polledDownloadRead == true)
+                    {
+                        _downloadCounter++;
+                        _polledRetryCount = 0;
+                    }
+
+                    _polledRetryCount++;
+                    _polledDownloadRead = false;
+
+                    if (_polledRetryCount != 5)
+                    {
+                        Task t = Task.Run(() =>
+                        {
+                            // Delay between reads
+                            Thread.Sleep(10);
+                            StaticData.ActiveCyclops.BeginPolledMemoryDownload(_downloadCounter);
+                        });
+                        return;
+                    }
+                }
+            }
+
+            _progressDialog.Progress = 0;
+
+            Log.Info("CyclopsLogger", String.Format("Downloaded {0} / {1}", _downloadCounter, _downloadSize));
+
+            RunOnUiThread(() =>
+            {
+                _progressDialog.Dismiss();
+                Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
+                // Data download - All or Data mode
+                if (_dlMode == DownloadMode.Data)
+                {
+                    if (_eraseOnComplete == true)
+                    {
+                        EraseDataLogged();
+                    }
+                    else
+                    {
+                        // Save to SD Card
+                        string path = _dataFileName + ".xml";
+                        path = SDExport.GetSDPath(path);
+
+                        // Show saved dialog
+                        if (_allDownload == true)
+                        {
+                            SDExport.ExportXMLWithDialog(this, path, _downloadedData.GetXMLClass(), ShowSavedDialogAll);
+                            
+                        }
+                        else
+                        {
+                            SDExport.ExportXMLWithDialog(this, path, _downloadedData.GetXMLClass(), ShowSavedDialogData);
+                        }
+                    }
+
+                }
+                if (_dlMode == DownloadMode.Route) // Save to file
+                {
+                    if (_activeRouteDownload < StaticData.ActiveCyclops.MaxStoredRoutes &&
+                        _activeRouteDownload > -1)
+                    {
+                        // Record downloaded count statistic for dialog
+                        _downloadedRouteSize[_activeRouteDownload] = _downloadCounter;
+                        if (_downloadCounter > 0)
+                        {
+                            if (_allDownload == false)
+                            {
+                                string path = _routeFileNames[_activeRouteDownload] + ".xml";
+                                path = SDExport.GetSDPath(path);
+                                // Show saved dialog
+                                SDExport.ExportXMLWithDialog(this, path, _downloadedData.GetXMLClass(), RouteSavedCallback);
+                            }
+                            else
+                            {
+                                RouteDownloader();
+                            }
+                        }
+                        else
+                        {
+                            RouteDownloader();
+                        }
+                    }
+                    else
+                    {
+                        RouteDownloader();
+                    }
+                }
+
+            });
+
+
+        }
+
+        private void ShowSavedDialogData(bool result, string fileName)
+        {
+            // Confirm save completed
+            AlertDialog.Builder builder1 = new AlertDialog.Builder(this);
+            builder1.SetIcon(Resource.Drawable.reading);
+            builder1.SetTitle(Resource.String.title_download_data);
+            string dialogText = this.Resources.GetString(Resource.String.message_download_saved) + "\n";
+            dialogText += String.Format(this.Resources.GetString(Resource.String.message_download_count_total), _downloadCounter, _downloadSize);
+            builder1.SetMessage(dialogText);
+            builder1.SetPositiveButton(Resource.String.app_ok, (s, e) =>
+            {
+                Finish();
+            });
+            builder1.Show();
+        }
+
+        private void ShowSavedDialogAll(bool result, string fileName)
+        {
+            // Confirm save completed
+            AlertDialog.Builder builder1 = new AlertDialog.Builder(this);
+            builder1.SetIcon(Resource.Drawable.reading);
+            builder1.SetTitle(Resource.String.title_download_data);
+            string dialogText = this.Resources.GetString(Resource.String.message_download_saved) + "\n";
+            for (int i = 0; i < StaticData.ActiveCyclops.MaxStoredRoutes; i++)
+            {
+                if (_downloadRoutes[i] == true)
+                {
+                    dialogText += String.Format(this.Resources.GetString(Resource.String.message_download_routes_count_sum), _downloadedRouteSize[i], i + 1);
+                    dialogText += "\n";
+                }
+            }
+            dialogText += String.Format(this.Resources.GetString(Resource.String.message_download_count_total), _downloadCounter, _downloadSize);
+            builder1.SetMessage(dialogText);
+            builder1.SetPositiveButton(Resource.String.app_ok, (s, e) =>
+            {
+                Finish();
+            });
+            builder1.Show();
+        }
+
+        private void EraseDataLogged()
+        {
+            ProgressDialog progDialog = new ProgressDialog(this);
+            progDialog.SetIcon(Resource.Drawable.alert);
+            progDialog.SetTitle(Resource.String.title_data_clear_all);
+            progDialog.SetMessage(this.Resources.GetString(Resource.String.label_data_downloading));
+            progDialog.SetProgressStyle(ProgressDialogStyle.Spinner);
+            progDialog.SetCancelable(false);
+            progDialog.Show();
+
+            Task t = new Task(() =>
+            {
+                StaticData.ActiveCyclops.EraseMemory();
+                if (_allDownload == true)
+                {
+                    for (int i = 1; i < 5; i++)
+                    {
+                        Thread.Sleep(100);
+                        StaticData.ActiveCyclops.EraseRoute(i);
+                        StaticData.ActiveCyclops.SetRouteID(i, ".NONE");
+                    }
+                }
+
+                RunOnUiThread(() =>
+                {
+                    progDialog.Dismiss();
+                    string path = _dataFileName + ".xml";
+                    // SD Card path
+                    path = SDExport.GetSDPath(path);
+
+                    // Show saved dialog
+                    if (_allDownload == true)
+                    {
+                        SDExport.ExportXMLWithDialog(this, path, _downloadedData.GetXMLClass(), ShowSavedDialogAll);
+                    }
+                    else
+                    {
+                        SDExport.ExportXMLWithDialog(this, path, _downloadedData.GetXMLClass(), ShowSavedDialogData);
+                    }
+                });
+            });
+            t.Start();
+        }
+
+        private void ShowSavedRouteData(bool result, string fileName)
+        {
+            // Confirm save completed
+            AlertDialog.Builder builder1 = new AlertDialog.Builder(this);
+            builder1.SetIcon(Resource.Drawable.reading);
+            builder1.SetTitle(Resource.String.title_download_data);
+            string dialogText = this.Resources.GetString(Resource.String.message_download_saved) + "\n";
+            if (_dlMode == DownloadMode.Route)
+            {
+                for (int i = 0; i < StaticData.ActiveCyclops.MaxStoredRoutes; i++)
+                {
+                    if (_downloadRoutes[i] == true)
+                    {
+                        dialogText += String.Format(this.Resources.GetString(Resource.String.message_download_routes_count_sum), _downloadedRouteSize[i], i + 1);
+                        dialogText += "\n";
+                    }
+                }
+            }
+            builder1.SetMessage(dialogText);
+            builder1.SetPositiveButton(Resource.String.app_ok, (s, e) =>
+            {
+                Finish();
+            });
+            builder1.Show();
+        }
+
+        private void RouteSavedCallback(bool result, string fileName)
+        {
+            RouteDownloader();
+        }
+
+        protected override void OnStop()
+        {
+            base.OnStop();
+            StaticData.ActiveCyclops.NewDownloadedReading -= ActiveCyclops_NewDownloadedReading;
+            StaticData.ActiveCyclops.DownloadComplete -= ActiveCyclops_DownloadComplete;
+            StaticData.ActiveCyclops.ConnectionChanged -= ActiveCyclops_ConnectionChanged;
+                
+        }
+
+
+        private void SetupLayout()
+        {
+            if (_progressDialog == null)
+            {
+                _progressDialog = new ProgressDialog(this);
+                _progressDialog.SetTitle(Resource.String.title_progress);
+                _progressDialog.SetIcon(Resource.Drawable.reading);
+                _progressDialog.SetMessage(this.Resources.GetString(Resource.String.label_data_downloading));
+                _progressDialog.Indeterminate = false;
+                _progressDialog.Max = 2;
+                _progressDialog.SetProgressStyle(ProgressDialogStyle.Horizontal);
+                _progressDialog.SetCancelable(false);
+            }
+            for (int i = 0; i < StaticData.ActiveCyclops.MaxStoredRoutes; i++)
+            {
+                _downloadRoutes[i] = true;
+            }
+
+            switch (_dlMode)
+            {
+                case DownloadMode.All:
+                    SetContentView(Resource.Layout.layout_activity_download_all);
+                    _allDownload = true;
+                    // Assign time-stamped file name
+                    EditText dataAllFileNameEditText = (EditText)FindViewById(Resource.Id.textDownloadAllFileName);
+                    dataAllFileNameEditText.Text = "Download-" + DateTime.Now.ToString("ddMMyy-HHmmss");
+
+                    // Start download
+                    Button dataAllButton = (Button)FindViewById(Resource.Id.ButtonDownloadAllStart);
+                    dataAllButton.Click += (s, e) =>
+                    {
+                        string fileName = dataAllFileNameEditText.Text;
+                        _dataFileName = fileName;
+                        _eraseOnComplete = ((CheckBox)FindViewById(Resource.Id.checkBoxDownloadAllEraseAfter)).Checked;
+                        StartAllDownload();
+                    };
+                    break;
+
+                case DownloadMode.Data:
+                    SetContentView(Resource.Layout.layout_activity_download_data);
+                    // Assign time-stamped file name
+                    EditText dataFileNameEditText = (EditText)FindViewById(Resource.Id.textDownloadAllFileName);
+                    dataFileNameEditText.Text = "Download-" + DateTime.Now.ToString("ddMMyy-HHmmss");
+
+                    // Start download
+                    Button dataButton = (Button)FindViewById(Resource.Id.ButtonDownloadAllStart);
+                    dataButton.Click += (s, e) =>
+                    {
+                        // File name
+                        _dataFileName = dataFileNameEditText.Text;
+                        _eraseOnComplete = ((CheckBox)FindViewById(Resource.Id.checkBoxDownloadAllEraseAfter)).Checked;
+
+                        StartDataDownload();
+                    };
+                    break;
+
+                case DownloadMode.Route:
+                    SetContentView(Resource.Layout.layout_activity_download_route);
+                    LinearLayout outerContainer = (LinearLayout)FindViewById(Resource.Id.innerLayoutDownloadRouteTable);
+                    for (int i = 0; i < 9; i++)
+                    {
+                        RelativeLayout viewLayout = (RelativeLayout)outerContainer.FindViewWithTag("rto" + (i + 1));
+                        EditText fileNameEntry = (EditText)viewLayout.FindViewById(Resource.Id.textDownloadRouteName);
+                        CheckBox downloadRouteCheck = (CheckBox)viewLayout.FindViewById(Resource.Id.checkBoxDownloadRouteDownload);
+                        fileNameEntry.Text = "Download-" + DateTime.Now.ToString("ddMMyy-HHmmss") + "-" + this.Resources.GetString(Resource.String.label_route) + (i + 1);
+                        if ((i + 1) > StaticData.ActiveCyclops.MaxStoredRoutes)
+                        {
+                            downloadRouteCheck.Checked = false;
+                            viewLayout.Visibility = ViewStates.Gone;
+                        }
+                    }
+
+                    
+                    _activeRouteDownload = -1;
+
+                    // Start download
+                    Button routesButton = (Button)FindViewById(Resource.Id.ButtonDownloadAllStart);
+                    routesButton.Click += (s, e) =>
+                    {
+                        _eraseOnComplete = ((CheckBox)FindViewById(Resource.Id.checkBoxDownloadAllEraseAfter)).Checked;
+
+                        // File names per route bag
+                        if (_dlMode == DownloadMode.Route)
+                        {
+                            outerContainer = (LinearLayout)FindViewById(Resource.Id.innerLayoutDownloadRouteTable);
+                            for (int i = 0; i < StaticData.ActiveCyclops.MaxStoredRoutes; i++)
+                            {
+                                View viewLayout = (RelativeLayout)outerContainer.FindViewWithTag("rto" + (i + 1));
+                                EditText fileNameEntry = (EditText)viewLayout.FindViewById(Resource.Id.textDownloadRouteName);
+                                CheckBox downloadRouteCheck = (CheckBox)viewLayout.FindViewById(Resource.Id.checkBoxDownloadRouteDownload);
+                                _downloadRoutes[i] = downloadRouteCheck.Checked;
+                                _routeFileNames[i] = fileNameEntry.Text;
+                            }
+                        }
+                        RouteDownloader();
+                    };
+                    break;
+            }
+
+        }
+
+        private void StartRouteDownload(int routeNumber)
+        {
+            _progressDialog.Max = 100;
+            _progressDialog.SetMessage(String.Format(this.Resources.GetString(Resource.String.label_route_loading), routeNumber));
+            _progressDialog.SetTitle(Resource.String.title_download_route);
+            _progressDialog.Show();
+            if (_allDownload == false)
+            {
+                _downloadedData = new TemperatureData(new TemperatureDataXml());
+                _downloadedData.loggerProcessing = false;
+            }
+
+            _downloadCounter = 0;
+
+            Task t = Task.Run(() =>
+            {
+                Thread.Sleep(500);
+                StaticData.ActiveCyclops.ReadRouteId(routeNumber);
+                _activeRouteId = StaticData.ActiveCyclops.RouteID[routeNumber - 1];
+                // Attach existing route for location names
+                _internalRouteNumber = -1;
+                int routeCount = StaticData.RoutesList.Count;
+                // Cleanup
+                _activeRouteId = _activeRouteId.TrimEnd(new char[] { '.' });
+                if (_activeRouteId.Length > 7)
+                {
+                    for (int i = 0; i < routeCount; i++)
+                    {
+                        if (StaticData.RoutesList[i].UidString.Contains(_activeRouteId))
+                        {
+                            _internalRouteNumber = i;
+                            break;
+                        }
+                    }
+                }
+                StaticData.ActiveCyclops.BeginRouteDownload(routeNumber);
+            });
+
+        }
+
+        private void RouteDownloader()
+        {
+            // Up route
+            _activeRouteDownload++;
+            // Finished?
+            if (_activeRouteDownload >= StaticData.ActiveCyclops.MaxStoredRoutes)
+            {
+                if (_allDownload == true)
+                {
+                    StartAllDownload();
+                }
+                else
+                {
+                    ShowSavedRouteData(true, "test");
+                }
+            }
+            else
+            {
+                if (_downloadRoutes[_activeRouteDownload] == true)
+                {
+                    // Clear old stats
+                    _downloadedRouteSize[_activeRouteDownload] = 0;
+                    // Download
+                    StartRouteDownload(_activeRouteDownload + 1);
+                }
+                else
+                {
+                    RouteDownloader();
+                }
+            }
+        }
+
+        private void StartAllDownload()
+        {
+            RunOnUiThread(() =>
+            {
+                _allDownload = true;
+                // Start next download
+                switch (_dlMode)
+                {
+                    case DownloadMode.All:
+                        _dlMode = DownloadMode.Route;
+                        // Reset stuff
+                        _activeRouteDownload = -1;
+
+                        for (int i = 0; i < _downloadRoutes.Length; i++)
+                        {
+                            _downloadRoutes[i] = true;
+                        }
+                        _downloadedData = new TemperatureData(new TemperatureDataXml());
+                        _downloadedData.loggerProcessing = false;
+
+                        RouteDownloader();
+                        break;
+                    case DownloadMode.Route:
+                        _dlMode = DownloadMode.Data;
+                        StartDataDownload();
+                        break;
+                    default:
+                        break;
+                }
+            });
+        }
+
+        private void StartDataDownload()
+        {
+            Window.AddFlags(WindowManagerFlags.KeepScreenOn);
+
+            _progressDialog.Show();
+
+
+            if (_allDownload == false)
+            {
+                _downloadedData = new TemperatureData(new TemperatureDataXml());
+                _downloadedData.loggerProcessing = false;
+            }
+
+            _progressDialog.SetTitle(Resource.String.title_download_data);
+            _progressDialog.SetMessage(this.Resources.GetString(Resource.String.label_data_downloading));
+
+            _downloadCounter = 0;
+
+            _progressDialog.Progress = 0;
+
+
+            _polledDownload = false;
+
+            Task t = Task.Run(() =>
+            {
+                Thread.Sleep(500);
+                DownloadDataPolled();
+            });
+        }
+
+        public override void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)
+        {
+            base.OnConfigurationChanged(newConfig);
+            if (newConfig.Orientation != _orientation)
+            {
+                SetupLayout();
+                _orientation = newConfig.Orientation;
+            }
+        }
+    }
+
+
+}
