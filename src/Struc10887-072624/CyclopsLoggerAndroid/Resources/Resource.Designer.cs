@@ -275,6 +275,162 @@ namespace CyclopsLoggerAndroid {
 			// aapt resource value: 0x7f01004e
 			public const int Trigger = 2130772046;
 			
+			// aapt resource value: 0x7f01004f
+			public const int actionbar_bg = 2130772047;
+			
+			// aapt resource value: 0x7f010050
+			public const int actionbar_sliders_icon = 2130772048;
+			
+			// aapt resource value: 0x7f010051
+			public const int ActionBarBack = 2130772049;
+			
+			// aapt resource value: 0x7f010052
+			public const int actionbarbackground = 2130772050;
+			
+			// aapt resource value: 0x7f010053
+			public const int ActionBarGradientWhite = 2130772051;
+			
+			// aapt resource value: 0x7f010054
+			public const int alert = 2130772052;
+			
+			// aapt resource value: 0x7f010055
+			public const int average_column_header = 2130772053;
+			
+			// aapt resource value: 0x7f010056
+			public const int avg_grnd = 2130772054;
+			
+			// aapt resource value: 0x7f010057
+			public const int bluetooth = 2130772055;
+			
+			// aapt resource value: 0x7f010058
+			public const int bluetooth_white = 2130772056;
+			
+			// aapt resource value: 0x7f010059
+			public const int bluetooth_white_off = 2130772057;
+			
+			// aapt resource value: 0x7f01005a
+			public const int btn_2x_trigger_pressed = 2130772058;
+			
+			// aapt resource value: 0x7f01005b
+			public const int btn_trigger = 2130772059;
+			
+			// aapt resource value: 0x7f01005c
+			public const int connect_file = 2130772060;
+			
+			// aapt resource value: 0x7f01005d
+			public const int current_column_header = 2130772061;
+			
+			// aapt resource value: 0x7f01005e
+			public const int cyclops64x64 = 2130772062;
+			
+			// aapt resource value: 0x7f01005f
+			public const int cyclopsconnected = 2130772063;
+			
+			// aapt resource value: 0x7f010060
+			public const int disconnect_btn_icon = 2130772064;
+			
+			// aapt resource value: 0x7f010061
+			public const int error_icon_1 = 2130772065;
+			
+			// aapt resource value: 0x7f010062
+			public const int export_icon_1 = 2130772066;
+			
+			// aapt resource value: 0x7f010063
+			public const int export_icon_3 = 2130772067;
+			
+			// aapt resource value: 0x7f010064
+			public const int fileopenwhite = 2130772068;
+			
+			// aapt resource value: 0x7f010065
+			public const int graph_tab = 2130772069;
+			
+			// aapt resource value: 0x7f010066
+			public const int ic_route = 2130772070;
+			
+			// aapt resource value: 0x7f010067
+			public const int info_icon = 2130772071;
+			
+			// aapt resource value: 0x7f010068
+			public const int location = 2130772072;
+			
+			// aapt resource value: 0x7f010069
+			public const int maxtemp_column_header = 2130772073;
+			
+			// aapt resource value: 0x7f01006a
+			public const int melt_point_ico = 2130772074;
+			
+			// aapt resource value: 0x7f01006b
+			public const int menu_about = 2130772075;
+			
+			// aapt resource value: 0x7f01006c
+			public const int number1 = 2130772076;
+			
+			// aapt resource value: 0x7f01006d
+			public const int number2 = 2130772077;
+			
+			// aapt resource value: 0x7f01006e
+			public const int number3 = 2130772078;
+			
+			// aapt resource value: 0x7f01006f
+			public const int number4 = 2130772079;
+			
+			// aapt resource value: 0x7f010070
+			public const int number5 = 2130772080;
+			
+			// aapt resource value: 0x7f010071
+			public const int number6 = 2130772081;
+			
+			// aapt resource value: 0x7f010072
+			public const int number7 = 2130772082;
+			
+			// aapt resource value: 0x7f010073
+			public const int number8 = 2130772083;
+			
+			// aapt resource value: 0x7f010074
+			public const int number9 = 2130772084;
+			
+			// aapt resource value: 0x7f010075
+			public const int reading = 2130772085;
+			
+			// aapt resource value: 0x7f010076
+			public const int reading_clear = 2130772086;
+			
+			// aapt resource value: 0x7f010077
+			public const int reading_rdy = 2130772087;
+			
+			// aapt resource value: 0x7f010078
+			public const int readingstats_ico = 2130772088;
+			
+			// aapt resource value: 0x7f010079
+			public const int sad64x64 = 2130772089;
+			
+			// aapt resource value: 0x7f01007a
+			public const int Save64x64 = 2130772090;
+			
+			// aapt resource value: 0x7f01007b
+			public const int tab_readings = 2130772091;
+			
+			// aapt resource value: 0x7f01007c
+			public const int temp_convert_icon2 = 2130772092;
+			
+			// aapt resource value: 0x7f01007d
+			public const int time_column_header = 2130772093;
+			
+			// aapt resource value: 0x7f01007e
+			public const int timer_icon2 = 2130772094;
+			
+			// aapt resource value: 0x7f01007f
+			public const int transparent25px = 2130772095;
+			
+			// aapt resource value: 0x7f010080
+			public const int trigger_button_norm_small = 2130772096;
+			
+			// aapt resource value: 0x7f010081
+			public const int unknown = 2130772097;
+			
+			// aapt resource value: 0x7f010082
+			public const int zero_line_ico = 2130772098;
+			
 			static Drawable() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -1041,6 +1197,495 @@ namespace CyclopsLoggerAndroid {
 			// aapt resource value: 0x7f0200fb
 			public const int webViewHelp = 2130837755;
 			
+			// aapt resource value: 0x7f0200fc
+			public const int action_bt_refresh = 2130837756;
+			
+			// aapt resource value: 0x7f0200fd
+			public const int action_file = 2130837757;
+			
+			// aapt resource value: 0x7f0200fe
+			public const int Avg = 2130837758;
+			
+			// aapt resource value: 0x7f0200ff
+			public const int backBtn = 2130837759;
+			
+			// aapt resource value: 0x7f020100
+			public const int BkCor = 2130837760;
+			
+			// aapt resource value: 0x7f020101
+			public const int bkCorrectButton = 2130837761;
+			
+			// aapt resource value: 0x7f020102
+			public const int btnEditRoute = 2130837762;
+			
+			// aapt resource value: 0x7f020103
+			public const int btnOK = 2130837763;
+			
+			// aapt resource value: 0x7f020104
+			public const int btnScan = 2130837764;
+			
+			// aapt resource value: 0x7f020105
+			public const int btnSendRoute = 2130837765;
+			
+			// aapt resource value: 0x7f020106
+			public const int ButtonDataClearAll = 2130837766;
+			
+			// aapt resource value: 0x7f020107
+			public const int ButtonDataDownloadAll = 2130837767;
+			
+			// aapt resource value: 0x7f020108
+			public const int ButtonDataDownloadData = 2130837768;
+			
+			// aapt resource value: 0x7f020109
+			public const int ButtonDataDownloadRoutes = 2130837769;
+			
+			// aapt resource value: 0x7f02010a
+			public const int ButtonDownloadAllStart = 2130837770;
+			
+			// aapt resource value: 0x7f02010b
+			public const int cbWindcomp = 2130837771;
+			
+			// aapt resource value: 0x7f02010c
+			public const int checkBoxDownloadAllEraseAfter = 2130837772;
+			
+			// aapt resource value: 0x7f02010d
+			public const int checkBoxDownloadRouteDownload = 2130837773;
+			
+			// aapt resource value: 0x7f02010e
+			public const int chkBackgEnabled = 2130837774;
+			
+			// aapt resource value: 0x7f02010f
+			public const int deviceIcon = 2130837775;
+			
+			// aapt resource value: 0x7f020110
+			public const int deviceListView = 2130837776;
+			
+			// aapt resource value: 0x7f020111
+			public const int devicename = 2130837777;
+			
+			// aapt resource value: 0x7f020112
+			public const int down = 2130837778;
+			
+			// aapt resource value: 0x7f020113
+			public const int EditMenu_ConnectFile = 2130837779;
+			
+			// aapt resource value: 0x7f020114
+			public const int EditMenu_DataManager = 2130837780;
+			
+			// aapt resource value: 0x7f020115
+			public const int editNotes = 2130837781;
+			
+			// aapt resource value: 0x7f020116
+			public const int Emiss = 2130837782;
+			
+			// aapt resource value: 0x7f020117
+			public const int expandButton = 2130837783;
+			
+			// aapt resource value: 0x7f020118
+			public const int expList = 2130837784;
+			
+			// aapt resource value: 0x7f020119
+			public const int ExtraUI = 2130837785;
+			
+			// aapt resource value: 0x7f02011a
+			public const int GPS = 2130837786;
+			
+			// aapt resource value: 0x7f02011b
+			public const int holder = 2130837787;
+			
+			// aapt resource value: 0x7f02011c
+			public const int homeBtn = 2130837788;
+			
+			// aapt resource value: 0x7f02011d
+			public const int image = 2130837789;
+			
+			// aapt resource value: 0x7f02011e
+			public const int imageTakeReading = 2130837790;
+			
+			// aapt resource value: 0x7f02011f
+			public const int imageViewModeType = 2130837791;
+			
+			// aapt resource value: 0x7f020120
+			public const int imgIsInDevice = 2130837792;
+			
+			// aapt resource value: 0x7f020121
+			public const int inBuildWebView = 2130837793;
+			
+			// aapt resource value: 0x7f020122
+			public const int innerLayoutDownloadRouteTable = 2130837794;
+			
+			// aapt resource value: 0x7f020123
+			public const int layoutInstrumentData = 2130837795;
+			
+			// aapt resource value: 0x7f020124
+			public const int lblChildItemTag = 2130837796;
+			
+			// aapt resource value: 0x7f020125
+			public const int lblChildItemTitle = 2130837797;
+			
+			// aapt resource value: 0x7f020126
+			public const int lblGroupItemTag = 2130837798;
+			
+			// aapt resource value: 0x7f020127
+			public const int lblGroupItemTitle = 2130837799;
+			
+			// aapt resource value: 0x7f020128
+			public const int lblScanStatus = 2130837800;
+			
+			// aapt resource value: 0x7f020129
+			public const int left = 2130837801;
+			
+			// aapt resource value: 0x7f02012a
+			public const int lightView = 2130837802;
+			
+			// aapt resource value: 0x7f02012b
+			public const int lightViewModeImageView = 2130837803;
+			
+			// aapt resource value: 0x7f02012c
+			public const int lightViewTemperatureLabel = 2130837804;
+			
+			// aapt resource value: 0x7f02012d
+			public const int Max = 2130837805;
+			
+			// aapt resource value: 0x7f02012e
+			public const int menu_about = 2130837806;
+			
+			// aapt resource value: 0x7f02012f
+			public const int menu_bk_correct = 2130837807;
+			
+			// aapt resource value: 0x7f020130
+			public const int menu_clear_readings = 2130837808;
+			
+			// aapt resource value: 0x7f020131
+			public const int menu_connect_cyclops = 2130837809;
+			
+			// aapt resource value: 0x7f020132
+			public const int menu_data_edit_delete = 2130837810;
+			
+			// aapt resource value: 0x7f020133
+			public const int menu_data_edit_save = 2130837811;
+			
+			// aapt resource value: 0x7f020134
+			public const int menu_export_SD_csv = 2130837812;
+			
+			// aapt resource value: 0x7f020135
+			public const int menu_export_SD_xml = 2130837813;
+			
+			// aapt resource value: 0x7f020136
+			public const int menu_gps_locations = 2130837814;
+			
+			// aapt resource value: 0x7f020137
+			public const int menu_graph_settings = 2130837815;
+			
+			// aapt resource value: 0x7f020138
+			public const int menu_menu_advanced = 2130837816;
+			
+			// aapt resource value: 0x7f020139
+			public const int menu_mode_control = 2130837817;
+			
+			// aapt resource value: 0x7f02013a
+			public const int menu_table_settings = 2130837818;
+			
+			// aapt resource value: 0x7f02013b
+			public const int menu_timed_mode = 2130837819;
+			
+			// aapt resource value: 0x7f02013c
+			public const int menu_toggle_emiss_selector = 2130837820;
+			
+			// aapt resource value: 0x7f02013d
+			public const int menu_toggle_gps_off = 2130837821;
+			
+			// aapt resource value: 0x7f02013e
+			public const int menu_toggle_gps_on = 2130837822;
+			
+			// aapt resource value: 0x7f02013f
+			public const int menu_toggle_lightweight_view = 2130837823;
+			
+			// aapt resource value: 0x7f020140
+			public const int menu_toggle_trigger_mode = 2130837824;
+			
+			// aapt resource value: 0x7f020141
+			public const int menu_unit_C = 2130837825;
+			
+			// aapt resource value: 0x7f020142
+			public const int menu_unit_F = 2130837826;
+			
+			// aapt resource value: 0x7f020143
+			public const int menu_unit_instrument = 2130837827;
+			
+			// aapt resource value: 0x7f020144
+			public const int menu_unit_K = 2130837828;
+			
+			// aapt resource value: 0x7f020145
+			public const int menu_unit_R = 2130837829;
+			
+			// aapt resource value: 0x7f020146
+			public const int menu_units_temp = 2130837830;
+			
+			// aapt resource value: 0x7f020147
+			public const int menuItemManualMode = 2130837831;
+			
+			// aapt resource value: 0x7f020148
+			public const int Min = 2130837832;
+			
+			// aapt resource value: 0x7f020149
+			public const int NewOnTop = 2130837833;
+			
+			// aapt resource value: 0x7f02014a
+			public const int Notes = 2130837834;
+			
+			// aapt resource value: 0x7f02014b
+			public const int numberPicker = 2130837835;
+			
+			// aapt resource value: 0x7f02014c
+			public const int playButton = 2130837836;
+			
+			// aapt resource value: 0x7f02014d
+			public const int radioButton1 = 2130837837;
+			
+			// aapt resource value: 0x7f02014e
+			public const int radioButton2 = 2130837838;
+			
+			// aapt resource value: 0x7f02014f
+			public const int radioButtonInstrument = 2130837839;
+			
+			// aapt resource value: 0x7f020150
+			public const int radioButtonLogger = 2130837840;
+			
+			// aapt resource value: 0x7f020151
+			public const int Rdg = 2130837841;
+			
+			// aapt resource value: 0x7f020152
+			public const int readingGrid = 2130837842;
+			
+			// aapt resource value: 0x7f020153
+			public const int readingsHeaderAvg = 2130837843;
+			
+			// aapt resource value: 0x7f020154
+			public const int readingsHeaderBK = 2130837844;
+			
+			// aapt resource value: 0x7f020155
+			public const int readingsHeaderEmiss = 2130837845;
+			
+			// aapt resource value: 0x7f020156
+			public const int readingsHeaderInstant = 2130837846;
+			
+			// aapt resource value: 0x7f020157
+			public const int readingsHeaderMax = 2130837847;
+			
+			// aapt resource value: 0x7f020158
+			public const int readingsHeaderMin = 2130837848;
+			
+			// aapt resource value: 0x7f020159
+			public const int readingsHeaderNotes = 2130837849;
+			
+			// aapt resource value: 0x7f02015a
+			public const int readingsHeaderRoute1 = 2130837850;
+			
+			// aapt resource value: 0x7f02015b
+			public const int readingsHeaderTime = 2130837851;
+			
+			// aapt resource value: 0x7f02015c
+			public const int readingsHeaderWindow = 2130837852;
+			
+			// aapt resource value: 0x7f02015d
+			public const int readingsLayout = 2130837853;
+			
+			// aapt resource value: 0x7f02015e
+			public const int right = 2130837854;
+			
+			// aapt resource value: 0x7f02015f
+			public const int Route = 2130837855;
+			
+			// aapt resource value: 0x7f020160
+			public const int tableAverage = 2130837856;
+			
+			// aapt resource value: 0x7f020161
+			public const int tableBackground = 2130837857;
+			
+			// aapt resource value: 0x7f020162
+			public const int tableEmissivity = 2130837858;
+			
+			// aapt resource value: 0x7f020163
+			public const int tableInstant = 2130837859;
+			
+			// aapt resource value: 0x7f020164
+			public const int tableLocation = 2130837860;
+			
+			// aapt resource value: 0x7f020165
+			public const int tableMax = 2130837861;
+			
+			// aapt resource value: 0x7f020166
+			public const int tableMin = 2130837862;
+			
+			// aapt resource value: 0x7f020167
+			public const int tableNotes = 2130837863;
+			
+			// aapt resource value: 0x7f020168
+			public const int tableNumber = 2130837864;
+			
+			// aapt resource value: 0x7f020169
+			public const int tableTime = 2130837865;
+			
+			// aapt resource value: 0x7f02016a
+			public const int tableUnits = 2130837866;
+			
+			// aapt resource value: 0x7f02016b
+			public const int tableWindow = 2130837867;
+			
+			// aapt resource value: 0x7f02016c
+			public const int TagIsGroupHeader = 2130837868;
+			
+			// aapt resource value: 0x7f02016d
+			public const int tempClick = 2130837869;
+			
+			// aapt resource value: 0x7f02016e
+			public const int textCollectionMode = 2130837870;
+			
+			// aapt resource value: 0x7f02016f
+			public const int textDownloadAllFileName = 2130837871;
+			
+			// aapt resource value: 0x7f020170
+			public const int textDownloadRouteName = 2130837872;
+			
+			// aapt resource value: 0x7f020171
+			public const int textNotesEdit = 2130837873;
+			
+			// aapt resource value: 0x7f020172
+			public const int textViewAverageValue = 2130837874;
+			
+			// aapt resource value: 0x7f020173
+			public const int textViewCopyright = 2130837875;
+			
+			// aapt resource value: 0x7f020174
+			public const int textViewCVersion = 2130837876;
+			
+			// aapt resource value: 0x7f020175
+			public const int textViewCyclopsName = 2130837877;
+			
+			// aapt resource value: 0x7f020176
+			public const int textViewCyclopsTypeValue = 2130837878;
+			
+			// aapt resource value: 0x7f020177
+			public const int textViewDateTimeEdit = 2130837879;
+			
+			// aapt resource value: 0x7f020178
+			public const int textViewGPSEdit = 2130837880;
+			
+			// aapt resource value: 0x7f020179
+			public const int textViewGpsEditLabel = 2130837881;
+			
+			// aapt resource value: 0x7f02017a
+			public const int textViewLocationEdit = 2130837882;
+			
+			// aapt resource value: 0x7f02017b
+			public const int textViewMaxValue = 2130837883;
+			
+			// aapt resource value: 0x7f02017c
+			public const int textViewMinValue = 2130837884;
+			
+			// aapt resource value: 0x7f02017d
+			public const int textViewModelId = 2130837885;
+			
+			// aapt resource value: 0x7f02017e
+			public const int textViewRdgValue = 2130837886;
+			
+			// aapt resource value: 0x7f02017f
+			public const int textViewStatus = 2130837887;
+			
+			// aapt resource value: 0x7f020180
+			public const int textViewTemperatureEdit = 2130837888;
+			
+			// aapt resource value: 0x7f020181
+			public const int textViewValueAvg = 2130837889;
+			
+			// aapt resource value: 0x7f020182
+			public const int textViewValueEmi = 2130837890;
+			
+			// aapt resource value: 0x7f020183
+			public const int textViewValueMax = 2130837891;
+			
+			// aapt resource value: 0x7f020184
+			public const int textViewValueMin = 2130837892;
+			
+			// aapt resource value: 0x7f020185
+			public const int textViewValueRdg = 2130837893;
+			
+			// aapt resource value: 0x7f020186
+			public const int textViewValueWindow = 2130837894;
+			
+			// aapt resource value: 0x7f020187
+			public const int Time = 2130837895;
+			
+			// aapt resource value: 0x7f020188
+			public const int timedModeEnabledCheck = 2130837896;
+			
+			// aapt resource value: 0x7f020189
+			public const int timedModeLayout = 2130837897;
+			
+			// aapt resource value: 0x7f02018a
+			public const int timedModeNumberPicker = 2130837898;
+			
+			// aapt resource value: 0x7f02018b
+			public const int timeModeNoConfigMsg = 2130837899;
+			
+			// aapt resource value: 0x7f02018c
+			public const int timerModeTimer = 2130837900;
+			
+			// aapt resource value: 0x7f02018d
+			public const int triggerButton = 2130837901;
+			
+			// aapt resource value: 0x7f02018e
+			public const int triggerButtonPressed = 2130837902;
+			
+			// aapt resource value: 0x7f02018f
+			public const int txtAddEmissivity = 2130837903;
+			
+			// aapt resource value: 0x7f020190
+			public const int txtAddLocName = 2130837904;
+			
+			// aapt resource value: 0x7f020191
+			public const int txtAlphaTag = 2130837905;
+			
+			// aapt resource value: 0x7f020192
+			public const int txtBackgetmp = 2130837906;
+			
+			// aapt resource value: 0x7f020193
+			public const int txtBackgNoExt = 2130837907;
+			
+			// aapt resource value: 0x7f020194
+			public const int txtEmissivity = 2130837908;
+			
+			// aapt resource value: 0x7f020195
+			public const int txtGpsStatus = 2130837909;
+			
+			// aapt resource value: 0x7f020196
+			public const int txtInstantReadingVal = 2130837910;
+			
+			// aapt resource value: 0x7f020197
+			public const int txtLocNotes = 2130837911;
+			
+			// aapt resource value: 0x7f020198
+			public const int txtWindComp = 2130837912;
+			
+			// aapt resource value: 0x7f020199
+			public const int txtWindow = 2130837913;
+			
+			// aapt resource value: 0x7f02019a
+			public const int up = 2130837914;
+			
+			// aapt resource value: 0x7f02019b
+			public const int updateMessageCheck = 2130837915;
+			
+			// aapt resource value: 0x7f02019c
+			public const int version3ds = 2130837916;
+			
+			// aapt resource value: 0x7f02019d
+			public const int WaitContainer = 2130837917;
+			
+			// aapt resource value: 0x7f02019e
+			public const int Window = 2130837918;
+			
 			static Id() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -1171,6 +1816,105 @@ namespace CyclopsLoggerAndroid {
 			// aapt resource value: 0x7f030027
 			public const int unitsSelectionDialog = 2130903079;
 			
+			// aapt resource value: 0x7f030028
+			public const int AboutDialog = 2130903080;
+			
+			// aapt resource value: 0x7f030029
+			public const int BackgroundCorrectionSettings = 2130903081;
+			
+			// aapt resource value: 0x7f03002a
+			public const int ChartSettingsDialog = 2130903082;
+			
+			// aapt resource value: 0x7f03002b
+			public const int DeviceList = 2130903083;
+			
+			// aapt resource value: 0x7f03002c
+			public const int DeviceList_entry = 2130903084;
+			
+			// aapt resource value: 0x7f03002d
+			public const int DeviceListMenu = 2130903085;
+			
+			// aapt resource value: 0x7f03002e
+			public const int DialogLocationEdit = 2130903086;
+			
+			// aapt resource value: 0x7f03002f
+			public const int DialogRouteSend = 2130903087;
+			
+			// aapt resource value: 0x7f030030
+			public const int EmisSelectDialog = 2130903088;
+			
+			// aapt resource value: 0x7f030031
+			public const int ExtraDialog = 2130903089;
+			
+			// aapt resource value: 0x7f030032
+			public const int GridEditDialog = 2130903090;
+			
+			// aapt resource value: 0x7f030033
+			public const int InBuildWebView = 2130903091;
+			
+			// aapt resource value: 0x7f030034
+			public const int Launch = 2130903092;
+			
+			// aapt resource value: 0x7f030035
+			public const int layout_activity_data_edit = 2130903093;
+			
+			// aapt resource value: 0x7f030036
+			public const int layout_activity_data_manager = 2130903094;
+			
+			// aapt resource value: 0x7f030037
+			public const int layout_activity_download_all = 2130903095;
+			
+			// aapt resource value: 0x7f030038
+			public const int layout_activity_download_data = 2130903096;
+			
+			// aapt resource value: 0x7f030039
+			public const int layout_activity_download_route = 2130903097;
+			
+			// aapt resource value: 0x7f03003a
+			public const int listSiteRow = 2130903098;
+			
+			// aapt resource value: 0x7f03003b
+			public const int ProcessModeDialog = 2130903099;
+			
+			// aapt resource value: 0x7f03003c
+			public const int ReadingEntryView = 2130903100;
+			
+			// aapt resource value: 0x7f03003d
+			public const int RouteChildItem = 2130903101;
+			
+			// aapt resource value: 0x7f03003e
+			public const int RouteChildItemNew = 2130903102;
+			
+			// aapt resource value: 0x7f03003f
+			public const int RouteGroupItem = 2130903103;
+			
+			// aapt resource value: 0x7f030040
+			public const int RouteGroupItemNew = 2130903104;
+			
+			// aapt resource value: 0x7f030041
+			public const int RouteLayout = 2130903105;
+			
+			// aapt resource value: 0x7f030042
+			public const int SplashScreen = 2130903106;
+			
+			// aapt resource value: 0x7f030043
+			public const int TableSettingsDialog = 2130903107;
+			
+			// aapt resource value: 0x7f030044
+			public const int TabsLayout = 2130903108;
+			
+			// aapt resource value: 0x7f030045
+			public const int Test = 2130903109;
+			
+			// aapt resource value: 0x7f030046
+			public const int TimedModeDialog = 2130903110;
+			
+			// aapt resource value: 0x7f030047
+			public const int UnitsSelectDialog = 2130903111;
+			
+			// aapt resource value: 0x7f030048
+			public const int WebView = 2130903112;
+			
 			static Layout() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}
@@ -1192,6 +1936,12 @@ namespace CyclopsLoggerAndroid {
 			
 			// aapt resource value: 0x7f040003
 			public const int SiteListActionBar = 2130968579;
+			
+			// aapt resource value: 0x7f040004
+			public const int actionbarmenu = 2130968580;
+			
+			// aapt resource value: 0x7f040005
+			public const int menu_data_edit = 2130968581;
 			
 			static Menu() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -1739,6 +2489,408 @@ namespace CyclopsLoggerAndroid {
 			
 			// aapt resource value: 0x7f0500b2
 			public const int triggerModeRelease = 2131034290;
+			
+			// aapt resource value: 0x7f0500b3
+			public const int abbr_degreesC = 2131034291;
+			
+			// aapt resource value: 0x7f0500b4
+			public const int actAddEntryDescription = 2131034292;
+			
+			// aapt resource value: 0x7f0500b5
+			public const int actAddEntryNameDefault = 2131034293;
+			
+			// aapt resource value: 0x7f0500b6
+			public const int actAddEntryRouteNameDefault = 2131034294;
+			
+			// aapt resource value: 0x7f0500b7
+			public const int activityDeviceList_searchXML_title = 2131034295;
+			
+			// aapt resource value: 0x7f0500b8
+			public const int activityDeviceList_title = 2131034296;
+			
+			// aapt resource value: 0x7f0500b9
+			public const int actRouteEditTitle = 2131034297;
+			
+			// aapt resource value: 0x7f0500ba
+			public const int actRouteTitle = 2131034298;
+			
+			// aapt resource value: 0x7f0500bb
+			public const int actWebUpdChecking = 2131034299;
+			
+			// aapt resource value: 0x7f0500bc
+			public const int actWebUpdMajorText = 2131034300;
+			
+			// aapt resource value: 0x7f0500bd
+			public const int actWebUpdMajorTitle = 2131034301;
+			
+			// aapt resource value: 0x7f0500be
+			public const int app_name = 2131034302;
+			
+			// aapt resource value: 0x7f0500bf
+			public const int app_ok = 2131034303;
+			
+			// aapt resource value: 0x7f0500c0
+			public const int btnCancel = 2131034304;
+			
+			// aapt resource value: 0x7f0500c1
+			public const int btnOK = 2131034305;
+			
+			// aapt resource value: 0x7f0500c2
+			public const int btnYes = 2131034306;
+			
+			// aapt resource value: 0x7f0500c3
+			public const int btservice_connected = 2131034307;
+			
+			// aapt resource value: 0x7f0500c4
+			public const int btservice_connectionlost = 2131034308;
+			
+			// aapt resource value: 0x7f0500c5
+			public const int cancel = 2131034309;
+			
+			// aapt resource value: 0x7f0500c6
+			public const int connected = 2131034310;
+			
+			// aapt resource value: 0x7f0500c7
+			public const int ConnectMessageDataMode = 2131034311;
+			
+			// aapt resource value: 0x7f0500c8
+			public const int ConnectTimedMess = 2131034312;
+			
+			// aapt resource value: 0x7f0500c9
+			public const int ConnectTimedTitle = 2131034313;
+			
+			// aapt resource value: 0x7f0500ca
+			public const int Day = 2131034314;
+			
+			// aapt resource value: 0x7f0500cb
+			public const int delete = 2131034315;
+			
+			// aapt resource value: 0x7f0500cc
+			public const int DeviceReadingEmpty = 2131034316;
+			
+			// aapt resource value: 0x7f0500cd
+			public const int dialog_data_cancel = 2131034317;
+			
+			// aapt resource value: 0x7f0500ce
+			public const int dialog_data_erase = 2131034318;
+			
+			// aapt resource value: 0x7f0500cf
+			public const int dialogCalibrationDate = 2131034319;
+			
+			// aapt resource value: 0x7f0500d0
+			public const int dialogClearAll = 2131034320;
+			
+			// aapt resource value: 0x7f0500d1
+			public const int dialogDeleteYes = 2131034321;
+			
+			// aapt resource value: 0x7f0500d2
+			public const int dialogNotSet = 2131034322;
+			
+			// aapt resource value: 0x7f0500d3
+			public const int dialogNotUsed = 2131034323;
+			
+			// aapt resource value: 0x7f0500d4
+			public const int dlgbtnclose = 2131034324;
+			
+			// aapt resource value: 0x7f0500d5
+			public const int dlgbtnSave = 2131034325;
+			
+			// aapt resource value: 0x7f0500d6
+			public const int dlgmSendImpossible = 2131034326;
+			
+			// aapt resource value: 0x7f0500d7
+			public const int dlgMsg_rt_rn = 2131034327;
+			
+			// aapt resource value: 0x7f0500d8
+			public const int dlgRouteHead = 2131034328;
+			
+			// aapt resource value: 0x7f0500d9
+			public const int dlgtit_route_edt = 2131034329;
+			
+			// aapt resource value: 0x7f0500da
+			public const int dlgtitLocEditor = 2131034330;
+			
+			// aapt resource value: 0x7f0500db
+			public const int dlgtitSendRoute = 2131034331;
+			
+			// aapt resource value: 0x7f0500dc
+			public const int dlgtSendImpossible = 2131034332;
+			
+			// aapt resource value: 0x7f0500dd
+			public const int doactionnotconnected = 2131034333;
+			
+			// aapt resource value: 0x7f0500de
+			public const int emissivity_menu = 2131034334;
+			
+			// aapt resource value: 0x7f0500df
+			public const int err_connectFail = 2131034335;
+			
+			// aapt resource value: 0x7f0500e0
+			public const int err_offlineDisconnect = 2131034336;
+			
+			// aapt resource value: 0x7f0500e1
+			public const int errLoadingFile = 2131034337;
+			
+			// aapt resource value: 0x7f0500e2
+			public const int errLowDisk = 2131034338;
+			
+			// aapt resource value: 0x7f0500e3
+			public const int errRouteLoadFail = 2131034339;
+			
+			// aapt resource value: 0x7f0500e4
+			public const int expModeOnly = 2131034340;
+			
+			// aapt resource value: 0x7f0500e5
+			public const int ExportDialogTitle = 2131034341;
+			
+			// aapt resource value: 0x7f0500e6
+			public const int gpsDisabled = 2131034342;
+			
+			// aapt resource value: 0x7f0500e7
+			public const int GpsInvalid = 2131034343;
+			
+			// aapt resource value: 0x7f0500e8
+			public const int Hour = 2131034344;
+			
+			// aapt resource value: 0x7f0500e9
+			public const int info1 = 2131034345;
+			
+			// aapt resource value: 0x7f0500ea
+			public const int label_android_v = 2131034346;
+			
+			// aapt resource value: 0x7f0500eb
+			public const int label_buy_pro = 2131034347;
+			
+			// aapt resource value: 0x7f0500ec
+			public const int label_data_downloading = 2131034348;
+			
+			// aapt resource value: 0x7f0500ed
+			public const int label_distance = 2131034349;
+			
+			// aapt resource value: 0x7f0500ee
+			public const int label_GMaps = 2131034350;
+			
+			// aapt resource value: 0x7f0500ef
+			public const int label_help = 2131034351;
+			
+			// aapt resource value: 0x7f0500f0
+			public const int label_licence_activation = 2131034352;
+			
+			// aapt resource value: 0x7f0500f1
+			public const int label_Location = 2131034353;
+			
+			// aapt resource value: 0x7f0500f2
+			public const int label_location_accuracy = 2131034354;
+			
+			// aapt resource value: 0x7f0500f3
+			public const int label_LocationAt = 2131034355;
+			
+			// aapt resource value: 0x7f0500f4
+			public const int label_LocationOffsite = 2131034356;
+			
+			// aapt resource value: 0x7f0500f5
+			public const int label_no_gps = 2131034357;
+			
+			// aapt resource value: 0x7f0500f6
+			public const int label_route = 2131034358;
+			
+			// aapt resource value: 0x7f0500f7
+			public const int label_route_loading = 2131034359;
+			
+			// aapt resource value: 0x7f0500f8
+			public const int label_TimedModeNotCon = 2131034360;
+			
+			// aapt resource value: 0x7f0500f9
+			public const int label_TimedModeWait = 2131034361;
+			
+			// aapt resource value: 0x7f0500fa
+			public const int labelHelpFolder = 2131034362;
+			
+			// aapt resource value: 0x7f0500fb
+			public const int lblSettingsSave = 2131034363;
+			
+			// aapt resource value: 0x7f0500fc
+			public const int LoadDataTitle = 2131034364;
+			
+			// aapt resource value: 0x7f0500fd
+			public const int lost = 2131034365;
+			
+			// aapt resource value: 0x7f0500fe
+			public const int ManualModeActive = 2131034366;
+			
+			// aapt resource value: 0x7f0500ff
+			public const int menu_connectedMessage = 2131034367;
+			
+			// aapt resource value: 0x7f050100
+			public const int menu_copyright = 2131034368;
+			
+			// aapt resource value: 0x7f050101
+			public const int menu_data = 2131034369;
+			
+			// aapt resource value: 0x7f050102
+			public const int menu_graph_settings = 2131034370;
+			
+			// aapt resource value: 0x7f050103
+			public const int menu_reading = 2131034371;
+			
+			// aapt resource value: 0x7f050104
+			public const int menu_table_settings = 2131034372;
+			
+			// aapt resource value: 0x7f050105
+			public const int menu_timed_mode = 2131034373;
+			
+			// aapt resource value: 0x7f050106
+			public const int menu_units_temp = 2131034374;
+			
+			// aapt resource value: 0x7f050107
+			public const int menuConnect = 2131034375;
+			
+			// aapt resource value: 0x7f050108
+			public const int menuGpsOff = 2131034376;
+			
+			// aapt resource value: 0x7f050109
+			public const int menuGpsOn = 2131034377;
+			
+			// aapt resource value: 0x7f05010a
+			public const int message_data_clear_all = 2131034378;
+			
+			// aapt resource value: 0x7f05010b
+			public const int message_download_count_total = 2131034379;
+			
+			// aapt resource value: 0x7f05010c
+			public const int message_download_routes_count_sum = 2131034380;
+			
+			// aapt resource value: 0x7f05010d
+			public const int message_download_saved = 2131034381;
+			
+			// aapt resource value: 0x7f05010e
+			public const int message_please_wait = 2131034382;
+			
+			// aapt resource value: 0x7f05010f
+			public const int Minute = 2131034383;
+			
+			// aapt resource value: 0x7f050110
+			public const int msgExportFail = 2131034384;
+			
+			// aapt resource value: 0x7f050111
+			public const int msgExportSuccess = 2131034385;
+			
+			// aapt resource value: 0x7f050112
+			public const int msgUpdateAvailable = 2131034386;
+			
+			// aapt resource value: 0x7f050113
+			public const int ok = 2131034387;
+			
+			// aapt resource value: 0x7f050114
+			public const int OverRange = 2131034388;
+			
+			// aapt resource value: 0x7f050115
+			public const int processMode = 2131034389;
+			
+			// aapt resource value: 0x7f050116
+			public const int reading_list_average = 2131034390;
+			
+			// aapt resource value: 0x7f050117
+			public const int reading_list_background = 2131034391;
+			
+			// aapt resource value: 0x7f050118
+			public const int reading_list_date = 2131034392;
+			
+			// aapt resource value: 0x7f050119
+			public const int reading_list_emissivity = 2131034393;
+			
+			// aapt resource value: 0x7f05011a
+			public const int reading_list_highestTemp = 2131034394;
+			
+			// aapt resource value: 0x7f05011b
+			public const int reading_list_instant = 2131034395;
+			
+			// aapt resource value: 0x7f05011c
+			public const int reading_list_location = 2131034396;
+			
+			// aapt resource value: 0x7f05011d
+			public const int reading_list_maximum = 2131034397;
+			
+			// aapt resource value: 0x7f05011e
+			public const int reading_list_minimum = 2131034398;
+			
+			// aapt resource value: 0x7f05011f
+			public const int reading_list_notes = 2131034399;
+			
+			// aapt resource value: 0x7f050120
+			public const int reading_list_route = 2131034400;
+			
+			// aapt resource value: 0x7f050121
+			public const int reading_list_time = 2131034401;
+			
+			// aapt resource value: 0x7f050122
+			public const int reading_list_window = 2131034402;
+			
+			// aapt resource value: 0x7f050123
+			public const int readingStats = 2131034403;
+			
+			// aapt resource value: 0x7f050124
+			public const int readingTrigger = 2131034404;
+			
+			// aapt resource value: 0x7f050125
+			public const int Second = 2131034405;
+			
+			// aapt resource value: 0x7f050126
+			public const int SelDeviceAltItemFile = 2131034406;
+			
+			// aapt resource value: 0x7f050127
+			public const int serialdefault = 2131034407;
+			
+			// aapt resource value: 0x7f050128
+			public const int SeriesLable = 2131034408;
+			
+			// aapt resource value: 0x7f050129
+			public const int SessUploadErrMesg = 2131034409;
+			
+			// aapt resource value: 0x7f05012a
+			public const int SessUploadErrTitle = 2131034410;
+			
+			// aapt resource value: 0x7f05012b
+			public const int text_last_sync = 2131034411;
+			
+			// aapt resource value: 0x7f05012c
+			public const int TimedModeActive = 2131034412;
+			
+			// aapt resource value: 0x7f05012d
+			public const int title_add_data = 2131034413;
+			
+			// aapt resource value: 0x7f05012e
+			public const int title_data_clear_all = 2131034414;
+			
+			// aapt resource value: 0x7f05012f
+			public const int title_download_all = 2131034415;
+			
+			// aapt resource value: 0x7f050130
+			public const int title_download_data = 2131034416;
+			
+			// aapt resource value: 0x7f050131
+			public const int title_download_route = 2131034417;
+			
+			// aapt resource value: 0x7f050132
+			public const int title_progress = 2131034418;
+			
+			// aapt resource value: 0x7f050133
+			public const int titleAction = 2131034419;
+			
+			// aapt resource value: 0x7f050134
+			public const int titleAlert = 2131034420;
+			
+			// aapt resource value: 0x7f050135
+			public const int titleConnecting = 2131034421;
+			
+			// aapt resource value: 0x7f050136
+			public const int titleError = 2131034422;
+			
+			// aapt resource value: 0x7f050137
+			public const int titleExportResult = 2131034423;
+			
+			// aapt resource value: 0x7f050138
+			public const int toastNoBluetooth = 2131034424;
 			
 			static String() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
