@@ -11,10 +11,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using System.IO;
-using Android.Preferences;
 using Android.Graphics;
 using Android.Util;
-using Android.Hardware;
 using Android.Bluetooth;
 using Java.Util;
 
@@ -26,12 +24,10 @@ using System.Timers;
 using Android.Content.Res;
 using CyclopsLoggerAndroid;
 using Android.Locations;
-using Android.Animation;
 
 
 using Android.Media;
 
-using Android.Database;
 using Android.Provider;
 
 using System.Runtime.Serialization.Formatters.Binary;
@@ -877,6 +873,30 @@ namespace CyclopsLoggerAndroid
                 Thread.Sleep(500);
                 DownloadDataPolled();
             });
+        }
+
+        private void DownloadDataPolled()
+        {
+            // Runs on a background task: ask the instrument how many readings it holds
+            int memorySize = StaticData.ActiveCyclops.GetMemoryDownloadSize();
+            if (memorySize <= 0)
+            {
+                _downloadSize = 0;
+                ActiveCyclops_DownloadComplete();
+                return;
+            }
+
+            _downloadSize = memorySize;
+            RunOnUiThread(() =>
+            {
+                _progressDialog.Max = _downloadSize;
+            });
+
+            _downloadCounter = 1;
+            _polledRetryCount = 0;
+            _polledDownloadRead = false;
+            _polledDownload = true;
+            StaticData.ActiveCyclops.BeginPolledMemoryDownload(_downloadCounter);
         }
 
         public override void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)

@@ -4,7 +4,6 @@ using Android.Bluetooth;
 using Android.Content;
 using Android.OS;
 using Android.Util;
-using Java.Interop;
 
 namespace CyclopsLoggerAndroid
 {

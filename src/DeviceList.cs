@@ -13,7 +13,6 @@ using Android.Graphics;
 
 using Timer = System.Timers.Timer;
 using Android.Content.PM;
-using Android.AccessibilityServices;
 
 namespace CyclopsLoggerAndroid
 {

@@ -252,5 +252,61 @@ namespace CyclopsLoggerAndroid
                 return -1;
             }
         }
+
+        bool DownloadFile()
+        {
+            try
+            {
+
+                HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(ServerAddressFile);
+                request.Timeout = 10000;
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+
+                int contentLength = (int)response.ContentLength;
+                Stream stream = response.GetResponseStream();
+
+                byte[] d = new byte[contentLength];
+                int b = 0;
+
+                RunOnUiThread(() =>
+                {
+                    pdialog.Max = contentLength;
+                    pdialog.Progress = 0;
+                    ch();
+                });
+
+                DateTime dt = DateTime.UtcNow.AddSeconds(120);
+                while (b < contentLength)
+                {
+                    int r = stream.Read(d, b, contentLength - b);
+                    b += r;
+                    int progress = b;
+                    RunOnUiThread(() => { pdialog.Progress = progress; });
+                    System.Threading.Thread.Sleep(1);
+                    if ((r <= 0) || (DateTime.Compare(dt, DateTime.UtcNow) < 0))
+                    {
+                        stream.Close();
+                        response.Close();
+                        request.Abort();
+                        RunOnUiThread(() => { pdialog.Dismiss(); });
+                        return false;
+                    }
+                }
+
+                stream.Close();
+                response.Close();
+                request.Abort();
+
+                File.WriteAllBytes(_updateFile, d);
+                RunOnUiThread(() => { pdialog.Dismiss(); });
+                return true;
+
+            }
+            catch
+            {
+                RunOnUiThread(() => { pdialog.Dismiss(); });
+                return false;
+            }
+        }
     }
 }

@@ -13,7 +13,6 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Android.Locations;
-using Android.Hardware;
 using System.Threading;
 
 namespace CyclopsLoggerAndroid

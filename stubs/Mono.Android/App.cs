@@ -143,6 +143,7 @@ namespace Android.App
         public void SetMessage(string message) => MessageText = message;
         public void SetMessage(int resId) => MessageText = Host.GetString(resId);
         public void SetIcon(int resId) { }
+        public void SetIcon(Graphics.Drawables.Drawable icon) { }
         public void SetCancelable(bool cancelable) => Cancelable = cancelable;
         public void SetCanceledOnTouchOutside(bool cancel) { }
         public virtual void Show() => Host.RunOnUi(() => { if (!IsShowing) { IsShowing = true; Host.ShowDialog(this); ContentView?.AttachActivity(Context as Activity); } });

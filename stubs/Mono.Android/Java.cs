@@ -12,6 +12,7 @@ namespace Java.Lang
         public static implicit operator Object(bool value) => new Boolean(value);
         public static implicit operator Object(string value) => new String(value);
         public static implicit operator Object(byte[] value) => new Array(value);
+        public static explicit operator string(Object value) => value?.ToString();
     }
 
     public class Integer : Object

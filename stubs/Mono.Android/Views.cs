@@ -97,6 +97,12 @@ namespace Android.Views
         public float TranslationY { get; set; }
         public float Alpha { get; set; } = 1;
         public float Rotation { get; set; }
+        public bool Selected { get; set; }
+        public int PaddingLeft => 0;
+        public int PaddingRight => 0;
+        public int PaddingTop => 0;
+        public int PaddingBottom => 0;
+        public Content.Res.Resources Resources => Content.Res.Resources.Instance;
         public IViewParent Parent { get; internal set; }
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         public int Width => _width;
@@ -440,6 +446,11 @@ namespace Android
 {
     public static class Resource
     {
+        public static class Drawable
+        {
+            public const int IcDialogAlert = 0x01080027;
+        }
+
         public static class Id
         {
             public const int TabHost = 0x01020012;

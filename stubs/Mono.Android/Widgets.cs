@@ -357,6 +357,7 @@ namespace Android.Widget
 
         public event EventHandler<ItemClickEventArgs> ItemClick;
         public int FirstVisiblePosition => 0;
+        public int Count => RowCount;
 
         internal abstract int RowCount { get; }
         internal abstract View MakeRow(int position);

@@ -6,9 +6,6 @@ using System.Collections.ObjectModel;
 using System.Xml;
 using System.Xml.Serialization;
 using Android.Content.Res;
-#if __IOS__
-using Foundation;
-#endif
 
 namespace CyclopsLoggerAndroid
 {

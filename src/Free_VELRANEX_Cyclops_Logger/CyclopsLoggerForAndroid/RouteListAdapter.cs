@@ -200,7 +200,7 @@ namespace CyclopsLoggerAndroid
 
             public void OnClick(View v)
             {
-                if(StaticData.ActiveCyclops.ConnectionState!= CyclopsUsbDevice.ConnectionStates.Connected || !StaticData.ActiveCyclops.SupportsCommands)
+                if(StaticData.ActiveCyclops.ConnectionState!= CyclopsDevice.ConnectionStates.Connected || !StaticData.ActiveCyclops.SupportsCommands)
                 {
                     NoSendDialog();
                     return;

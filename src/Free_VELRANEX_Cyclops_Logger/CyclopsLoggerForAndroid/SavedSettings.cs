@@ -13,6 +13,7 @@ namespace CyclopsLoggerAndroid
         [Flags]
         public enum DisplayedColumnsFlags
         {
+            NoColumns = 0,
             DateTime = 1,
             CyclopsType = 2,
             Instant = 4,

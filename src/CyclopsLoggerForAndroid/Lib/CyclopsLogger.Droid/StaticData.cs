@@ -40,11 +40,11 @@ namespace CyclopsLoggerAndroid
 
 		internal static bool GPSActive = false;		//True if location service is activated
 		internal static bool GPSValid = false;		//True if valid GPS data that is less than GPS_VALID_FOR_MS milliseconds old
-		internal static Location LastGPSLocation;   //The last received GPS location. Only usable if GPSValid==true
+		internal static Android.Locations.Location LastGPSLocation;   //The last received GPS location. Only usable if GPSValid==true
 
 		internal static CultureInfo EnglishNumberCulture;	//Access to number formatting options in english
 
-		internal static TemperatureUnits.UnitTypes DisplayTUnit = TemperatureUnits.UnitTypes.Celsius;	//The unit that all readings shall be displayed in (readings are always stored as celsius for all types, thus formatting and converting to this unit will be done on the fly)
+		internal static TemperatureUnits.UnitTypes DisplayTUnit = TemperatureUnits.UnitTypes.C;	//The unit that all readings shall be displayed in (readings are always stored as celsius for all types, thus formatting and converting to this unit will be done on the fly)
 
 		internal static bool SelfUpdate = false;  //This flag is set to true before the onStart() and then remains false. It is set to false in onStop().
                                                 //This is so we can detect whether it is the user pressing the back button (hard exit) or settings the active activity to something else.

@@ -3,20 +3,14 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
-using Android.Text.Method;
 using Android.Util;
 using Android.Webkit;
 using Android.Media;
 using Android.Views;
 using Android.Widget;
 using Java.IO;
-using Java.Net;
-using Java.Nio.Channels;
-using Java.Text;
-using Java.Util.Jar;
-using Java.Util.Zip;
 
-namespace CyclopsLoggerAndroid
+namespace CyclopsLoggerAndroid.Resources
 {
     static class LocationManager
     {
