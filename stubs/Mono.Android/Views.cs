@@ -76,11 +76,6 @@ namespace Android.Views
             public KeyEventArgs(bool handled, Keycode keyCode, KeyEvent e) { Handled = handled; KeyCode = keyCode; Event = e; }
         }
 
-        public class LongClickEventArgs : EventArgs
-        {
-            public bool Handled { get; set; } = true;
-        }
-
         IOnClickListener _clickListener;
         IOnTouchListener _touchListener;
         int _width, _height;
@@ -113,7 +108,6 @@ namespace Android.Views
         internal Color BackgroundColor;
 
         public event EventHandler Click;
-        public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<KeyEventArgs> KeyPress;
 
