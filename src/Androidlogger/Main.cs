@@ -2229,6 +2229,7 @@ namespace CyclopsLoggerAndroid
                         break;
                     case CyclopsDevice.ConnectionStates.Disconnected:
                     case CyclopsDevice.ConnectionStates.Lost:
+                        bool connectFailed = _cyclopsConnectState == CyclopsDevice.ConnectionStates.Connecting;
                         RunOnUiThread(() =>
                         {
                             text = text + ((Context)this).Resources.GetString(Resource.String.lost);
@@ -2244,7 +2245,7 @@ namespace CyclopsLoggerAndroid
                             }
 
                             // show fail dialog when connecting fail
-                            if (_cyclopsConnectState == CyclopsDevice.ConnectionStates.Connecting)
+                            if (connectFailed)
                             {
                                 ShowConnectFailedDialog();
                             }

@@ -78,6 +78,7 @@ namespace CyclopsInstrument
         double _target, _emissivity = 1.0, _window = 1.0;
         bool _windowOn;
         List<double> _held; // values sent while the app holds the trigger (DTP), null when released
+        volatile bool _streaming; // the trigger is held on the instrument (stream): no heartbeats meanwhile
 
         /// <param name="port">TCP port on 127.0.0.1; 0 picks a free one (see <see cref="Port"/> after Start).</param>
         /// <param name="model">C100L, C055L, C390L, C160L (answer commands) or the same with B (passive).</param>
@@ -185,11 +186,14 @@ namespace CyclopsInstrument
                     values.Add(t);
                 }
                 if (values.Count == 0) return "usage: stream <t1> .. <tn>";
-                for (int i = 0; i < values.Count - 1; i++) {
-                    lock (_lock) SendLine(ReadingLine('C', 'I', Value6(values[i])));
-                    Thread.Sleep(250);
-                }
-                return Trigger(values, false);
+                _streaming = true;
+                try {
+                    for (int i = 0; i < values.Count - 1; i++) {
+                        lock (_lock) SendLine(ReadingLine('C', 'I', Value6(values[i])));
+                        Thread.Sleep(250);
+                    }
+                    return Trigger(values, false);
+                } finally { _streaming = false; }
             }
             case "under":
                 return Trigger(new List<double> { 0 }, true);
@@ -355,7 +359,7 @@ namespace CyclopsInstrument
             while (true) {
                 lock (_lock) {
                     if (_client != client) return;
-                    SendLine(ReadingLine('0', 'I', "0000.0"));
+                    if (!_streaming && _held == null) SendLine(ReadingLine('0', 'I', "0000.0"));
                 }
                 Thread.Sleep(2000);
             }
