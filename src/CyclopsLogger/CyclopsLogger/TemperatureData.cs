@@ -382,6 +382,7 @@ namespace CyclopsLoggerAndroid
         internal TemperatureData (TemperatureDataXml xmlData)
         {
             _xmlData = xmlData;
+            triggerBuffer = new TemperatureReading[SINGLE_TRIGGER_BUFFER_LENGTH + 1];
 
             if (_xmlData.temperatureReadingsList == null)
                 _xmlData.temperatureReadingsList = new ObservableCollection<TemperatureReading>();
