@@ -108,7 +108,7 @@ namespace Android.App
                         list.TapRow(row);
                         return null;
                     }
-                    Dialog dialog = Host.Dialogs.LastOrDefault();
+                    Dialog dialog = Host.ShownDialogs.LastOrDefault();
                     if (dialog != null)
                     {
                         int b = dialog.Buttons.FindIndex(x => x.Text == rest);
@@ -159,7 +159,7 @@ namespace Android.App
                     return MenuCommand(top, rest);
                 case "back":
                 {
-                    Dialog dialog = Host.Dialogs.LastOrDefault();
+                    Dialog dialog = Host.ShownDialogs.LastOrDefault();
                     if (dialog != null)
                     {
                         if (dialog.Cancelable) dialog.Dismiss();
@@ -227,7 +227,7 @@ namespace Android.App
             int y = 0;
             if (top.ActionBar.CustomView != null && !top.ActionBar.Hidden) y = top.ActionBar.CustomView.Layout(0, 0, Host.ScreenWidth, -1);
             top.ContentView?.Layout(0, y, Host.ScreenWidth, Host.ScreenHeight - y);
-            foreach (Dialog d in Host.Dialogs) d.ContentView?.Layout(0, 0, Host.ScreenWidth * 9 / 10, -1);
+            foreach (Dialog d in Host.ShownDialogs) d.ContentView?.Layout(0, 0, Host.ScreenWidth * 9 / 10, -1);
         }
 
         /// <summary>The shown views in screen order: the top dialog's first, then the activity's, then its action bar's.</summary>
@@ -242,7 +242,7 @@ namespace Android.App
             }
             if (!top.ActionBar.Hidden && top.ActionBar.ShowCustom) Walk(top.ActionBar.CustomView);
             Walk(top.ContentView);
-            foreach (Dialog d in Host.Dialogs) Walk(d.ContentView);
+            foreach (Dialog d in Host.ShownDialogs) Walk(d.ContentView);
             return views;
         }
 
@@ -302,7 +302,7 @@ namespace Android.App
             }
             if (!top.ActionBar.Hidden && top.ActionBar.ShowCustom) Print(top.ActionBar.CustomView, 1);
             Print(top.ContentView, 0);
-            foreach (Dialog dialog in Host.Dialogs)
+            foreach (Dialog dialog in Host.ShownDialogs)
             {
                 sb.Append("-- dialog");
                 if (dialog.TitleText != null) sb.Append(": ").Append(dialog.TitleText);

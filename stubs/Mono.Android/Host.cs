@@ -144,6 +144,9 @@ namespace Android.App
 
         internal static void CancelNotifications() { lock (Lines) Notifications.Clear(); }
 
+        /// <summary>The dialogs of the top activity's window (a covered activity's dialogs are not shown).</summary>
+        internal static List<Dialog> ShownDialogs => Dialogs.Where(d => d.OwnerActivity == null || d.OwnerActivity == Top).ToList();
+
         internal static void ShowDialog(Dialog dialog) { Dialogs.Remove(dialog); Dialogs.Add(dialog); }
         internal static void DismissDialog(Dialog dialog) => Dialogs.Remove(dialog);
 
