@@ -111,7 +111,8 @@ namespace Android.App
                     Dialog dialog = Host.Dialogs.LastOrDefault();
                     if (dialog != null)
                     {
-                        int b = dialog.Buttons.FindIndex(x => x.Text == rest);
+                        // buttons in screen order (neutral, negative, positive); two with one text: the positive one
+                        int b = dialog.Buttons.FindLastIndex(x => x.Text == rest);
                         if (b >= 0) { dialog.Press(b); return null; }
                         int i = dialog.Items == null ? -1 : Array.IndexOf(dialog.Items, rest);
                         if (i >= 0) { dialog.PickItem(i); return null; }
