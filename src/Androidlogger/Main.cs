@@ -1515,6 +1515,7 @@ namespace CyclopsLoggerAndroid
                     StaticData.ReadingsProcessor.LoggingMode = lm;
 
                     RedrawUI();
+                    _gridAdapter.NotifyDataSetChanged();
                 }
             );
             ab.Show();
