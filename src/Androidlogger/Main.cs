@@ -884,6 +884,7 @@ namespace CyclopsLoggerAndroid
             {
                 window = Resources.GetString(Resource.String.expModeOnly);
             }
+            ((TextView)dialogView.FindViewById(Resource.Id.textGpsLocation)).Text = window;
 
             ab.SetView(dialogView);
 
@@ -1848,9 +1849,9 @@ namespace CyclopsLoggerAndroid
             NumberPicker np = (NumberPicker)dialogView.FindViewById(Resource.Id.numberPicker);
 
             List<string> vals = new List<string>();
-            for (double i = 0.1; i <= 1.20; i += 0.01)
+            for (int i = 10; i <= 120; i++)
             {
-                vals.Add(i.ToString("F2"));
+                vals.Add((i / 100.0).ToString("F2"));
             }
 
             np.MinValue = 0;
@@ -1858,7 +1859,7 @@ namespace CyclopsLoggerAndroid
 
             np.SetDisplayedValues(vals.ToArray<string>());
             np.WrapSelectorWheel = false;
-            np.Value = (int)((StaticData.ActiveCyclops.Emissivity - 0.1) * 100);
+            np.Value = (int)Math.Round((StaticData.ActiveCyclops.Emissivity - 0.1) * 100);
 
             ab.SetPositiveButton(Resource.String.ok, (s, e) =>
             {

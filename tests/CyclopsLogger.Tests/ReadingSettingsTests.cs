@@ -123,7 +123,7 @@ namespace CyclopsLogger.Tests
         {
             using var app = WithReadings("850");
             app.Do("menu menu_menu_advanced");
-            Assert.Contains("numberPicker NumberPicker (value 90, 0..109) \"1.00\"", app.Do("menu menu_toggle_emiss_selector"));
+            Assert.Contains("numberPicker NumberPicker (value 90, 0..110) \"1.00\"", app.Do("menu menu_toggle_emiss_selector"));
             app.Do("pick numberPicker 85");
             app.Do("tap OK");
             Until(() => app.Instrument.Received.SkipWhile(r => r != "EEW,095,0,1000").Contains("REW"));
@@ -161,6 +161,7 @@ namespace CyclopsLogger.Tests
             string details = app.Do("tap readingGrid 1");
             Assert.Contains("textViewValueRdg TextView \"850.2°C\"", details);
             Assert.Contains("textViewValueEmi TextView \"1.00\"", details);
+            Assert.Contains("textGpsLocation TextView \"Only in the pro version\"", details);
             Assert.Contains("buttons: [Delete] [OK]", details);
             app.Do("type editNotes hot spot");
             Assert.Contains("tableNotes TextView \"✓\"", app.Do("tap OK"));
