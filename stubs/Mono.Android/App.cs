@@ -97,7 +97,6 @@ namespace Android.App
         public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
         public void Finish() { IsFinishing = true; Host.Post(() => Host.FinishActivity(this)); }
         public void FinishActivity(int requestCode) => Host.Post(() => Host.FinishActivity(this, requestCode));
-        public void InvalidateOptionsMenu() { }
         public void RequestPermissions(string[] permissions, int requestCode) =>
             Host.Post(() => OnRequestPermissionsResult(requestCode, permissions,
                 Array.ConvertAll(permissions, p => Content.PM.Permission.Granted)));
@@ -149,7 +148,6 @@ namespace Android.App
         public virtual void Show() => Host.RunOnUi(() => { if (!IsShowing) { IsShowing = true; Host.ShowDialog(this); ContentView?.AttachActivity(Context as Activity); } });
         public void Dismiss() => Host.RunOnUi(() => { IsShowing = false; Host.DismissDialog(this); });
         public void Cancel() => Dismiss();
-        public void Hide() => Dismiss();
 
         /// <summary>A button runs its handler, then the dialog closes.</summary>
         internal void Press(int index)

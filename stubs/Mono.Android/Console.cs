@@ -119,9 +119,10 @@ namespace Android.App
                     }
                     View view = Find(rest);
                     if (view == null) return "no view " + rest + "\n";
+                    // the touch goes to the innermost view that takes it, as on Android
                     float x = view.Width / 2f, y = view.Height / 2f;
-                    bool down = view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, x, y));
-                    bool up = view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, x, y));
+                    while (view != null && !view.DispatchTouchEvent(new MotionEvent(MotionEventActions.Down, x, y))) view = view.Parent as View;
+                    view?.DispatchTouchEvent(new MotionEvent(MotionEventActions.Up, x, y));
                     return null;
                 }
                 case "press":

@@ -67,7 +67,6 @@ namespace Android.Content
     {
         public List<string> Actions { get; } = new List<string>();
         public IntentFilter(string action) { Actions.Add(action); }
-        public void AddAction(string action) => Actions.Add(action);
     }
 
     public class Intent : Java.Lang.Object

@@ -6,7 +6,6 @@ namespace Android.Graphics
 {
     [Flags]
     public enum PaintFlags { AntiAlias = 1, SubpixelText = 0x80 }
-    public enum TypefaceStyle { Normal = 0, Bold = 1, Italic = 2 }
 
     public struct Color
     {
@@ -76,7 +75,6 @@ namespace Android.Graphics
         public void DrawLines(float[] pts, Paint paint) => Lines += pts.Length / 4;
         public void DrawPoints(float[] pts, Paint paint) => Points += pts.Length / 2;
         public void DrawCircle(float cx, float cy, float radius, Paint paint) => Points++;
-        public void DrawColor(Color color) { }
         public bool ClipRect(RectF rect) => true;
         public int Save() => 1;
         public void Restore() { }

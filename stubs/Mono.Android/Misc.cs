@@ -13,8 +13,6 @@ namespace Android.Util
     public class DisplayMetrics : Java.Lang.Object
     {
         public float Density => Host.Density;
-        public int WidthPixels => Host.ScreenWidth;
-        public int HeightPixels => Host.ScreenHeight;
     }
 
     public static class TypedValue

@@ -27,7 +27,6 @@ namespace Android.OS
         internal Thread Thread { get; }
 
         public static Looper MainLooper { get; internal set; }
-        public static Looper MyLooper() => MainLooper != null && MainLooper.IsCurrent ? MainLooper : null;
 
         internal Looper()
         {
@@ -86,11 +85,6 @@ namespace Android.OS
         public Handler() : this(Looper.MainLooper) { }
         public Handler(Looper looper) { _looper = looper; }
         public bool Post(Action action) { _looper.Post(action); return true; }
-        public bool PostDelayed(Action action, long delayMillis)
-        {
-            new Timer(_ => _looper.Post(action), null, delayMillis, Timeout.Infinite);
-            return true;
-        }
     }
 
     public static class Environment

@@ -35,7 +35,6 @@ namespace Android.Views
         internal MotionEvent(MotionEventActions action, float x, float y) { Action = action; _x = x; _y = y; }
         public float GetX() => _x;
         public float GetY() => _y;
-        public int PointerCount => 1;
     }
 
     public class KeyEvent : Java.Lang.Object
@@ -86,7 +85,6 @@ namespace Android.Views
         public ViewStates Visibility { get; set; }
         public bool Enabled { get; set; } = true;
         public bool Focusable { get; set; }
-        public bool Clickable { get; set; }
         public bool KeepScreenOn { get; set; }
         public float TranslationX { get; set; }
         public float TranslationY { get; set; }
@@ -162,7 +160,6 @@ namespace Android.Views
         public void Invalidate() { }
         public void PostInvalidate() { }
         public bool Post(Action action) { Looper.MainLooper.Post(action); return true; }
-        public virtual void RequestLayout() { }
 
         protected virtual void OnDraw(Canvas canvas) { }
         protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh) { }
@@ -233,7 +230,6 @@ namespace Android.Views
             child.Parent = this;
             ChildViews.Insert(Math.Min(index, ChildViews.Count), child);
         }
-        public void RemoveView(View child) { ChildViews.Remove(child); child.Parent = null; }
         public void RemoveAllViews() { foreach (View c in ChildViews) c.Parent = null; ChildViews.Clear(); }
 
         /// <summary>The LayoutParams type that this group gives its children.</summary>
@@ -325,10 +321,8 @@ namespace Android.Views
         string TitleFormatted { get; }
         IMenuItem SetChecked(bool value);
         IMenuItem SetVisible(bool value);
-        IMenuItem SetEnabled(bool value);
         IMenuItem SetIcon(int resId);
         IMenuItem SetTitle(string title);
-        IMenuItem SetCheckable(bool value);
     }
 
     public interface IMenu
@@ -352,10 +346,8 @@ namespace Android.Views
         public ISubMenu SubMenu => Sub;
         public IMenuItem SetChecked(bool value) { IsChecked = value; return this; }
         public IMenuItem SetVisible(bool value) { IsVisible = value; return this; }
-        public IMenuItem SetEnabled(bool value) => this;
         public IMenuItem SetIcon(int resId) => this;
         public IMenuItem SetTitle(string title) { TitleFormatted = title; return this; }
-        public IMenuItem SetCheckable(bool value) { Checkable = value; return this; }
     }
 
     internal class Menu : Java.Lang.Object, ISubMenu

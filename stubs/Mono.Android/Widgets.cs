@@ -44,29 +44,23 @@ namespace Android.Widget
                 AfterTextChanged?.Invoke(this, new Text.AfterTextChangedEventArgs());
             }
         }
-        public void SetText(string text, BufferType type) => Text = text;
         public void SetText(int resId) => Text = Host.GetString(resId);
         public float TextSize { get; set; } = 14;
         public void SetTextColor(Color color) { }
-        public void SetTypeface(Typeface typeface, TypefaceStyle style) { }
         public void SetMaxLines(int maxLines) { }
         public void SetHorizontallyScrolling(bool whether) { }
-        public void SetTextSize(Util.ComplexUnitType unit, float size) => TextSize = size;
         internal override string Describe() => "\"" + Text + "\"";
-
-        public enum BufferType { Normal = 0, Editable = 2 }
     }
 
     public class EditText : TextView
     {
         public EditText(Context context) : base(context) { Focusable = true; }
         public EditText(Context context, Util.IAttributeSet attrs) : this(context) { }
-        public void SetSelection(int index) { }
     }
 
     public class Button : TextView
     {
-        public Button(Context context) : base(context) { Clickable = true; }
+        public Button(Context context) : base(context) { }
         public Button(Context context, Util.IAttributeSet attrs) : this(context) { }
     }
 
@@ -95,12 +89,11 @@ namespace Android.Widget
                 CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value));
             }
         }
-        public virtual void Toggle() => Checked = !Checked;
 
         public override bool OnTouchEvent(MotionEvent e)
         {
             if (e.Action != MotionEventActions.Up || !Enabled) return true;
-            if (!(this is RadioButton && Checked)) Toggle();
+            if (!(this is RadioButton && Checked)) Checked = !Checked;
             PerformClick();
             return true;
         }
@@ -128,15 +121,13 @@ namespace Android.Widget
         public ImageView(Context context) : base(context) { }
         public ImageView(Context context, Util.IAttributeSet attrs) : base(context) { }
         public void SetImageResource(int resId) => ImageResource = resId;
-        public void SetImageDrawable(Graphics.Drawables.Drawable drawable) { }
-        public void SetImageBitmap(Bitmap bitmap) { }
         public void SetScaleType(ScaleType scaleType) { }
         internal override string Describe() => ImageResource == 0 ? "" : "(image " + Host.ResourceName("Drawable", ImageResource) + ")";
     }
 
     public class ImageButton : ImageView
     {
-        public ImageButton(Context context) : base(context) { Clickable = true; }
+        public ImageButton(Context context) : base(context) { }
         public ImageButton(Context context, Util.IAttributeSet attrs) : this(context) { }
     }
 
@@ -223,18 +214,6 @@ namespace Android.Widget
         internal override ViewGroup.LayoutParams NewLayoutParams() => new LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
     }
 
-    public class ScrollView : FrameLayout
-    {
-        public ScrollView(Context context) : base(context) { }
-        public ScrollView(Context context, Util.IAttributeSet attrs) : base(context) { }
-    }
-
-    public class HorizontalScrollView : FrameLayout
-    {
-        public HorizontalScrollView(Context context) : base(context) { }
-        public HorizontalScrollView(Context context, Util.IAttributeSet attrs) : base(context) { }
-    }
-
     public class TabWidget : LinearLayout
     {
         public TabWidget(Context context) : base(context) { Orientation = Orientation.Horizontal; }
@@ -268,7 +247,6 @@ namespace Android.Widget
         public event EventHandler<TabChangeEventArgs> TabChanged;
 
         public TabWidget TabWidget => (TabWidget)FindViewById(Android.Resource.Id.Tabs);
-        public FrameLayout TabContentView => (FrameLayout)FindViewById(Android.Resource.Id.TabContent);
         public string CurrentTabTag { get; private set; }
         public View CurrentTabView => _tabs.FirstOrDefault(t => t.Tag == CurrentTabTag)?.Indicator;
 
@@ -356,7 +334,6 @@ namespace Android.Widget
         protected AdapterView(Context context) : base(context) { }
 
         public event EventHandler<ItemClickEventArgs> ItemClick;
-        public int FirstVisiblePosition => 0;
         public int Count => RowCount;
 
         internal abstract int RowCount { get; }
@@ -476,7 +453,6 @@ namespace Android.Widget
 
         public bool ExpandGroup(int groupPosition) { bool added = _expanded.Add(groupPosition); MarkDirty(); return added; }
         public bool CollapseGroup(int groupPosition) { bool removed = _expanded.Remove(groupPosition); MarkDirty(); return removed; }
-        public bool IsGroupExpanded(int groupPosition) => _expanded.Contains(groupPosition);
 
         /// <summary>The flat list: each group, then its children when expanded.</summary>
         List<(int Group, int Child)> Flat()
@@ -517,9 +493,6 @@ namespace Android.Widget
             packedPosition == PackedPositionValueNull ? -1 : (int)((packedPosition & 0x7FFFFFFF00000000L) >> 32);
         public static int GetPackedPositionChild(long packedPosition) =>
             packedPosition == PackedPositionValueNull || (packedPosition & unchecked((long)0x8000000000000000UL)) == 0 ? -1 : (int)(packedPosition & 0xFFFFFFFFL);
-        public static ExpandableListViewPositionType GetPackedPositionType(long packedPosition) =>
-            packedPosition == PackedPositionValueNull ? ExpandableListViewPositionType.Null
-            : (packedPosition & unchecked((long)0x8000000000000000UL)) == 0 ? ExpandableListViewPositionType.Group : ExpandableListViewPositionType.Child;
 
         /// <summary>A group row: GroupClick (Handled starts true), else the group opens or closes; a child row: ChildClick.</summary>
         internal override void TapRow(int position)
@@ -542,7 +515,6 @@ namespace Android.Widget
         }
     }
 
-    public enum ExpandableListViewPositionType { Group = 0, Child = 1, Null = 2 }
 }
 
 namespace Android.Webkit
