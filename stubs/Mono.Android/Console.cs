@@ -111,7 +111,8 @@ namespace Android.App
                     Dialog dialog = Host.Dialogs.LastOrDefault();
                     if (dialog != null)
                     {
-                        int b = dialog.Buttons.FindIndex(x => x.Text == rest);
+                        // by text, or by Android's button id: button1 positive, button2 negative, button3 neutral
+                        int b = dialog.Buttons.FindIndex(x => x.Text == rest || "button" + -x.Which == rest);
                         if (b >= 0) { dialog.Press(b); return null; }
                         int i = dialog.Items == null ? -1 : Array.IndexOf(dialog.Items, rest);
                         if (i >= 0) { dialog.PickItem(i); return null; }
