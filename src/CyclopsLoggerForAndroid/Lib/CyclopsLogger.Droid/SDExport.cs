@@ -121,14 +121,14 @@ namespace CyclopsLoggerAndroid
 				{
 					for (int i = dataListCount - 1; i >= 0; i--)
 					{
-						sw.WriteLine((i + 1).ToString() + listSep + dataList[i].ToCSV(columns));
+						sw.WriteLine((i + 1).ToString() + ((columns & SavedSettings.DisplayedColumnsFlags.DateTime) > 0 ? listSep : "") + dataList[i].ToCSV(columns));
 					}
 				}
 				else
 				{
 					for (int i = 0; i < dataListCount; i++)
 					{
-						sw.WriteLine((i + 1).ToString() + listSep + dataList[i].ToCSV(columns));
+						sw.WriteLine((i + 1).ToString() + ((columns & SavedSettings.DisplayedColumnsFlags.DateTime) > 0 ? listSep : "") + dataList[i].ToCSV(columns));
 					}
 				}
 
