@@ -158,7 +158,7 @@ namespace CyclopsLogger.Tests
                 Directory.CreateDirectory(Path.Combine(storage, "Cyclops Logger"));
                 File.WriteAllText(routes = Path.Combine(storage, "Cyclops Logger", "routes.xml"), "<ArrayOfRoute><Route>");
             });
-            app.Expect("The saved routes could not be loaded");
+            app.ToMainScreen().Expect("The saved routes could not be loaded");
             Assert.False(File.Exists(routes));
         }
     }
