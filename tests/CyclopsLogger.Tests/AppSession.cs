@@ -75,6 +75,9 @@ namespace CyclopsLogger.Tests
             Do("tap deviceListView 0");
             Expect("Connected\"");
             Expect("textViewModelId TextView \"" + Instrument.Model + "\"");
+            // an L model is then asked for its route ids; the app's commands wait for that to end
+            for (int i = 0; i < 100 && Instrument.AnswersCommands && !Instrument.Received.Contains("RRI," + Instrument.MaxRoutes); i++)
+                System.Threading.Thread.Sleep(100);
             return this;
         }
 

@@ -68,7 +68,7 @@ namespace CyclopsLogger.Tests
             app.Do("wait 2");
             app.Do("release triggerButton");
             app.Expect("tableInstant TextView \"640.0\"");
-            app.Do("wait 1");
+            app.Do("wait 2.5"); // the app holds the release until its trigger latch has settled
             int rows = app.Do("screen").Split('\n').Count(l => l.Contains("tableInstant"));
             Assert.True(rows >= 3, "continuous readings while held: " + rows);
             Assert.Contains("DTP", app.Instrument.Received);
