@@ -77,9 +77,15 @@ namespace CyclopsLogger.Tests
             Expect("Connected\"");
             Expect("textViewModelId TextView \"" + Instrument.Model + "\"");
             // an L model is then asked for its route ids; the app's commands wait for that to end
-            for (int i = 0; i < 100 && Instrument.AnswersCommands && !Instrument.Received.Contains("RRI," + Instrument.MaxRoutes); i++)
-                System.Threading.Thread.Sleep(100);
+            if (Instrument.AnswersCommands) Until(() => Instrument.Received.Contains("RRI," + Instrument.MaxRoutes));
             return this;
+        }
+
+        /// <summary>Waits up to 10 s for the condition.</summary>
+        public static void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) System.Threading.Thread.Sleep(100);
+            Assert.True(condition());
         }
 
         public void Dispose()

@@ -68,11 +68,11 @@ namespace CyclopsLogger.Tests
             app.Do("wait 2");
             app.Do("release triggerButton");
             app.Expect("tableInstant TextView \"640.0\"");
-            app.Do("wait 2.5"); // the app holds the release until its trigger latch has settled
+            AppSession.Until(() => app.Instrument.Received.Contains("DTO")); // sent once the trigger latch has settled
+            app.Do("wait 1");
             int rows = app.Do("screen").Split('\n').Count(l => l.Contains("tableInstant"));
             Assert.True(rows >= 3, "continuous readings while held: " + rows);
             Assert.Contains("DTP", app.Instrument.Received);
-            Assert.Contains("DTO", app.Instrument.Received);
             app.Do("wait 1");
             Assert.Equal(rows, app.Do("screen").Split('\n').Count(l => l.Contains("tableInstant")));
         }

@@ -22,12 +22,6 @@ namespace CyclopsLogger.Tests
             return app;
         }
 
-        static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void J6_UnitsDialogShowsPanelAndStoredReadingsInTheChosenUnit()
         {
@@ -126,7 +120,7 @@ namespace CyclopsLogger.Tests
             Assert.Contains("numberPicker NumberPicker (value 90, 0..110) \"1.00\"", app.Do("menu menu_toggle_emiss_selector"));
             app.Do("pick numberPicker 85");
             app.Do("tap OK");
-            Until(() => app.Instrument.Received.SkipWhile(r => r != "EEW,095,0,1000").Contains("REW"));
+            AppSession.Until(() => app.Instrument.Received.SkipWhile(r => r != "EEW,095,0,1000").Contains("REW"));
             Assert.Equal(0.95, app.Instrument.Emissivity);
             app.Instrument.Command("860");
             string screen = app.Expect("tableEmissivity TextView \"0.950\"");
