@@ -1156,6 +1156,9 @@ namespace CyclopsLoggerAndroid
 				MaxRoutes = 9;
 			}
 			_routeID = new string[MaxRoutes];
+			for (int i = 0; i < MaxRoutes; i++) {
+				_routeID [i] = "";
+			}
 		}
 
 		/// <summary>
