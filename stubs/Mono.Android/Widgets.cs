@@ -376,7 +376,7 @@ namespace Android.Widget
             Activity activity = Context as Activity;
             if (activity != null) AttachActivity(activity);
             int y = 0;
-            foreach (View row in ChildViews) y += row.Layout(Left, Top + y, Width, -1);
+            foreach (View row in ChildViews) y += row.Layout(Left, Top + y, Width, Host.RowHeight);
         }
 
         internal override IEnumerable<View> Children { get { EnsureRows(); return ChildViews; } }
@@ -384,9 +384,10 @@ namespace Android.Widget
         internal override int Layout(int left, int top, int width, int height)
         {
             EnsureRows();
+            base.Layout(left, top, width, Math.Max(ChildViews.Count * Host.RowHeight, Host.RowHeight));
             int y = 0;
-            foreach (View row in ChildViews) y += row.Layout(left, top + y, width, -1);
-            return base.Layout(left, top, width, Math.Max(y, Host.RowHeight));
+            foreach (View row in ChildViews) y += row.Layout(left, top + y, width, Host.RowHeight);
+            return Height;
         }
 
         public int PointToPosition(int x, int y)
