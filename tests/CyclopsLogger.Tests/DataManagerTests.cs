@@ -53,9 +53,10 @@ namespace CyclopsLogger.Tests
             for (int i = 0; i < 100 && instrument.Connected; i++) Thread.Sleep(50);
         }
 
-        static AppSession WithRoutes()
+        /// <summary>Routes 1..3 programmed with readings taken on them; a version 1 instrument has 4 routes.</summary>
+        static AppSession WithRoutes(string version = "1.50")
         {
-            var app = new AppSession("C100L", "1.50", prepare: SaveRouteList);
+            var app = new AppSession("C100L", version, prepare: SaveRouteList);
             ProgramRoutes(app.Instrument, "ERI,1," + RouteId, "ERL,1,00,LADL,095,0,1000", "ERL,1,01,TUND,090,0,1000",
                 "ERI,2,OTHER-ROUTE-0002", "ERL,2,00,PIPE,080,0,1000", "ERI,3,THIRD-ROUTE-0003", "ERL,3,00,VAT1,080,0,1000");
             app.Instrument.Command("route 1 1 1210");
@@ -88,18 +89,20 @@ namespace CyclopsLogger.Tests
         public void J23_DownloadDataSavesEveryReadingAndErasesWhenTicked(bool erase)
         {
             using var app = new AppSession("C100L");
-            foreach (string t in new[] { "850.2", "900", "120.5" }) app.Instrument.Command(t);
+            double[] temperatures = Enumerable.Range(0, 5).Select(i => 850.2 + i * 10.5).ToArray();
+            foreach (double t in temperatures) app.Instrument.Command(t.ToString(System.Globalization.CultureInfo.InvariantCulture));
             OpenManager(app);
             app.Do("tap ButtonDataDownloadData");
             app.Expect("== ActivityDownloads ==");
             app.Do("type textDownloadAllFileName Memory");
             if (erase) app.Do("tap checkBoxDownloadAllEraseAfter");
             app.Do("tap ButtonDownloadAllStart");
-            app.Expect("Saved 3 of 3 readings");
-            Assert.Equal(new[] { 850.2, 900, 120.5 }, Temperatures(Path.Combine(app.DataFolder, "Memory.xml")));
-            Assert.Equal(new[] { "RLS", "RLR,0001", "RLR,0002", "RLR,0003" },
+            app.Expect("/5"); // the progress bar, up to the instrument's reading count
+            app.Expect("Saved 5 of 5 readings");
+            Assert.Equal(temperatures, Temperatures(Path.Combine(app.DataFolder, "Memory.xml")));
+            Assert.Equal(new[] { "RLS" }.Concat(Enumerable.Range(1, 5).Select(i => "RLR," + i.ToString("0000"))),
                 app.Instrument.Received.Where(l => l.StartsWith("RL")));
-            Assert.Equal(erase ? 0 : 3, app.Instrument.Memory.Count);
+            Assert.Equal(erase ? 0 : 5, app.Instrument.Memory.Count);
         }
 
         [Fact]
@@ -113,6 +116,22 @@ namespace CyclopsLogger.Tests
             app.Expect("Saved 0 of 0 readings");
             Assert.Empty(Temperatures(Path.Combine(app.DataFolder, "Empty.xml")));
             Assert.DoesNotContain(app.Instrument.Received, l => l.StartsWith("RLR"));
+        }
+
+        [Fact]
+        public void J23_LinkLostMidDownloadSavesWhatWasRead()
+        {
+            using var app = new AppSession("C100L");
+            foreach (string t in new[] { "850.2", "900", "120.5", "700" }) app.Instrument.Command(t);
+            app.Instrument.Log = line => { if (line == "< RLR,0003") app.Instrument.Command("drop"); };
+            OpenManager(app);
+            app.Do("tap ButtonDataDownloadData");
+            app.Do("type textDownloadAllFileName Partial");
+            app.Do("tap ButtonDownloadAllStart");
+            app.Do("wait 6");
+            app.Expect("Saved 3 of 4 readings"); // the third one asked for, in vain after its retries
+            Assert.Equal(new[] { 850.2, 900 }, Temperatures(Path.Combine(app.DataFolder, "Partial.xml")));
+            Assert.Equal(4, app.Instrument.Memory.Count);
         }
 
         [Fact]
@@ -139,6 +158,52 @@ namespace CyclopsLogger.Tests
             Assert.Equal(2, Directory.GetFiles(app.DataFolder, "*.xml").Length - 1); // besides routes.xml
             Assert.DoesNotContain("RRT,3", app.Instrument.Received);
             Assert.Equal(2, app.Instrument.GetRoute(1).Readings.Count);
+        }
+
+        [Fact]
+        public void J25_DownloadAllSavesRoutesThenDataInOneFileAndErases()
+        {
+            using var app = WithRoutes();
+            foreach (string t in new[] { "850.2", "900" }) app.Instrument.Command(t);
+            OpenManager(app);
+            app.Do("tap ButtonDataDownloadAll");
+            app.Expect("== ActivityDownloads ==");
+            app.Do("type textDownloadAllFileName Everything");
+            app.Do("tap checkBoxDownloadAllEraseAfter");
+            app.Do("tap ButtonDownloadAllStart");
+            string summary = app.Expect("Saved 2 of 2 readings");
+            Assert.Contains("Route 1: 2 readings\nRoute 2: 1 readings\nRoute 3: 1 readings\nRoute 4: 0 readings", summary);
+            var all = TemperatureDataXml.LoadFromXml(Path.Combine(app.DataFolder, "Everything.xml")).temperatureReadingsList;
+            Assert.Equal(new[] { 1210, 1180.5, 650, 400, 850.2, 900 }, all.Select(r => r.ReadingTemperature));
+            Assert.Equal(new[] { "Tundish", "Ladle", "PIPE" }, all.Take(3).Select(r => r.LocationName));
+            Assert.Empty(app.Instrument.Memory);
+            for (int r = 1; r <= 4; r++)
+            {
+                Assert.Empty(app.Instrument.GetRoute(r).Readings);
+                Assert.Equal(".NONE", app.Instrument.GetRoute(r).Id);
+            }
+        }
+
+        [Fact]
+        public void J26_EraseAllAfterConfirmingErasesMemoryAndRoutes()
+        {
+            using var app = WithRoutes("2.30");
+            app.Instrument.Command("850.2");
+            OpenManager(app);
+            app.Do("tap ButtonDataClearAll");
+            app.Expect("Erase all readings and routes stored in the instrument?");
+            app.Do("tap Cancel");
+            app.Do("tap ButtonDataClearAll");
+            app.Do("tap Erase");
+            for (int i = 0; i < 100 && !app.Instrument.Received.Contains("ERI,4,.NONE"); i++) Thread.Sleep(100);
+            Assert.Equal(1, app.Instrument.Received.Count(l => l == "DME"));
+            Assert.Empty(app.Instrument.Memory);
+            for (int r = 1; r <= 3; r++)
+            {
+                Assert.Empty(app.Instrument.GetRoute(r).Locations);
+                Assert.Empty(app.Instrument.GetRoute(r).Readings);
+                Assert.Equal(".NONE", app.Instrument.GetRoute(r).Id);
+            }
         }
     }
 }
