@@ -307,6 +307,37 @@ namespace Android.Bluetooth
             return read;
         }
 
+        /// <summary>
+        /// Waits for data without holding a thread (a blocked read would hold one of the pool's few); the callback
+        /// always comes on another thread, never inside BeginRead, as with Xamarin's stream.
+        /// </summary>
+        public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state) =>
+            TaskToAsyncResult.Begin(ReadLater(buffer, offset, count), callback, state);
+
+        async Task<int> ReadLater(byte[] buffer, int offset, int count)
+        {
+            await Task.Yield();
+            return await ReadAsync(buffer, offset, count);
+        }
+
+        public override int EndRead(IAsyncResult asyncResult) => TaskToAsyncResult.End<int>(asyncResult);
+
+        public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        {
+            if (!_input) throw new NotSupportedException();
+            int read;
+            try
+            {
+                read = await _socket.Network.ReadAsync(buffer, offset, count, cancellationToken);
+            }
+            catch (Exception e) when (e is ObjectDisposedException || e is SocketException)
+            {
+                throw new IOException(e.Message, e);
+            }
+            if (read == 0 && count > 0) throw new IOException("bt socket closed, read return: -1");
+            return read;
+        }
+
         public override void Write(byte[] buffer, int offset, int count)
         {
             if (_input) throw new NotSupportedException();
