@@ -256,7 +256,7 @@ namespace CyclopsLoggerAndroid
             Task t = new Task(() =>
             {
                 StaticData.ActiveCyclops.EraseMemory();
-                for(int i=1;i<5;i++)
+                for(int i=1;i<=StaticData.ActiveCyclops.MaxStoredRoutes;i++)
                 {
                     Thread.Sleep(100);
                     StaticData.ActiveCyclops.EraseRoute(i);
@@ -570,7 +570,7 @@ namespace CyclopsLoggerAndroid
                 StaticData.ActiveCyclops.EraseMemory();
                 if (_allDownload == true)
                 {
-                    for (int i = 1; i < 5; i++)
+                    for (int i = 1; i <= StaticData.ActiveCyclops.MaxStoredRoutes; i++)
                     {
                         Thread.Sleep(100);
                         StaticData.ActiveCyclops.EraseRoute(i);

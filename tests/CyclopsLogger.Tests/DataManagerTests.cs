@@ -21,7 +21,7 @@ namespace CyclopsLogger.Tests
         static void OpenManager(AppSession app)
         {
             app.Connected();
-            for (int i = 0; i < 100 && !app.Instrument.Received.Contains("REW"); i++) Thread.Sleep(100);
+            AppSession.Until(() => app.Instrument.Received.Contains("REW"));
             app.Do("menu menu_menu_advanced");
             app.Do("menu EditMenu_DataManager");
             app.Expect("== ActivityDataManager ==");
@@ -188,6 +188,7 @@ namespace CyclopsLogger.Tests
         public void J26_EraseAllAfterConfirmingErasesMemoryAndRoutes()
         {
             using var app = WithRoutes("2.30");
+            ProgramRoutes(app.Instrument, "ERI,6,SIXTH-ROUTE-0006", "ERL,6,00,VAT6,080,0,1000");
             app.Instrument.Command("850.2");
             OpenManager(app);
             app.Do("tap ButtonDataClearAll");
@@ -195,10 +196,10 @@ namespace CyclopsLogger.Tests
             app.Do("tap Cancel");
             app.Do("tap ButtonDataClearAll");
             app.Do("tap Erase");
-            for (int i = 0; i < 100 && !app.Instrument.Received.Contains("ERI,4,.NONE"); i++) Thread.Sleep(100);
+            AppSession.Until(() => app.Instrument.Received.Contains("ERI,9,.NONE"));
             Assert.Equal(1, app.Instrument.Received.Count(l => l == "DME"));
             Assert.Empty(app.Instrument.Memory);
-            for (int r = 1; r <= 3; r++)
+            for (int r = 1; r <= 9; r++)
             {
                 Assert.Empty(app.Instrument.GetRoute(r).Locations);
                 Assert.Empty(app.Instrument.GetRoute(r).Readings);
