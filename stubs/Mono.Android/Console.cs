@@ -199,7 +199,6 @@ namespace Android.App
             top.OnOptionsItemSelected(item);
             _openSubMenu = item.Sub;
             if (item.Sub == null) return null;
-            Host.Post(() => { });
             ListMenu(sb, item.Sub);
             return sb.ToString();
         }
