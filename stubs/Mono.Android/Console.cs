@@ -27,6 +27,11 @@ namespace Android.App
         public static void Start(Assembly app)
         {
             Looper.MainLooper?.Quit();
+            // The app waits for instrument answers with Thread.Sleep on pool threads. A phone's pool starts with a
+            // thread for each of its 8 cores; with this machine's fewer, a Bluetooth read would wait about a second
+            // for the pool to grow, longer than the app allows between an instrument's answers.
+            ThreadPool.GetMinThreads(out int workers, out int ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 8), Math.Max(ports, 8));
             Bluetooth.BluetoothAdapter.Reset();
             Locations.LocationManager.Reset();
             Host.Reset(app);

@@ -55,7 +55,7 @@ namespace CyclopsLogger.Tests
         public string Expect(string text)
         {
             string screen = AndroidHost.Command("expect " + text);
-            Assert.DoesNotContain("expect failed", screen);
+            Assert.False(screen.Contains("expect failed"), screen);
             return screen;
         }
 
