@@ -196,7 +196,7 @@ namespace CyclopsLogger.Tests
             app.Do("tap Cancel");
             app.Do("tap ButtonDataClearAll");
             app.Do("tap Erase");
-            AppSession.Until(() => app.Instrument.Received.Contains("ERI,9,.NONE"));
+            AppSession.Until(() => app.Instrument.GetRoute(9).Id == ".NONE");
             Assert.Equal(1, app.Instrument.Received.Count(l => l == "DME"));
             Assert.Empty(app.Instrument.Memory);
             for (int r = 1; r <= 9; r++)
