@@ -654,6 +654,7 @@ namespace CyclopsLoggerAndroid
                         ShowStopTimedConfirmDialog(() =>
                         {
                             StopTimedMode();
+                            HandleOnConnectionStateChange();
                             triggerBtn_Click(sender, e);
                         });
                         return;
@@ -733,6 +734,7 @@ namespace CyclopsLoggerAndroid
                         ShowStopTimedConfirmDialog(() =>
                         {
                             StopTimedMode();
+                            HandleOnConnectionStateChange();
                             triggerBtn_Click(sender, e);
                         });
                         return;
@@ -828,7 +830,7 @@ namespace CyclopsLoggerAndroid
         {
             string tempUnit = "°" + StaticData.DisplayTUnit.ToString();
             View dialogView = LayoutInflater.Inflate(Resource.Layout.GridEditDialog, null);
-            int selectedIndex = StaticData.ReadingsList.Count - 1 - e.Position;
+            int selectedIndex = ((_displayedColumns & SavedSettings.DisplayedColumnsFlags.NewestFirst) != 0) ? StaticData.ReadingsList.Count - 1 - e.Position : e.Position;
             TemperatureReading tr = StaticData.ReadingsList[selectedIndex];
 
             AlertDialog.Builder ab = new AlertDialog.Builder(this);
@@ -1031,6 +1033,7 @@ namespace CyclopsLoggerAndroid
                     _lightweightView = !_lightweightView;
                     item.SetChecked(_lightweightView);
                     ModifiyViewToLight();
+                    RedrawUI();
                     break;
                 case Resource.Id.menu_toggle_emiss_selector:
                     ShowEmissSelectDialog();
@@ -1944,23 +1947,23 @@ namespace CyclopsLoggerAndroid
                     {
                         case CyclopsDevice.MeasurementTypes.Instant:
                             lightViewIcon.SetImageResource(Resource.Drawable.reading_rdy);
-                            textView.Text = _lastReading.ToString("F1") + tempUnit;
+                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Statistic:
                             lightViewIcon.SetImageResource(Resource.Drawable.readingstats_ico);
-                            textView.Text = _lastReading.ToString("F1") + tempUnit;
+                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Average:
                             lightViewIcon.SetImageResource(Resource.Drawable.avg_grnd);
-                            textView.Text = _lastReading.ToString("F1") + tempUnit;
+                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Peak:
                             lightViewIcon.SetImageResource(Resource.Drawable.melt_point_ico);
-                            textView.Text = _lastReading.ToString("F1") + tempUnit;
+                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Valley:
                             lightViewIcon.SetImageResource(Resource.Drawable.zero_line_ico);
-                            textView.Text = _lastReading.ToString("F1") + tempUnit;
+                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
                             break;
                     }
                 }
@@ -2645,7 +2648,9 @@ namespace CyclopsLoggerAndroid
                         RunOnUiThread(() =>
                         {
                             StaticData.ReadingsProcessor.RepointDataList();
+                            RedrawUI();
                             dialog.Dismiss();
+                            _gridAdapter.NotifyDataSetChanged();
 
                             AlertDialog.Builder ab = new AlertDialog.Builder(this);
                             ab.SetTitle(Resource.String.SelDeviceAltItemFile);

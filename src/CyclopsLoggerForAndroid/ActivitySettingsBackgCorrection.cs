@@ -29,7 +29,7 @@ namespace CyclopsLoggerAndroid
             ((TextView)FindViewById(Resource.Id.txtInstantReadingVal)).Text =  StaticData.ReadingsProcessor.ReadingInstant.ToString("F1");
 
             double backgroundTempDisplay = StaticData.ActiveCyclops.BackgroundTemperature;
-            backgroundTempDisplay = TemperatureUnits.Convert(backgroundTempDisplay, StaticData.DisplayTUnit, StaticData.ActiveCyclops.TemperatureUnit);
+            backgroundTempDisplay = TemperatureUnits.Convert(backgroundTempDisplay, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit);
 
 
             backgroundEntry = (TextView)FindViewById(Resource.Id.txtBackgetmp);
@@ -102,8 +102,8 @@ namespace CyclopsLoggerAndroid
 
         void ActivityBackgroundCorrection_Click(object sender, EventArgs e)
         {
-            StaticData.ActiveCyclops.BackgroundTemperature = StaticData.ReadingsProcessor.ReadingInstant;
-            backgroundEntry.Text = StaticData.ActiveCyclops.BackgroundTemperature.ToString("F1");
+            StaticData.ActiveCyclops.BackgroundTemperature = TemperatureUnits.Convert(StaticData.ReadingsProcessor.ReadingInstant, StaticData.DisplayTUnit, StaticData.ActiveCyclops.TemperatureUnit);
+            backgroundEntry.Text = StaticData.ReadingsProcessor.ReadingInstant.ToString("F1");
         }
 
         void backgroundEntry_AfterTextChanged(object sender, Android.Text.AfterTextChangedEventArgs e)
@@ -112,7 +112,7 @@ namespace CyclopsLoggerAndroid
             double dBackg = 0;
             if (Double.TryParse(sBackg, out dBackg))
             {
-                StaticData.ActiveCyclops.BackgroundTemperature = dBackg;
+                StaticData.ActiveCyclops.BackgroundTemperature = TemperatureUnits.Convert(dBackg, StaticData.DisplayTUnit, StaticData.ActiveCyclops.TemperatureUnit);
             }
         }
     }

@@ -45,6 +45,24 @@ namespace CyclopsLogger.Tests
             app.Expect("txtInstantReadingVal TextView \"900.0\"");
             app.Do("tap btnOK");
             Assert.DoesNotContain("bkCorrectButton", app.Expect("textViewRdgValue TextView \"900.0°C\""));
+
+            // shown in °F, the instrument in °C: the background is shown and taken in °F and corrected in °C
+            app.Do("menu menu_units_temp");
+            app.Do("tap menu_unit_F");
+            app.Do("tap OK");
+            app.Do("menu menu_bk_correct");
+            Assert.Contains("txtBackgetmp EditText \"1562.0\"", app.Expect("== ActivityBackgroundCorrection ==")); // 850 °C
+            Assert.Contains("txtBackgetmp EditText \"1652.0\"", app.Do("tap imageTakeReading")); // 900 °C
+            app.Do("tap chkBackgEnabled");
+            // background 900 °C: E = 217540 * (1 - 1.2 * 0.5) / (0.5 * 1.2) = 145026.7 -> 850 + 50 * 19246.7 / 91760 = 860.49 °C
+            app.Instrument.Command("900");
+            app.Expect("txtInstantReadingVal TextView \"860.5\"");
+            app.Do("tap btnOK");
+            screen = app.Expect("textViewRdgValue TextView \"1580.9°F\"");
+            Assert.Contains("tableBackground TextView \"1652\"", screen);
+            app.Do("menu menu_units_temp");
+            app.Do("tap menu_unit_instrument");
+            Assert.Contains("tableBackground TextView \"900\"", app.Do("tap OK"));
         }
 
         // Expected values worked out by hand from the tables in CorrectionFiles.cs (E(t) = table[(t - min) / 50]):

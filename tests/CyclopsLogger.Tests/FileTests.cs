@@ -85,6 +85,15 @@ namespace CyclopsLogger.Tests
             string opened = app.Expect("textViewStatus TextView \"File  -  " + name + "\"");
             foreach (string column in new[] { "tableInstant", "tableTime", "tableEmissivity" })
                 Assert.Equal(Column(table, column), Column(opened, column));
+
+            File.WriteAllText(Path.Combine(app.DataFolder, "broken.xml"), "<TemperatureDataXml><readingInstant>");
+            app.Do("menu EditMenu_ConnectFile");
+            app.Expect("item: broken.xml");
+            app.Do("tap broken.xml");
+            string broken = app.Expect("The file could not be loaded.");
+            Assert.DoesNotContain("tableNumber", broken);
+            Assert.Contains("textViewRdgValue TextView \"N/A\"", broken);
+            Assert.Contains("textViewStatus TextView \"File  -  broken.xml\"", broken);
         }
 
         [Fact]
@@ -146,6 +155,7 @@ namespace CyclopsLogger.Tests
             app.Do("menu menu_menu_advanced");
             string main = app.Do("menu menu_toggle_lightweight_view");
             Assert.Equal(new[] { "1580.7", "1562.4" }, Column(main, "tableInstant"));
+            Assert.Contains("textViewRdgValue TextView \"N/A\"", main); // drawn when leaving the light view, not left empty
             Assert.Empty(Column(main, "tableAverage"));
         }
 

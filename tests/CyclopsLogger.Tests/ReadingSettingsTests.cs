@@ -79,16 +79,20 @@ namespace CyclopsLogger.Tests
         public void J9_LightweightViewFromTheAdvancedMenuAndBack()
         {
             using var app = WithReadings("850");
+            app.Do("menu menu_units_temp");
+            app.Do("tap menu_unit_F");
+            app.Do("tap OK");
             app.Do("menu menu_menu_advanced");
             string light = app.Do("menu menu_toggle_lightweight_view");
             Assert.Contains("lightView LinearLayout", light);
             Assert.DoesNotContain("readingsLayout", light);
-            app.Instrument.Command("870");
-            app.Expect("lightViewTemperatureLabel TextView \"870.0°C\"");
+            app.Instrument.Command("870"); // °C at the instrument
+            app.Expect("lightViewTemperatureLabel TextView \"1598.0°F\"");
             Assert.Contains("menu_toggle_lightweight_view \"Lightweight view\" (checked)", app.Do("menu menu_menu_advanced"));
             string back = app.Do("menu menu_toggle_lightweight_view");
             Assert.DoesNotContain("lightView", back);
             Assert.Contains("readingsLayout LinearLayout", back);
+            Assert.Contains("textViewRdgValue TextView \"1598.0°F\"", back); // the reading taken in the light view
         }
 
         [Fact]
@@ -145,7 +149,9 @@ namespace CyclopsLogger.Tests
             Assert.True(app.Instrument.Received.Count(r => r == "DTR,0") >= 3);
 
             Assert.Contains("Timed mode is running. Stop timed mode?", app.Do("tap triggerButton"));
-            Assert.DoesNotContain("timerModeTimer", app.Do("tap Yes"));
+            string stopped = app.Do("tap Yes");
+            Assert.DoesNotContain("timerModeTimer", stopped);
+            Assert.Contains("Manual mode  -  Connected", stopped);
         }
 
         [Fact]
@@ -162,7 +168,14 @@ namespace CyclopsLogger.Tests
             Assert.Contains("editNotes EditText \"hot spot\"", app.Do("tap readingGrid 1"));
             app.Do("back");
 
-            app.Do("tap readingGrid 0");
+            app.Do("menu menu_table_settings");
+            app.Do("tap NewOnTop");
+            app.Do("tap OK");
+            string first = app.Do("tap readingGrid 0"); // oldest first: the top row is reading 1
+            Assert.Contains("textViewValueRdg TextView \"850.2°C\"", first);
+            Assert.Contains("editNotes EditText \"hot spot\"", first);
+            app.Do("back");
+            app.Do("tap readingGrid 1");
             string left = app.Do("tap Delete");
             Assert.Equal(1, Count(left, "tableNumber"));
             Assert.DoesNotContain("tableInstant TextView \"860.0\"", left);

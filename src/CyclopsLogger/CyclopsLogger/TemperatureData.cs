@@ -132,6 +132,7 @@ namespace CyclopsLoggerAndroid
                 convertedReading.MaxTemperature = TemperatureUnits.Convert(convertedReading.MaxTemperature, convertedReading.TemperatureUnit, NewUnits);
                 convertedReading.AverageTemperature = TemperatureUnits.Convert(convertedReading.AverageTemperature, convertedReading.TemperatureUnit, NewUnits);
             }
+            convertedReading.BackgroundTemp = TemperatureUnits.Convert(convertedReading.BackgroundTemp, convertedReading.TemperatureUnit, NewUnits);
             convertedReading.TemperatureUnit = NewUnits;
 
             return convertedReading;
@@ -825,7 +826,7 @@ namespace CyclopsLoggerAndroid
             newReading.WindowComp = Device.WindowComp;
             newReading.WindowCompEnabled = Device.WindowCompEnabled;
             newReading.BackgroundCompEnabled = Device.BackgroundCorrectionEnabled;
-            newReading.BackgroundTemp = Device.BackgroundTemperature;
+            newReading.BackgroundTemp = TemperatureUnits.Convert(Device.BackgroundTemperature, Device.TemperatureUnit, _tUnits);
             newReading.IsMeltMaster = meltMaster;
             newReading.Notes = "";
             newReading.OutOfRange = Device.UnderRange || Device.OverRange;
