@@ -1942,28 +1942,29 @@ namespace CyclopsLoggerAndroid
                 {
                     textView = FindViewById<TextView>(Resource.Id.lightViewTemperatureLabel);
                     ImageView lightViewIcon = FindViewById<ImageView>(Resource.Id.lightViewModeImageView);
+                    double lastReading = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit);
 
                     switch (_lastMeasurementType)
                     {
                         case CyclopsDevice.MeasurementTypes.Instant:
                             lightViewIcon.SetImageResource(Resource.Drawable.reading_rdy);
-                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
+                            textView.Text = lastReading.ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Statistic:
                             lightViewIcon.SetImageResource(Resource.Drawable.readingstats_ico);
-                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
+                            textView.Text = lastReading.ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Average:
                             lightViewIcon.SetImageResource(Resource.Drawable.avg_grnd);
-                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
+                            textView.Text = lastReading.ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Peak:
                             lightViewIcon.SetImageResource(Resource.Drawable.melt_point_ico);
-                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
+                            textView.Text = lastReading.ToString("F1") + tempUnit;
                             break;
                         case CyclopsDevice.MeasurementTypes.Valley:
                             lightViewIcon.SetImageResource(Resource.Drawable.zero_line_ico);
-                            textView.Text = TemperatureUnits.Convert(_lastReading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("F1") + tempUnit;
+                            textView.Text = lastReading.ToString("F1") + tempUnit;
                             break;
                     }
                 }
