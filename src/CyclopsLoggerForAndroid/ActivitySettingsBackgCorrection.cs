@@ -71,7 +71,7 @@ namespace CyclopsLoggerAndroid
         {
             RunOnUiThread(() =>
             {
-                ((TextView)FindViewById(Resource.Id.txtInstantReadingVal)).Text = Reading.ToString("f1");
+                ((TextView)FindViewById(Resource.Id.txtInstantReadingVal)).Text = TemperatureUnits.Convert(Reading, StaticData.ActiveCyclops.TemperatureUnit, StaticData.DisplayTUnit).ToString("f1");
             });
         }
 

@@ -56,7 +56,7 @@ namespace CyclopsLogger.Tests
             app.Do("tap chkBackgEnabled");
             // background 900 °C: E = 217540 * (1 - 1.2 * 0.5) / (0.5 * 1.2) = 145026.7 -> 850 + 50 * 19246.7 / 91760 = 860.49 °C
             app.Instrument.Command("900");
-            app.Expect("txtInstantReadingVal TextView \"860.5\"");
+            app.Expect("txtInstantReadingVal TextView \"1580.9\"");
             app.Do("tap btnOK");
             screen = app.Expect("textViewRdgValue TextView \"1580.9°F\"");
             Assert.Contains("tableBackground TextView \"1652\"", screen);
