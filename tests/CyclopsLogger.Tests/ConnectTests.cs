@@ -90,9 +90,9 @@ namespace CyclopsLogger.Tests
             app.Expect("Connected\"");
             app.Instrument.Command("drop");
             app.Do("wait 25");
-            main = app.Expect("Cyclops connection lost");
-            Assert.Contains("Not connected\"", main);
-            Assert.Contains("vibration", main);
+            app.Expect("Cyclops connection lost");
+            app.Expect("vibration");
+            main = app.Expect("Not connected\""); // the status is posted to the UI thread after the service's notice
             Assert.DoesNotContain("triggerButton", main);
         }
 
