@@ -441,6 +441,7 @@ namespace CyclopsLoggerAndroid
                         });
                         return;
                     }
+                    _polledDownload = false;
                 }
             }
 
@@ -630,9 +631,9 @@ namespace CyclopsLoggerAndroid
             RouteDownloader();
         }
 
-        protected override void OnStop()
+        protected override void OnDestroy()
         {
-            base.OnStop();
+            base.OnDestroy();
             StaticData.ActiveCyclops.NewDownloadedReading -= ActiveCyclops_NewDownloadedReading;
             StaticData.ActiveCyclops.DownloadComplete -= ActiveCyclops_DownloadComplete;
             StaticData.ActiveCyclops.ConnectionChanged -= ActiveCyclops_ConnectionChanged;
@@ -902,7 +903,7 @@ namespace CyclopsLoggerAndroid
         public override void OnConfigurationChanged(Android.Content.Res.Configuration newConfig)
         {
             base.OnConfigurationChanged(newConfig);
-            if (newConfig.Orientation != _orientation)
+            if (newConfig.Orientation != _orientation && _activeRouteDownload == -1)
             {
                 SetupLayout();
                 _orientation = newConfig.Orientation;

@@ -245,6 +245,9 @@ namespace CyclopsLoggerAndroid
 
         void StartDiscover()
         {
+            if (_btAdapter == null)
+                return;
+
             foreach (string permission in BluetoothPermissionsList)
             {
                 if (ApplicationContext.CheckSelfPermission(permission) == Permission.Denied)
@@ -279,7 +282,8 @@ namespace CyclopsLoggerAndroid
 
         void EndDiscover()
         {
-            _btAdapter.CancelDiscovery();
+            if (_btAdapter != null)
+                _btAdapter.CancelDiscovery();
             RunOnUiThread(() =>
             {
                 _waitSpin.Visibility = ViewStates.Invisible;

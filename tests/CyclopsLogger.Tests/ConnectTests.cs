@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace CyclopsLogger.Tests
@@ -33,6 +34,22 @@ namespace CyclopsLogger.Tests
             app.Expect("CYCLOPS 100L");
             app.Do("tap deviceListView 0");
             app.Expect("Connection to the instrument failed");
+        }
+
+        [Fact]
+        public void J2_ConnectsWhileTheInstrumentSendsALineEvery20Ms()
+        {
+            using var app = new AppSession("C100L");
+            app.Expect("CYCLOPS 100L");
+            bool connected = false;
+            var keypad = new Thread(() => { for (int i = 0; i < 1000 && !connected; i++) { app.Instrument.Command("emiss 0.95"); Thread.Sleep(20); } });
+            keypad.Start();
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            app.Do("tap deviceListView 0");
+            app.Expect("Connected\"");
+            connected = true;
+            Assert.True(watch.Elapsed.TotalSeconds < 8, "connected after " + watch.Elapsed); // while the lines come, before the 10 s handshake limit
+            keypad.Join();
         }
 
         [Fact]

@@ -147,6 +147,8 @@ namespace CyclopsLogger.Tests
             app.Do("type " + Regex.Match(screen, @"\[(\d+)\] textDownloadRouteName EditText ""[^""]*Route1""").Groups[1].Value + " Furnace");
             app.Do("tap " + Regex.Match(screen, @"#rto3 RelativeLayout\s+\[(\d+)\]").Groups[1].Value);
             app.Do("tap ButtonDownloadAllStart");
+            AppSession.Until(() => app.Instrument.Received.Contains("RRT,1"));
+            app.Do("rotate"); // mid-download: the routes ticked and the route reached are kept
             string summary = app.Expect("Route 4: 0 readings");
             Assert.Contains("Route 1: 2 readings\nRoute 2: 1 readings\nRoute 4:", summary);
             var furnace = TemperatureDataXml.LoadFromXml(Path.Combine(app.DataFolder, "Furnace.xml")).temperatureReadingsList;

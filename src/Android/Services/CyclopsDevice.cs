@@ -1507,6 +1507,7 @@ namespace CyclopsLoggerAndroid
 						_timedModeWaitingTrigger = false;
 						return;
 					}
+					_timedModeTimeoutTimer.Change(1000, -1);
 				} else {
 					if (SupportsCommands) {
 						Task.Run(() => { return SingleTrigger(); });
@@ -1620,6 +1621,7 @@ namespace CyclopsLoggerAndroid
 						_inDownload = false;
 						Log.Info("CyclopsLogger", "Download Flag Clear");
 						DownloadComplete?.Invoke();
+						Interlocked.Exchange(ref _commandWaiting, 0);
 						return;
 					} else {
 						int temp_4 = 0;
@@ -1639,6 +1641,7 @@ namespace CyclopsLoggerAndroid
 						_inDownload = false;
 						Log.Info("CyclopsLogger", "Download Flag Clear");
 						DownloadComplete?.Invoke();
+						Interlocked.Exchange(ref _commandWaiting, 0);
 						return;
 					} else {
 						int temp_5 = 0;

@@ -392,11 +392,12 @@ namespace CyclopsLoggerAndroid
 			var handShake = Encoding.ASCII.GetBytes("*");
 				
             string thisline = "";
+            bool hsTimerStarted = false;
 
 			while (_runThread)
 			{
 				//if we are still in handshake mode then set a timer to ensure we get enough heartbeats from the device to validate connection
-                if (waitHandshake)
+                if (waitHandshake && !hsTimerStarted)
                 {
                     if (_hsCheckTimer == null)
                     {
@@ -404,6 +405,7 @@ namespace CyclopsLoggerAndroid
                     }
 
                     _hsCheckTimer.Change(100, 100);
+                    hsTimerStarted = true;
                 }
 
 				while (_lineBufferWritePointer != _lineBufferReadPointer)
@@ -424,7 +426,13 @@ namespace CyclopsLoggerAndroid
 					{
 						hsCheckSw.Reset();
 						hsCheckSw.Start();
-						_outStream.Write(handShake, 0, handShake.Length);
+						try
+						{
+							_outStream.Write(handShake, 0, handShake.Length);
+						}
+						catch
+						{
+						}
 
 						_hsHasHB = true;
 					}
@@ -444,7 +452,13 @@ namespace CyclopsLoggerAndroid
 								{
                                     hsCheckSw.Reset();
                                     hsCheckSw.Start();
-                                    _outStream.Write(handShake, 0, handShake.Length);
+                                    try
+                                    {
+                                        _outStream.Write(handShake, 0, handShake.Length);
+                                    }
+                                    catch
+                                    {
+                                    }
                                 }
                                 else if (thisline.Contains("AT"))
                                 {
@@ -687,11 +701,6 @@ namespace CyclopsLoggerAndroid
 
 				Buffer.BlockCopy(inBuffer, 0, _lineBuffer[_lineBufferWritePointer], 0, readCount);
 
-                if (_runThread)
-                {
-                    _inStream.BeginRead(inBuffer, 0, rxSize, rxCallback, null);
-                }
-
 				lastReceived = DateTime.UtcNow;
 
 				#region process rx count
@@ -714,6 +723,11 @@ namespace CyclopsLoggerAndroid
 
 				if (_lineBufferWritePointer == _lineBufferSize)
 					_lineBufferWritePointer = 0;
+
+                if (_runThread)
+                {
+                    _inStream.BeginRead(inBuffer, 0, rxSize, rxCallback, null);
+                }
 
 				//set thread sync to to let processing thread continue
 				_threadSync.Set();
