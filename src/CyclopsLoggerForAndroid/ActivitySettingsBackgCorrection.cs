@@ -64,8 +64,11 @@ namespace CyclopsLoggerAndroid
             };
         }
 
-
-
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            StaticData.ActiveCyclops.NewTriggerReading -= ActiveCyclops_NewTriggerReading;
+        }
 
         void ActiveCyclops_NewTriggerReading(double Reading, CyclopsDevice.MeasurementTypes Measurment, CyclopsDevice.DataModes DataMode)
         {

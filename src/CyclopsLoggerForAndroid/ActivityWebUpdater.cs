@@ -115,6 +115,10 @@ namespace CyclopsLoggerAndroid
                          Finish();
                      });
             }
+            else
+            {
+                Finish();
+            }
         }
 
         void UpdateTask()
@@ -218,10 +222,10 @@ namespace CyclopsLoggerAndroid
 
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(ServerAddressVersion);
                 request.Timeout = 10000;
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
                 int contentLength = (int)response.ContentLength;
-                Stream stream = response.GetResponseStream();
+                using Stream stream = response.GetResponseStream();
 
                 byte[] d = new byte[contentLength];
                 int b = 0;
@@ -260,10 +264,10 @@ namespace CyclopsLoggerAndroid
 
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(ServerAddressFile);
                 request.Timeout = 10000;
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
                 int contentLength = (int)response.ContentLength;
-                Stream stream = response.GetResponseStream();
+                using Stream stream = response.GetResponseStream();
 
                 byte[] d = new byte[contentLength];
                 int b = 0;

@@ -156,19 +156,21 @@ namespace CyclopsLoggerAndroid
                 _alphaTag = System.Text.Encoding.ASCII.GetString(buf);
             }
         }
-        [XmlIgnore]
+        [XmlElement("Latitude")]
         public double Latitude
         {
             get { return _locLat; }
+            set { _locLat = value; }
         }
 
-        [XmlIgnore]
+        [XmlElement("Longitude")]
         public double Longitude
         {
             get { return _locLong; }
+            set { _locLong = value; }
         }
 
-        [XmlIgnore]
+        [XmlElement("Radius")]
         public double Radius
         {
             get { return _locRadius; }

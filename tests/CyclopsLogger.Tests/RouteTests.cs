@@ -216,5 +216,27 @@ namespace CyclopsLogger.Tests
             if (tag != null) location.AlphaTag = tag;
             Assert.Equal(held, location.AlphaTag);
         }
+
+        [Fact]
+        public void PositionAndRadiusAreKeptInTheRoutesFile()
+        {
+            var kept = StaticData.RoutesList;
+            string path = Path.Combine(Path.GetTempPath(), "cyclops-routes-" + Guid.NewGuid().ToString("N") + ".xml");
+            try
+            {
+                var route = new Route();
+                route.LocationList.Add(new CyclopsLoggerAndroid.Location("Ladle", 51.5, -0.12) { Radius = 45 });
+                StaticData.RoutesList = new System.Collections.ObjectModel.ObservableCollection<Route> { route };
+                Assert.True(SDExport.SaveRoutesToFile(path));
+                Assert.True(SDExport.LoadRoutesFromFile(path));
+                var location = Assert.Single(Assert.Single(StaticData.RoutesList).LocationList);
+                Assert.Equal((51.5, -0.12, 45.0), (location.Latitude, location.Longitude, location.Radius));
+            }
+            finally
+            {
+                StaticData.RoutesList = kept;
+                File.Delete(path);
+            }
+        }
     }
 }

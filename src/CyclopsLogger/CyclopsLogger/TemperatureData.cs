@@ -205,7 +205,7 @@ namespace CyclopsLoggerAndroid
 
             if ((columns & SavedSettings.DisplayedColumnsFlags.Notes) != 0)
             {
-                csvText += listSep + "\"" + Notes + "\"";
+                csvText += listSep + "\"" + Notes.Replace("\"", "\"\"") + "\"";
             }
 
             return csvText;
@@ -233,7 +233,7 @@ namespace CyclopsLoggerAndroid
         {
             try
             {                
-                FileStream fs = File.OpenRead(fileName);
+                using FileStream fs = File.OpenRead(fileName);
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.DtdProcessing = DtdProcessing.Prohibit;
                 settings.XmlResolver = null;
@@ -595,11 +595,11 @@ namespace CyclopsLoggerAndroid
 
                     if (DataMode == CyclopsDevice.DataModes.ClassicHold)
                     {
-	                    triggerCountOverrun = false;
-	                    triggerBufferPointer = 0;
-
                         if (!triggerCountOverrun || _xmlData.loggingMode == TemperatureDataXml.loggingModes.OnRelease)
                             LogReading(Device);
+
+	                    triggerCountOverrun = false;
+	                    triggerBufferPointer = 0;
                     }
                     else if (DataMode == CyclopsDevice.DataModes.ClassicData)
                     {

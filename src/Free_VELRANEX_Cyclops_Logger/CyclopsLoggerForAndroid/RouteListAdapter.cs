@@ -172,7 +172,7 @@ namespace CyclopsLoggerAndroid
                            _parent.RouteList[pos].ID = pos;
                            _parent.RouteList[pos].CreateUidString();
                        }
-                       
+                       _parent.NotifyDataSetChanged();
                    });
 
                 builder.Show();

@@ -93,7 +93,7 @@ namespace CyclopsLoggerAndroid
                     File.Delete(file);
 
                 XmlSerializer serializer = new XmlSerializer(typeof(SavedSettings));
-                FileStream fs = File.OpenWrite(file);
+                using FileStream fs = File.OpenWrite(file);
                 serializer.Serialize(fs, this);
                 fs.Close();
             }

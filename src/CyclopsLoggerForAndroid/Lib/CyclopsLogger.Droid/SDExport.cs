@@ -53,8 +53,8 @@ namespace CyclopsLoggerAndroid
 					isCycloMelt = true;
 				}
 
-				FileStream fs = File.Create(filePathAndName);
-				StreamWriter sw = new StreamWriter(fs);
+				using FileStream fs = File.Create(filePathAndName);
+				using StreamWriter sw = new StreamWriter(fs);
 				string listSep = CultureInfo.CurrentCulture.TextInfo.ListSeparator;
 				sw.NewLine = "\r\n";
 
@@ -155,7 +155,7 @@ namespace CyclopsLoggerAndroid
 		{
 			try
 			{
-				FileStream fs = File.Create(filePathAndName);
+				using FileStream fs = File.Create(filePathAndName);
 				XmlSerializer xs = new XmlSerializer(typeof(TemperatureDataXml));
 
 				xs.Serialize(fs, readingsData);
@@ -195,7 +195,7 @@ namespace CyclopsLoggerAndroid
 
 			try
 			{
-				StreamWriter writer = new StreamWriter(path, false);
+				using StreamWriter writer = new StreamWriter(path, false);
 				ser.Serialize(writer, StaticData.RoutesList);
 				writer.Close();
 
@@ -220,7 +220,7 @@ namespace CyclopsLoggerAndroid
 
 			try
 			{
-				StreamReader reader = new StreamReader(path, false);
+				using StreamReader reader = new StreamReader(path, false);
 				ObservableCollection<Route> _routes = (ObservableCollection<Route>)ser.Deserialize(reader);
 				reader.Close();
 
