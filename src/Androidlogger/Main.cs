@@ -797,7 +797,7 @@ namespace CyclopsLoggerAndroid
             Task triggerTask = new Task(() =>
                 {
                     StaticData.ActiveCyclops.SingleTrigger();
-                    RunOnUiThread(() => { _triggerDialog.Dismiss(); });
+                    RunOnUiThread(() => { _triggerDialog?.Dismiss(); });
                 }
                 );
 
@@ -1372,7 +1372,7 @@ namespace CyclopsLoggerAndroid
             string FileName = "Export" + DateTime.Now.ToString("ddMMyy-HHmmss") + ".csv";
             if (_fileMode)
             {
-                FileName = System.IO.Path.GetFileNameWithoutExtension(FileName) + ".csv";
+                FileName = System.IO.Path.GetFileNameWithoutExtension(_offlineFile) + ".csv";
             }
             
             AlertDialog.Builder ab = new AlertDialog.Builder(this);
@@ -1391,7 +1391,7 @@ namespace CyclopsLoggerAndroid
                 SDExport.ExportCSVWithDialog(this, path, StaticData.ReadingsProcessor.GetXMLClass(), ExportResultDialog, _displayedColumns);
                        
             });
-            ab.SetNegativeButton(Resource.String.ok, (s, e) => { return; });
+            ab.SetNegativeButton(Resource.String.cancel, (s, e) => { return; });
             ab.Show();
         }
 
@@ -1424,7 +1424,7 @@ namespace CyclopsLoggerAndroid
                 SDExport.ExportXMLWithDialog(this, path, StaticData.ReadingsProcessor.GetXMLClass(), ExportResultDialog);
                       
             });
-            ab.SetNegativeButton(Resource.String.ok, (s, e) => { return; });
+            ab.SetNegativeButton(Resource.String.cancel, (s, e) => { return; });
             ab.Show();
         }
 
@@ -2126,7 +2126,7 @@ namespace CyclopsLoggerAndroid
                 ab.SetTitle(Resource.String.titleError);
                 ab.SetMessage("Error");
                 ab.SetPositiveButton(Resource.String.ok, (s, e) => { return; });
-                ab.Create();
+                ab.Show();
 
 
                 }
@@ -2346,10 +2346,9 @@ namespace CyclopsLoggerAndroid
             base.OnStart();
 
             // settings bluetooth to enable
-            if (_btAdapter == null) return;
-            if (_noBluetooth == true) return;
+            if (_btAdapter == null && _noBluetooth == false) return;
 
-            if (!_btAdapter.IsEnabled) {
+            if (_noBluetooth == false && !_btAdapter.IsEnabled) {
                 Intent enableIntent = new Intent(BluetoothAdapter.ActionRequestEnable);
                 StartActivityForResult(enableIntent, (int)intentCode.BTEnableRequest);
             }
@@ -2433,6 +2432,9 @@ namespace CyclopsLoggerAndroid
 
             StaticData.ActiveCyclops.NewTriggerReading -= HandleNewData;
             StaticData.ActiveCyclops.ConnectionChanged -= HandleOnConnectionStateChange;
+            StaticData.ActiveCyclops.TimedModeFailed -= _device_TimedModeFailed;
+            StaticData.ActiveCyclops.TypeChanged -= _device_TypeChanged;
+            if (_graph != null) _graph.Dispose();
             UnbindService(_serviceConnection);
             base.OnDestroy();
         }
@@ -2440,6 +2442,7 @@ namespace CyclopsLoggerAndroid
         protected override void OnStop()
         {
             base.OnStop();
+            if (!_onBoot) SaveData(false);
         }
 
 
@@ -2618,13 +2621,8 @@ namespace CyclopsLoggerAndroid
                     try
                     {
                         TemperatureDataXml data = TemperatureDataXml.LoadFromXml(fileName);
-                        StaticData.ReadingsList.Clear();
                         _offlineFile = System.IO.Path.GetFileName(fileName);
-                        int count = data.temperatureReadingsList.Count;
-                        for (int i = 0; i < count; i++)
-                        {
-                            StaticData.ReadingsList.Add(data.temperatureReadingsList[i]);
-                        }
+                        TemperatureReading[] readings = data.temperatureReadingsList.ToArray();
 
                         TemperatureDataXml.loggingModes lm = StaticData.ReadingsProcessor.LoggingMode;
                         StaticData.ReadingsProcessor = new TemperatureData(data);
@@ -2632,6 +2630,12 @@ namespace CyclopsLoggerAndroid
                         StaticData.ReadingsProcessor.LoggingMode = lm;
                         RunOnUiThread(() =>
                         {
+                            // the list bound to the table changes on the UI thread only
+                            StaticData.ReadingsList.Clear();
+                            for (int i = 0; i < readings.Length; i++)
+                            {
+                                StaticData.ReadingsList.Add(readings[i]);
+                            }
                             StaticData.ReadingsProcessor.RepointDataList();
                             RedrawUI();
                             dialog.Dismiss();
@@ -2640,14 +2644,13 @@ namespace CyclopsLoggerAndroid
                     }
                     catch
                     {
-                        TemperatureDataXml.loggingModes lm = StaticData.ReadingsProcessor.LoggingMode;
-                        StaticData.ReadingsProcessor = new TemperatureData();
-                        StaticData.ReadingsProcessor.SetTemperatureUnits(StaticData.DisplayTUnit);
-                        StaticData.ReadingsProcessor.LoggingMode = lm;
-                        StaticData.ReadingsList.Clear();
-
                         RunOnUiThread(() =>
                         {
+                            TemperatureDataXml.loggingModes lm = StaticData.ReadingsProcessor.LoggingMode;
+                            StaticData.ReadingsProcessor = new TemperatureData();
+                            StaticData.ReadingsProcessor.SetTemperatureUnits(StaticData.DisplayTUnit);
+                            StaticData.ReadingsProcessor.LoggingMode = lm;
+                            StaticData.ReadingsList.Clear();
                             StaticData.ReadingsProcessor.RepointDataList();
                             RedrawUI();
                             dialog.Dismiss();

@@ -94,6 +94,7 @@ namespace CyclopsLoggerAndroid
                 {
                     _graphMarkerSize = 10;
                 }
+                _paintMarker.StrokeWidth = (float)_graphMarkerSize;
                 DrawGraph();
             }
         }
@@ -155,6 +156,7 @@ namespace CyclopsLoggerAndroid
         private RectF _clipGraph;
 
         private System.Threading.Timer _redrawTimer;
+        private System.Collections.Specialized.NotifyCollectionChangedEventHandler _readingsChanged;
 
         public GraphView(Context context) :
             base(context)
@@ -192,11 +194,12 @@ namespace CyclopsLoggerAndroid
 
             _scaleDetector = new ScaleGestureDetector(Context, new ScaleListener(this));
 
-            StaticData.ReadingsList.CollectionChanged += delegate
+            _readingsChanged = delegate
             {
                 _autoScale = true;
                 DrawGraph();
             };
+            StaticData.ReadingsList.CollectionChanged += _readingsChanged;
 
             _seriesCount = Enum.GetNames(typeof(SeriesTypes)).Length;
 
@@ -239,7 +242,7 @@ namespace CyclopsLoggerAndroid
 
         private void redrawTimerTick(object o)
         {
-            if (ics)
+            if (ics == 1)
             {
                 _redrawTimer.Change(70, -1);
                 return;
@@ -260,6 +263,8 @@ namespace CyclopsLoggerAndroid
         {
             base.Dispose(disposing);
             _scaleDetector.Dispose();
+            StaticData.ReadingsList.CollectionChanged -= _readingsChanged;
+            _redrawTimer.Dispose();
         }
 
         protected override void OnDraw(Canvas canvas)
@@ -433,7 +438,7 @@ namespace CyclopsLoggerAndroid
             DrawGraph();
         }
 
-        bool ics = false;
+        int ics = 0;
         private void CalculateScales()
         {
             //Stops threaded calls.
@@ -441,11 +446,10 @@ namespace CyclopsLoggerAndroid
             {
                 return;
             }
-            if (ics)
+            if (Interlocked.Exchange(ref ics, 1) == 1)
             {
                 return;
             }
-            ics = true;
             DateTime firstTime;
             if (_dataLength > 1)
             {
@@ -496,7 +500,7 @@ namespace CyclopsLoggerAndroid
 
                             if (_timeMode)
                             {
-                                int time = (int)(StaticData.ReadingsList[i].ReadingTime.Subtract(firstTime).TotalMilliseconds * 10);
+                                double time = StaticData.ReadingsList[i].ReadingTime.Subtract(firstTime).TotalMilliseconds * 10;
                                 
                                 if (time < _graphMinX)
                                 {
@@ -541,8 +545,8 @@ namespace CyclopsLoggerAndroid
                 _dataMinX = _graphMinX;
                 _dataMaxY = _graphMaxY + delta;
                 _dataMinY = _graphMinY - delta;
-                _graphMinX = (int)_graphMinX;
-                _graphMaxX = (int)(_graphMaxX + 0.5);
+                _graphMinX = Math.Truncate(_graphMinX);
+                _graphMaxX = Math.Truncate(_graphMaxX + 0.5);
 
                 _graphMinY = (int)_graphMinY;
 
@@ -551,6 +555,16 @@ namespace CyclopsLoggerAndroid
                 if (_graphMaxY - _graphMinY > 50)
                 {
                     _graphMinY = 10 * (int)(_graphMinY / 10);
+                }
+
+                //a single value or time gives no range to scale
+                if (_graphMaxY == _graphMinY)
+                {
+                    _graphMaxY = _graphMinY + 1;
+                }
+                if (_graphMaxX == _graphMinX)
+                {
+                    _graphMaxX = _graphMinX + 1;
                 }
 
             }
@@ -596,7 +610,7 @@ namespace CyclopsLoggerAndroid
                         }
                         else
                         {
-                            sta = (int)(StaticData.ReadingsList[i].ReadingTime.Subtract(firstTime).TotalMilliseconds * 10);
+                            sta = (float)(StaticData.ReadingsList[i].ReadingTime.Subtract(firstTime).TotalMilliseconds * 10);
                         }
                         stb = 0;
                         switch ((SeriesTypes)j)
@@ -740,7 +754,7 @@ namespace CyclopsLoggerAndroid
             }
             _scaleSplitX = (float)scaleSplit;
 
-            ics = false;
+            Interlocked.Exchange(ref ics, 0);
         }
 
         public override bool OnTouchEvent(MotionEvent e)
@@ -809,7 +823,7 @@ namespace CyclopsLoggerAndroid
 
                         _touchLastX = e.GetX();
                         _touchLastY = e.GetY();
-                        if (!ics)
+                        if (ics == 0)
                         {
                             //Lock ready to read all the data.
                             while (Interlocked.Exchange(ref StaticData.LockObject, 1) == 1)

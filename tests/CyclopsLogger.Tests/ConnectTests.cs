@@ -59,6 +59,9 @@ namespace CyclopsLogger.Tests
             app.Instrument.Command("850.2");
             string main = app.Expect("textViewRdgValue TextView \"850.2°C\"");
             Assert.Contains("tableInstant TextView \"850.2\"", main);
+            app.Do("tap [14]");
+            app.Expect("850.2 | "); // the graph's scale around a single reading
+            app.Do("tap [12]");
             app.Instrument.Command("stream 800 810 820 830 840 850");
             main = app.Expect("textViewMaxValue TextView \"840.0°C\"");
             Assert.Contains("tableInstant TextView \"810.0\"", main);

@@ -97,6 +97,29 @@ namespace CyclopsLogger.Tests
         }
 
         [Fact]
+        public void J8_J17_TimeAxisOfAFileSpanningThreeDaysIsLabelledInDays()
+        {
+            using var app = new AppSession(prepare: storage =>
+            {
+                var now = System.DateTime.Now.Date.AddHours(12);
+                var data = new CyclopsLoggerAndroid.TemperatureDataXml { temperatureReadingsList = new System.Collections.ObjectModel.ObservableCollection<CyclopsLoggerAndroid.TemperatureReading>() };
+                foreach (int hours in new[] { 72, 24, 0 })
+                    data.temperatureReadingsList.Add(new CyclopsLoggerAndroid.TemperatureReading { ReadingTime = now.AddHours(-hours), ReadingTemperature = 900 - hours });
+                Directory.CreateDirectory(Path.Combine(storage, "Cyclops Logger"));
+                using var file = File.Create(Path.Combine(storage, "Cyclops Logger", "days.xml"));
+                new System.Xml.Serialization.XmlSerializer(data.GetType()).Serialize(file, data);
+            }).ToMainScreen();
+            app.Do("menu EditMenu_ConnectFile");
+            app.Do("tap days.xml");
+            app.Expect("File  -  days.xml");
+            app.Do("tap [14]"); // the graph tab
+            app.Do("menu menu_graph_settings");
+            app.Do("tap Time");
+            app.Do("tap OK");
+            app.Expect("| 1.80d |"); // grid lines 14.4 h apart over the 72 h
+        }
+
+        [Fact]
         public void J17_FileListLeavesOutRoutesAndABrokenFileGivesAnError()
         {
             using var app = new AppSession(prepare: storage =>

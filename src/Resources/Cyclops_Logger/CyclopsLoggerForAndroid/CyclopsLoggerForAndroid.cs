@@ -55,8 +55,7 @@ namespace CyclopsLoggerAndroid.Resources
 
         public static void SetLocationUsingGPS(double GPSlat, double GPSlon)
         {
-            _updateCounter += 1;
-            if (_updateCounter == UPDATE_COUNTS)
+            if (System.Threading.Interlocked.Increment(ref _updateCounter) == UPDATE_COUNTS)
             {
                 {
                     new System.Threading.Tasks.Task(() =>
