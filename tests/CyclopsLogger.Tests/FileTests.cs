@@ -106,8 +106,7 @@ namespace CyclopsLogger.Tests
                 foreach (int hours in new[] { 72, 24, 0 })
                     data.temperatureReadingsList.Add(new CyclopsLoggerAndroid.TemperatureReading { ReadingTime = now.AddHours(-hours), ReadingTemperature = 900 - hours });
                 Directory.CreateDirectory(Path.Combine(storage, "Cyclops Logger"));
-                using var file = File.Create(Path.Combine(storage, "Cyclops Logger", "days.xml"));
-                new System.Xml.Serialization.XmlSerializer(data.GetType()).Serialize(file, data);
+                Assert.True(CyclopsLoggerAndroid.SDExport.ExportXML(Path.Combine(storage, "Cyclops Logger", "days.xml"), data));
             }).ToMainScreen();
             app.Do("menu EditMenu_ConnectFile");
             app.Do("tap days.xml");
