@@ -490,7 +490,7 @@ namespace CyclopsLoggerAndroid
                             outerContainer = (LinearLayout)FindViewById(Resource.Id.innerLayoutDownloadRouteTable);
                             for (int i = 0; i < StaticData.ActiveCyclops.MaxStoredRoutes; i++)
                             {
-                                View viewLayout = (RelativeLayout)outerContainer.FindViewWithTag("rto" + (i + 1));
+                                View viewLayout = outerContainer.FindViewWithTag("rto" + (i + 1));
                                 EditText fileNameEntry = (EditText)viewLayout.FindViewById(Resource.Id.textDownloadRouteName);
                                 CheckBox downloadRouteCheck = (CheckBox)viewLayout.FindViewById(Resource.Id.checkBoxDownloadRouteDownload);
                                 _downloadRoutes[i] = downloadRouteCheck.Checked;

@@ -1003,7 +1003,7 @@ namespace CyclopsLoggerAndroid
 			if (emissivity < 0.10) {
 				emissivity = 0.10;
 			}
-			Command = Command + (Math.Round(emissivity * (double)100, 0).ToString("000")) + ",";
+			Command = Command + (Math.Round(emissivity * 100, 0).ToString("000")) + ",";
 			Command = Command + (windowCompEnabled ? "1" : "0") + ",";
 
 			if (windowComp > 1.2) {
@@ -1012,7 +1012,7 @@ namespace CyclopsLoggerAndroid
 			if (windowComp < 0.8) {
 				windowComp = 0.8;
 			}
-			Command = Command + (Math.Round(windowComp * (double)1000, 0).ToString("0000")) + "\r\n";
+			Command = Command + (Math.Round(windowComp * 1000, 0).ToString("0000")) + "\r\n";
 
 			_bluetoothComms.Send(Command);
 			var timer = new Stopwatch();

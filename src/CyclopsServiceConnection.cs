@@ -19,7 +19,7 @@ namespace CyclopsLoggerAndroid
             var cyclopsServiceBinder = service as CyclopsServiceBinder;
             if(cyclopsServiceBinder != null )
             {
-                _binder = (CyclopsServiceBinder)service;
+                _binder = cyclopsServiceBinder;
                 _bound = true;
             }
         }

@@ -128,7 +128,7 @@ namespace CyclopsLoggerAndroid
             if (temperature <= _correctionData.MinTemperature)
                 return _correctionData.ScaleShapeTable[0];
 
-            int index = (int)(((double)temperature - (double)_correctionData.MinTemperature) / _correctionData.TemperatureStep);
+            int index = (int)((temperature - _correctionData.MinTemperature) / _correctionData.TemperatureStep);
 
             uint lower = _correctionData.ScaleShapeTable[index];
             double y = _correctionData.ScaleShapeTable[index + 1] - lower;
@@ -152,8 +152,8 @@ namespace CyclopsLoggerAndroid
             int index = FindTableIndex(uenergy);
 
             double l = uenergy - _correctionData.ScaleShapeTable[index];
-            double frac = (double)l / (double)(_correctionData.ScaleShapeTable[index + 1] - _correctionData.ScaleShapeTable[index]);
-            return (double)_correctionData.MinTemperature + index * (double)_correctionData.TemperatureStep + frac * _correctionData.TemperatureStep;
+            double frac = l / (_correctionData.ScaleShapeTable[index + 1] - _correctionData.ScaleShapeTable[index]);
+            return _correctionData.MinTemperature + index * _correctionData.TemperatureStep + frac * _correctionData.TemperatureStep;
 
         }
 

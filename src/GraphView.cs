@@ -315,7 +315,7 @@ namespace CyclopsLoggerAndroid
                     string xLabel;
                     if (_timeMode)
                     {
-                        double d = -(double)((i * _scaleSplitX) + visibleMinX) / 10000.0; 
+                        double d = -((i * _scaleSplitX) + visibleMinX) / 10000.0; 
                         if (d > 60)
                         {
                             d /= 60.0;

@@ -1153,7 +1153,7 @@ namespace CyclopsLoggerAndroid
                     ShowProcessingModeDialog();
                     break;
                 case Resource.Id.EditMenu_DataManager:
-                    if (StaticData.ActiveCyclops.SupportsCommands && (int)StaticData.ActiveCyclops.ConnectionState == (int)CyclopsDevice.ConnectionStates.Connected)
+                    if (StaticData.ActiveCyclops.SupportsCommands && StaticData.ActiveCyclops.ConnectionState == CyclopsDevice.ConnectionStates.Connected)
                     {
                         Intent dataManagerIntent = new Intent(this, typeof(ActivityDataManager));
                         StartActivityForResult(dataManagerIntent, (int)intentCode.DataManager);
@@ -1241,7 +1241,7 @@ namespace CyclopsLoggerAndroid
             AlertDialog.Builder ab = new AlertDialog.Builder(this);
             ab.SetIcon(Resource.Drawable.timer_icon2);
             ab.SetTitle(Resource.String.menu_timed_mode);
-            if ((int)StaticData.ActiveCyclops.ConnectionState == (int)CyclopsDevice.ConnectionStates.Connected)
+            if (StaticData.ActiveCyclops.ConnectionState == CyclopsDevice.ConnectionStates.Connected)
             {
 
 
@@ -1768,7 +1768,7 @@ namespace CyclopsLoggerAndroid
 
 
             // cyclops version
-            if ((int)StaticData.ActiveCyclops.ConnectionState == (int)CyclopsDevice.ConnectionStates.Connected)
+            if (StaticData.ActiveCyclops.ConnectionState == CyclopsDevice.ConnectionStates.Connected)
             {
                 ((TextView)dialogView.FindViewById(Resource.Id.textViewCVersion)).Text = Resources.GetString(Resource.String.label_android_v) + StaticData.ActiveCyclops.VersionString;
                 ((TextView)dialogView.FindViewById(Resource.Id.textViewCyclopsName)).Text = StaticData.ActiveCyclops.CyclopsName;
@@ -1978,7 +1978,7 @@ namespace CyclopsLoggerAndroid
                     }
                     else
                     {
-                        textView.Text = ((Context)this).Resources.GetString(Resource.String.OverRange);
+                        textView.Text = Resources.GetString(Resource.String.OverRange);
                     }
                     textView = FindViewById<TextView>(Resource.Id.textViewMaxValue);
                     if (!StaticData.ActiveCyclops.OverRange && !StaticData.ActiveCyclops.UnderRange)
@@ -1988,7 +1988,7 @@ namespace CyclopsLoggerAndroid
                     }
                     else
                     {
-                        textView.Text = ((Context)this).Resources.GetString(Resource.String.OverRange);
+                        textView.Text = Resources.GetString(Resource.String.OverRange);
                     }
                     textView = FindViewById<TextView>(Resource.Id.textViewMinValue);
                     if (!StaticData.ActiveCyclops.OverRange && !StaticData.ActiveCyclops.UnderRange)
@@ -1998,7 +1998,7 @@ namespace CyclopsLoggerAndroid
                     }
                     else
                     {
-                        textView.Text = ((Context)this).Resources.GetString(Resource.String.OverRange);
+                        textView.Text = Resources.GetString(Resource.String.OverRange);
                     }
                     textView = FindViewById<TextView>(Resource.Id.textViewAverageValue);
                     if (!StaticData.ActiveCyclops.OverRange && !StaticData.ActiveCyclops.UnderRange)
@@ -2008,7 +2008,7 @@ namespace CyclopsLoggerAndroid
                     }
                     else
                     {
-                        textView.Text = ((Context)this).Resources.GetString(Resource.String.OverRange);
+                        textView.Text = Resources.GetString(Resource.String.OverRange);
                     }
                 }
 
@@ -2238,7 +2238,7 @@ namespace CyclopsLoggerAndroid
                         bool connectFailed = _cyclopsConnectState == CyclopsDevice.ConnectionStates.Connecting;
                         RunOnUiThread(() =>
                         {
-                            text = text + ((Context)this).Resources.GetString(Resource.String.lost);
+                            text = text + Resources.GetString(Resource.String.lost);
 
                             //hide stuff
                             ShowHideTrigger();

@@ -127,9 +127,8 @@ namespace CyclopsLoggerAndroid
                 name.Text = RouteList[groupPosition].LocationList[childPosition].Name;
                 ImageButton btnEdit = convertView.FindViewById<ImageButton>(Resource.Id.btnEditRoute);
                 
-                View ib = btnEdit as View;
-                ib.Focusable = false;
-					ib.SetOnClickListener(new EditLocationClickListner(groupPosition, childPosition, _context, this));
+                btnEdit.Focusable = false;
+					btnEdit.SetOnClickListener(new EditLocationClickListner(groupPosition, childPosition, _context, this));
             }
         		int tag =2048*groupPosition+childPosition+1;
             convertView.Tag =tag;
@@ -431,13 +430,11 @@ namespace CyclopsLoggerAndroid
             }
 
             ImageButton btnEdit = convertView.FindViewById<ImageButton>(Resource.Id.btnEditRoute);
-            View ib = btnEdit as View;
-            ib.Focusable = false;
-            ib.SetOnClickListener(new EditRouteClickListener(groupPosition, _context, this));
+            btnEdit.Focusable = false;
+            btnEdit.SetOnClickListener(new EditRouteClickListener(groupPosition, _context, this));
             ImageButton btnSend = convertView.FindViewById<ImageButton>(Resource.Id.btnSendRoute);
-            View ib2 = btnSend as View;
-            ib2.Focusable = false;
-            ib2.SetOnClickListener(new SendRouteClickListener(groupPosition, _context, this));
+            btnSend.Focusable = false;
+            btnSend.SetOnClickListener(new SendRouteClickListener(groupPosition, _context, this));
 
             convertView.TranslationX = 0;
             convertView.TranslationY = 0;

@@ -15,10 +15,10 @@ namespace CyclopsLoggerAndroid
         [Serializable]
 		public enum UnitTypes : int
         {
-            C = (int)'C',
-            F = (int)'F',
-            R = (int)'R',
-            K = (int)'K'
+            C = 'C',
+            F = 'F',
+            R = 'R',
+            K = 'K'
         };
 
         public static double Convert(double Temperature, UnitTypes FromUnit, UnitTypes ToUnit)
