@@ -193,7 +193,7 @@ namespace CyclopsLoggerAndroid
                     _polledRetryCount++;
                     _polledDownloadRead = false;
 
-                    if (_polledRetryCount != 5)
+                    if (_polledRetryCount != _polledRetryMax)
                     {
                         Task t = Task.Run(() =>
                         {

@@ -312,8 +312,8 @@ namespace CyclopsLoggerAndroid
 			set
 			{
 				_timedModeInterval = value;
-				if (_timedModeInterval < 1)
-					_timedModeInterval = 1;
+				if (_timedModeInterval < TimedIntervalMin)
+					_timedModeInterval = TimedIntervalMin;
 				if (_timedModeInterval > TimedIntervalMax)
 					_timedModeInterval = TimedIntervalMax;
 			}
@@ -997,20 +997,20 @@ namespace CyclopsLoggerAndroid
 				return false;
 			}
 			string Command = GetCommandString(CyclopsCommands.EnterEmissWindowComp) + ",";
-			if (emissivity > 1.2) {
-				emissivity = 1.2;
+			if (emissivity > EmissMax) {
+				emissivity = EmissMax;
 			}
-			if (emissivity < 0.10) {
-				emissivity = 0.10;
+			if (emissivity < EmissMin) {
+				emissivity = EmissMin;
 			}
 			Command = Command + (Math.Round(emissivity * 100, 0).ToString("000")) + ",";
 			Command = Command + (windowCompEnabled ? "1" : "0") + ",";
 
-			if (windowComp > 1.2) {
-				windowComp = 1.2;
+			if (windowComp > WindowMax) {
+				windowComp = WindowMax;
 			}
-			if (windowComp < 0.8) {
-				windowComp = 0.8;
+			if (windowComp < WindowMin) {
+				windowComp = WindowMin;
 			}
 			Command = Command + (Math.Round(windowComp * 1000, 0).ToString("0000")) + "\r\n";
 

@@ -105,7 +105,7 @@ namespace CyclopsLoggerAndroid
             public void OnLocationChanged(Android.Locations.Location location)
             {
                 StaticData.LastGPSLocation = location;
-                if (location.Accuracy < 40)
+                if (location.Accuracy < StaticData.GPS_MAX_ACCURACY)
                 {
                     StaticData.GPSValid = true;
                 }
@@ -117,7 +117,7 @@ namespace CyclopsLoggerAndroid
                 {
                     CyclopsLoggerAndroid.Resources.LocationManager.SetLocationUsingGPS(location.Latitude, location.Longitude);
                 }
-                ma._gpsInvalidTimer.Change(3000, Timeout.Infinite);
+                ma._gpsInvalidTimer.Change(StaticData.GPS_VALID_FOR_MS, Timeout.Infinite);
                 ma.UpdateLocationStatusText();
             }
             public void OnProviderDisabled(string provider)
@@ -1247,8 +1247,8 @@ namespace CyclopsLoggerAndroid
 
                 View dialogView = LayoutInflater.Inflate(Resource.Layout.TimedModeDialog, null);
                 NumberPicker numberPicker = (NumberPicker)dialogView.FindViewById(Resource.Id.timedModeNumberPicker);
-                numberPicker.MaxValue = 60;
-                numberPicker.MinValue = 1;
+                numberPicker.MaxValue = CyclopsDevice.TimedIntervalMax;
+                numberPicker.MinValue = CyclopsDevice.TimedIntervalMin;
                 numberPicker.Value = StaticData.ActiveCyclops.TimedModeInterval;
 
 
@@ -1862,11 +1862,11 @@ namespace CyclopsLoggerAndroid
 
             np.SetDisplayedValues(vals.ToArray<string>());
             np.WrapSelectorWheel = false;
-            np.Value = (int)Math.Round((StaticData.ActiveCyclops.Emissivity - 0.1) * 100);
+            np.Value = (int)Math.Round((StaticData.ActiveCyclops.Emissivity - CyclopsDevice.EmissMin) * 100);
 
             ab.SetPositiveButton(Resource.String.ok, (s, e) =>
             {
-                StaticData.ActiveCyclops.SetEmissAndWindow((0.1 + ((double)np.Value) / 100), StaticData.ActiveCyclops.WindowComp, StaticData.ActiveCyclops.WindowCompEnabled);
+                StaticData.ActiveCyclops.SetEmissAndWindow((CyclopsDevice.EmissMin + ((double)np.Value) / 100), StaticData.ActiveCyclops.WindowComp, StaticData.ActiveCyclops.WindowCompEnabled);
             });
             ab.SetNegativeButton(Resource.String.ok, (s, e) => { return; });
             ab.SetTitle(Resource.String.emissivity_menu);
@@ -2358,7 +2358,7 @@ namespace CyclopsLoggerAndroid
             long bytesAvailable = (long)stat.AvailableBlocks * (long)stat.BlockSize;
             long megAvailable = bytesAvailable / (1024*1024);
             Log.Debug("CyclopsLogger", "Space Available: " + megAvailable.ToString());
-            if (megAvailable < 10)
+            if (megAvailable < StaticData.LowDiskWarningThreshold)
             {
                 ShowLowDiskDialog();
             }

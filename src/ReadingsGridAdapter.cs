@@ -277,7 +277,7 @@ namespace CyclopsLoggerAndroid
                 case 3: imageView.SetImageResource(Resource.Drawable.average_column_header); break;
             }
             imageView.SetBackgroundColor(Color.Gray);
-            imageView.LayoutParameters = new AbsListView.LayoutParams(-1, _headerImageHeight);
+            imageView.LayoutParameters = new AbsListView.LayoutParams(ViewGroup.LayoutParams.MatchParent, _headerImageHeight);
             return imageView;
         }
 
