@@ -195,7 +195,7 @@ namespace CyclopsLoggerAndroid
 
                     if (_polledRetryCount != _polledRetryMax)
                     {
-                        Task t = Task.Run(() =>
+                        Task.Run(() =>
                         {
                             // Delay between reads
                             Thread.Sleep(10);
@@ -518,7 +518,7 @@ namespace CyclopsLoggerAndroid
 
             _downloadCounter = 0;
 
-            Task t = Task.Run(() =>
+            Task.Run(() =>
             {
                 Thread.Sleep(500);
                 StaticData.ActiveCyclops.ReadRouteId(routeNumber);
@@ -631,7 +631,7 @@ namespace CyclopsLoggerAndroid
 
             _polledDownload = false;
 
-            Task t = Task.Run(() =>
+            Task.Run(() =>
             {
                 Thread.Sleep(500);
                 DownloadDataPolled();

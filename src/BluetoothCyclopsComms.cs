@@ -267,10 +267,9 @@ namespace CyclopsLoggerAndroid
 							Java.Lang.Class[] dpa = new Java.Lang.Class[1];
 							dpa[0] = Java.Lang.Integer.Type;
 							Java.Lang.Reflect.Method m = decl.GetMethod("createRfcommSocket", dpa);
-							Java.Lang.Object o = _btDevice;
 							Java.Lang.Object[] args = new Java.Lang.Object[1];
 							args[0] = 1;
-							_btSocket = (BluetoothSocket)m.Invoke(o, args);
+							_btSocket = (BluetoothSocket)m.Invoke(_btDevice, args);
 							break;
 
 						case 2:

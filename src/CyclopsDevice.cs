@@ -116,7 +116,7 @@ namespace CyclopsLoggerAndroid
 		private const int MaxInfoRequestsOnConnect = 1; //number of times to do the getinfo
 		private const int MinExtendedDownloadDataLength = 57; //size of the extended downlaod string
 
-		private CyclopsTypes _cyclopsType = (new CyclopsTypes());
+		private CyclopsTypes _cyclopsType = CyclopsTypes.Unknown;
 		private readonly BluetoothCyclopsComms _bluetoothComms;
 		private string _bluetoothAddress;
 		private ConnectionStates _cyclopsConnected;

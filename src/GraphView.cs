@@ -454,7 +454,6 @@ namespace CyclopsLoggerAndroid
             if (_dataLength > 1)
             {
                 firstTime = StaticData.ReadingsList[_dataLength - 1].ReadingTime;
-                double tot = StaticData.ReadingsList[0].ReadingTime.Subtract(firstTime).TotalMilliseconds;
             }
             else
             {

@@ -263,7 +263,7 @@ namespace CyclopsLoggerAndroid
             {
                 if (grantResults[0] == Permission.Granted)
                 {
-                    var test = Task.Run(() => LaunchCallback(null));
+                    Task.Run(() => LaunchCallback(null));
                 }
                 else
                 {
@@ -669,7 +669,7 @@ namespace CyclopsLoggerAndroid
 
 
                     // set trigger item
-                    var bgtask = Task.Run(() =>
+                    Task.Run(() =>
                     {
                         if (StaticData.ActiveCyclops.SetTriggerPressed())
                         {
@@ -698,7 +698,7 @@ namespace CyclopsLoggerAndroid
                     });
 
                     // set trigger item
-                    var bgtask = Task.Run(() =>
+                    Task.Run(() =>
                     {
                         if (StaticData.ActiveCyclops.RemoteLatchActive)
                         {
@@ -740,7 +740,7 @@ namespace CyclopsLoggerAndroid
                         return;
                     }
 
-                    var bgtask = Task.Run(() =>
+                    Task.Run(() =>
                     {
                         // slide on screen slider
                         RunOnUiThread(() =>
@@ -2461,7 +2461,7 @@ namespace CyclopsLoggerAndroid
                         this.Finish();
                         return;
                     }
-                    var launchTask = Task.Run(() => LaunchCallback(null));
+                    Task.Run(() => LaunchCallback(null));
                     break;
                 case (int)intentCode.WebUpdate:
                     if (resultCode == Result.Ok)
@@ -2616,7 +2616,7 @@ namespace CyclopsLoggerAndroid
             dialog.SetProgressStyle(ProgressDialogStyle.Spinner);
             dialog.Show();
 
-            var loadFileTask = Task.Run(() =>
+            Task.Run(() =>
                 {
                     try
                     {

@@ -191,7 +191,7 @@ namespace CyclopsLoggerAndroid
 		/// <returns>True on succeed</returns>
 		public static bool SaveRoutesToFile(string path)
 		{
-			XmlSerializer ser = new  XmlSerializer(new ObservableCollection<Route>().GetType());
+			XmlSerializer ser = new  XmlSerializer(typeof(ObservableCollection<Route>));
 
 			try
 			{
@@ -216,7 +216,7 @@ namespace CyclopsLoggerAndroid
 		/// <returns>True on succeed</returns>
 		public static bool LoadRoutesFromFile(string path)
 		{
-			XmlSerializer ser = new XmlSerializer(new ObservableCollection<Route>().GetType());
+			XmlSerializer ser = new XmlSerializer(typeof(ObservableCollection<Route>));
 
 			try
 			{

@@ -68,14 +68,11 @@ namespace CyclopsLoggerAndroid
 
             try
             {
-	            SavedSettings tmpMe;
                 using (FileStream fs = File.OpenRead(file))
                 using (XmlReader reader = XmlReader.Create(fs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
-					tmpMe = (SavedSettings)serializer.Deserialize(reader);
+					return (SavedSettings)serializer.Deserialize(reader);
                 }
-
-                return tmpMe;
             }
             catch
             {

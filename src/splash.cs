@@ -34,9 +34,8 @@ namespace CyclopsLoggerAndroid
             System.Threading.Timer startTimer = new System.Threading.Timer(timerCallback);
 
             //Get application version
-            var context = this;
-            PackageManager manager = context.PackageManager;
-            PackageInfo info = manager.GetPackageInfo(context.PackageName, 0);
+            PackageManager manager = PackageManager;
+            PackageInfo info = manager.GetPackageInfo(PackageName, 0);
             string appVersion = info.VersionName;
             if (appVersion == null)
             {
