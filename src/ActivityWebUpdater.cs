@@ -33,7 +33,7 @@ namespace CyclopsLoggerAndroid
         public const string EXTRA_BOOL_UPDATE_AVAIL = "ExtraUpdateReady";
 
         ProgressDialog pdialog;
-        void ch()
+        void ShowProgressDialog()
         {
             pdialog.Show();
         }
@@ -276,7 +276,7 @@ namespace CyclopsLoggerAndroid
                 {
                     pdialog.Max = contentLength;
                     pdialog.Progress = 0;
-                    ch();
+                    ShowProgressDialog();
                 });
 
                 DateTime dt = DateTime.UtcNow.AddSeconds(120);

@@ -1180,7 +1180,7 @@ namespace CyclopsLoggerAndroid
 			DataModes dataMode = DataModes.Heartbeat;
 			MeasurementTypes measurementType = MeasurementTypes.Instant;
 			TemperatureUnits.UnitTypes tempUnit;
-			bool isHotSensor = false;
+			bool noValue = false;
 			double dConv = 0;
 			char[] command = messageText.ToCharArray();
 
@@ -1227,14 +1227,14 @@ namespace CyclopsLoggerAndroid
 					command = messageText.ToCharArray();
 				}
 			}
-			bool decodeFail = false;
+			bool sixCharValues = false;
 			try {
 				cycCode = (CyclopsCode)command [0];
 				dataMode = (DataModes)command [1];
 				tempUnit = (TemperatureUnits.UnitTypes)command [2];
 				measurementType = (MeasurementTypes)command [3];
 				if (measurementType == MeasurementTypes.Window) {
-					isHotSensor = messageText.ToLower().Contains("off");
+					noValue = messageText.ToLower().Contains("off");
 				}
 
 				//ensure valid codes
@@ -1268,19 +1268,19 @@ namespace CyclopsLoggerAndroid
 				}
 				string temp = messageText.Substring(5);
 				if (temp.Length == 6) {
-					decodeFail = true;
+					sixCharValues = true;
 				}
 				if (temp.Contains("_")) {
 					_underRange = true;
-					isHotSensor = true;
+					noValue = true;
 				} else if (temp.Contains("¯")) {
 					_overRange = true;
-					isHotSensor = true;
+					noValue = true;
 				} else {
 					_underRange = false;
 					_overRange = false;
 				}
-				if (!isHotSensor) {
+				if (!noValue) {
 					dConv = double.Parse(temp, StaticData.EnglishNumberCulture);
 				}
 			} catch {
@@ -1360,15 +1360,15 @@ namespace CyclopsLoggerAndroid
 					double emiss = 1;
 					double windowComp = 1;
 					int address = 0;
-					int cycTempUnit = 5;
-					if (decodeFail) {
-						cycTempUnit = 6;
+					int valueLength = 5;
+					if (sixCharValues) {
+						valueLength = 6;
 					}
 					//G,2016/05/19,17:25:06,111.0,101.0,082.0,1111,00.90,1.100,1,59,001
 
-					double.TryParse(_waitingPairText.Substring(1, cycTempUnit), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out maxT);
-					double.TryParse(_waitingPairText.Substring(8, cycTempUnit), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out aveT);
-					double.TryParse(_waitingPairText.Substring(15, cycTempUnit), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out minT);
+					double.TryParse(_waitingPairText.Substring(1, valueLength), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out maxT);
+					double.TryParse(_waitingPairText.Substring(8, valueLength), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out aveT);
+					double.TryParse(_waitingPairText.Substring(15, valueLength), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out minT);
 					double.TryParse(_waitingPairText.Substring(37, 4), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out emiss);
 					double.TryParse(_waitingPairText.Substring(41, 5), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out windowComp);
 					int.TryParse(_waitingPairText.Substring(52, 5), NumberStyles.Float, StaticData.EnglishNumberCulture.NumberFormat, out address);
@@ -1401,7 +1401,7 @@ namespace CyclopsLoggerAndroid
 					_emissivity = dConv;
 					break;
 				case MeasurementTypes.Window:
-					if (isHotSensor) {
+					if (noValue) {
 						_windowComp = 1;
 						_windowCompEnabled = false;
 					} else {
@@ -1535,15 +1535,15 @@ namespace CyclopsLoggerAndroid
 				if (elements.Length > 1) {
 					Interlocked.Exchange(ref _commandWaiting, 0);
 					_remoteTriggerActive = true;
-					int red = -1;
+					int triggerState = -1;
 					Log.Debug("CyclopsLogger", "Remote Trigger Activated");
-					if (int.TryParse(elements [1], out red)) {
-						if (red == 4 || red == 7) {
+					if (int.TryParse(elements [1], out triggerState)) {
+						if (triggerState == 4 || triggerState == 7) {
 							//when 4, laser on, when 7 AM160 just turns on while pressed
 							_remoteLatchActive = true;
 							Log.Debug("CyclopsLogger", "Latch Mode Activated");
 						}
-						if (red == 6 || red == 8) {
+						if (triggerState == 6 || triggerState == 8) {
 							//special case for am160 that pushes the release on latch mode
 							_remoteLatchActive = false;
 							Log.Debug("CyclopsLogger", "Latch Mode Released");
@@ -1572,18 +1572,18 @@ namespace CyclopsLoggerAndroid
 					return;
 				}
 				int emiss = -1;
-				int temp = -1;
+				int window = -1;
 				int compEnable = -1;
 				try {
 					emiss = Int32.Parse(elements [1]);
 					//comp value sent out of order...
 					compEnable = Int32.Parse(elements [2]);
-					temp = Int32.Parse(elements [3]);
+					window = Int32.Parse(elements [3]);
 				} catch {
 					break;
 				}
 				_windowCompEnabled = compEnable == 1;
-				_windowComp = temp / 1000f;
+				_windowComp = window / 1000f;
 				_emissivity = emiss / 100f;
 				Interlocked.Exchange(ref _commandWaiting, 0);
 				return;
@@ -1593,12 +1593,12 @@ namespace CyclopsLoggerAndroid
 					_routeRefresh = true;
 				}
 				if (elements.Length == 3) {
-					int temp_2;
-					if (int.TryParse(elements [1], out temp_2)) {
-						if (temp_2 < 1 || temp_2 > MaxRoutes || temp_2 > _routeID.Length) {
+					int routeNumber;
+					if (int.TryParse(elements [1], out routeNumber)) {
+						if (routeNumber < 1 || routeNumber > MaxRoutes || routeNumber > _routeID.Length) {
 							return;
 						}
-						_routeID [temp_2 - 1] = elements [2];
+						_routeID [routeNumber - 1] = elements [2];
 						_commandReplyString = elements [2];
 						Interlocked.Exchange(ref _commandWaiting, 0);
 						return;
@@ -1607,9 +1607,9 @@ namespace CyclopsLoggerAndroid
 				break;
 			case CyclopsCommands.ReadMemorySize:
 				if (elements.Length == 2) {
-					int temp_3;
-					if (int.TryParse(elements [1], out temp_3)) {
-						_downloadLength = temp_3;
+					int memorySize;
+					if (int.TryParse(elements [1], out memorySize)) {
+						_downloadLength = memorySize;
 						Interlocked.Exchange(ref _commandWaiting, 0);
 						return;
 					}
@@ -1624,9 +1624,9 @@ namespace CyclopsLoggerAndroid
 						Interlocked.Exchange(ref _commandWaiting, 0);
 						return;
 					} else {
-						int temp_4 = 0;
-						if (int.TryParse(elements [1].Trim(), out temp_4)) {
-							_downloadLength = temp_4;
+						int downloadLength = 0;
+						if (int.TryParse(elements [1].Trim(), out downloadLength)) {
+							_downloadLength = downloadLength;
 							_inDownload = true;
 							Log.Info("CyclopsLogger", "Download Flag Set");
 							Interlocked.Exchange(ref _commandWaiting, 0);
@@ -1644,8 +1644,8 @@ namespace CyclopsLoggerAndroid
 						Interlocked.Exchange(ref _commandWaiting, 0);
 						return;
 					} else {
-						int temp_5 = 0;
-						if (int.TryParse(elements [1].Trim(), out temp_5)) {
+						int routeLength = 0;
+						if (int.TryParse(elements [1].Trim(), out routeLength)) {
 							_downloadLength = 100;
 							_inDownload = true;
 							Log.Info("CyclopsLogger", "Download Flag Set");
@@ -1713,8 +1713,8 @@ namespace CyclopsLoggerAndroid
 				}
 
 				try {
-					char temp_6 = elements [1].ToCharArray() [0];
-					cyclop = (CyclopsCode)temp_6;
+					char codeChar = elements [1].ToCharArray() [0];
+					cyclop = (CyclopsCode)codeChar;
 					//ensure valid codes
 					if (_allowedCyclopsCodes == null) {
 						_allowedCyclopsCodes = (int[])Enum.GetValues(typeof(
@@ -1722,7 +1722,7 @@ namespace CyclopsLoggerAndroid
 					}
 					bool foundMatch = false;
 					for (int i = 0; i < _allowedCyclopsCodes.Length; i++) {
-						if (temp_6 == _allowedCyclopsCodes [i]) {
+						if (codeChar == _allowedCyclopsCodes [i]) {
 							foundMatch = true;
 							break;
 						}
@@ -1734,7 +1734,7 @@ namespace CyclopsLoggerAndroid
 					break;
 				}
 
-					var nextType = _cyclopsType;
+					var previousType = _cyclopsType;
 					switch (cyclop) {
 					case CyclopsCode.C055:
 						_temperatureCorrection.DeviceType = CyclopsTemperatureCorrection.CyclopsTypes.C055;
@@ -1753,7 +1753,7 @@ namespace CyclopsLoggerAndroid
 						_cyclopsType = CyclopsTypes.C390L;
 						break;
 					}
-				if (nextType != _cyclopsType) {
+				if (previousType != _cyclopsType) {
 					_bluetoothComms.RunAsyncMode();
 					TypeChanged?.Invoke();
 				}

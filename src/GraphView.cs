@@ -242,7 +242,7 @@ namespace CyclopsLoggerAndroid
 
         private void redrawTimerTick(object o)
         {
-            if (ics == 1)
+            if (_calculatingScales == 1)
             {
                 _redrawTimer.Change(70, -1);
                 return;
@@ -438,7 +438,7 @@ namespace CyclopsLoggerAndroid
             DrawGraph();
         }
 
-        int ics = 0;
+        int _calculatingScales = 0;
         private void CalculateScales()
         {
             //Stops threaded calls.
@@ -446,7 +446,7 @@ namespace CyclopsLoggerAndroid
             {
                 return;
             }
-            if (Interlocked.Exchange(ref ics, 1) == 1)
+            if (Interlocked.Exchange(ref _calculatingScales, 1) == 1)
             {
                 return;
             }
@@ -583,7 +583,7 @@ namespace CyclopsLoggerAndroid
 
 
             int dataSize = _dataLength;
-            List<float> timeList = new List<float>(dataSize);
+            List<float> pointList = new List<float>(dataSize);
             //Ready to plot out lines !!!!!
             for (int j = 0; j < _seriesCount; j++)
             {
@@ -591,95 +591,95 @@ namespace CyclopsLoggerAndroid
                 {
                     //Do the graph finally.
                     _lineCoordList[j].Clear();
-                    int dif = -1;
-                    int stFr = -1;
-                    float ax = -1;
-                    float ay = -1;
-                    float sta = 0, stb = 0;
-                    float fas = float.MinValue;
-                    float fay = 0;
+                    int skipCount = -1;
+                    int firstDrawnIndex = -1;
+                    float lastX = -1;
+                    float lastY = -1;
+                    float pointX = 0, pointY = 0;
+                    float edgeX = float.MinValue;
+                    float edgeY = 0;
                     bool start = false;
-                    timeList.Clear();
+                    pointList.Clear();
 
                     for (int i = firstData; i < dataSize; i++)
                     {
                         if (!_timeMode)
                         {
-                            sta = i + 1;
+                            pointX = i + 1;
                         }
                         else
                         {
-                            sta = (float)(StaticData.ReadingsList[i].ReadingTime.Subtract(firstTime).TotalMilliseconds * 10);
+                            pointX = (float)(StaticData.ReadingsList[i].ReadingTime.Subtract(firstTime).TotalMilliseconds * 10);
                         }
-                        stb = 0;
+                        pointY = 0;
                         switch ((SeriesTypes)j)
                         {
                             case SeriesTypes.Instant:
-                                stb = (float)StaticData.ReadingsList[i].ReadingTemperature;
+                                pointY = (float)StaticData.ReadingsList[i].ReadingTemperature;
                                 break;
                             case SeriesTypes.Avg:
-                                stb = (float)StaticData.ReadingsList[i].AverageTemperature;
+                                pointY = (float)StaticData.ReadingsList[i].AverageTemperature;
                                 break;
                             case SeriesTypes.Max:
-                                stb = (float)StaticData.ReadingsList[i].MaxTemperature;
+                                pointY = (float)StaticData.ReadingsList[i].MaxTemperature;
                                 break;
                             case SeriesTypes.Min:
-                                stb = (float)StaticData.ReadingsList[i].MinTemperature;
+                                pointY = (float)StaticData.ReadingsList[i].MinTemperature;
                                 break;
                         }
 
 
 
                         //Offset y readings and scale to graph
-                        stb = (float)((stb - _graphMinY) * _graphScaleY);
+                        pointY = (float)((pointY - _graphMinY) * _graphScaleY);
                         //Offset x readings and scale to graph
                         //Do a check to see if its at the same pixel
-                        sta = (float)((sta - _graphMinX) * _graphScaleX);
-                        sta += offsetX;
-                        stb = (offsetY - stb);
+                        pointX = (float)((pointX - _graphMinX) * _graphScaleX);
+                        pointX += offsetX;
+                        pointY = (offsetY - pointY);
                         if (start)
                         {
-                            if (sta - ax > 2)
+                            if (pointX - lastX > 2)
                             {
-                                _lineCoordList[j].Add(ax);
-                                _lineCoordList[j].Add(ay);
-                                _lineCoordList[j].Add(sta);
-                                _lineCoordList[j].Add(stb);
-                                timeList.Add(sta);
-                                timeList.Add(stb);
-                                ax = sta;
-                                ay = stb;
-                                if (dif == -1)
+                                _lineCoordList[j].Add(lastX);
+                                _lineCoordList[j].Add(lastY);
+                                _lineCoordList[j].Add(pointX);
+                                _lineCoordList[j].Add(pointY);
+                                pointList.Add(pointX);
+                                pointList.Add(pointY);
+                                lastX = pointX;
+                                lastY = pointY;
+                                if (skipCount == -1)
                                 {
-                                    if (stFr == -1)
+                                    if (firstDrawnIndex == -1)
                                     {
-                                        stFr = i;
+                                        firstDrawnIndex = i;
                                     }
                                     else
                                     {
-                                        dif = i - stFr - 1;
+                                        skipCount = i - firstDrawnIndex - 1;
                                     }
                                 }
                                 else
                                 {
                                     if (!_timeMode)
-                                        i = i + dif;
+                                        i = i + skipCount;
                                 }
                             }
 
                             if (_lineCoordList[j].Count == 0)
                             {
                                 //this is the left edge
-                                if (fas == float.MinValue)
+                                if (edgeX == float.MinValue)
                                 {
-                                    fas = sta;
-                                    fay = stb;
+                                    edgeX = pointX;
+                                    edgeY = pointY;
                                 }
-                                ax = fas;
-                                ay = fay;
+                                lastX = edgeX;
+                                lastY = edgeY;
                             }
 
-                            if (sta > _layoutWidth)
+                            if (pointX > _layoutWidth)
                             {
                                 break;
                             }
@@ -687,7 +687,7 @@ namespace CyclopsLoggerAndroid
                         }
                         else
                         {
-                            if (sta > -1)
+                            if (pointX > -1)
                             {
                                 start = true;
                                 i = i - 3;
@@ -695,8 +695,8 @@ namespace CyclopsLoggerAndroid
                                 {
                                     i = -1;
                                 }
-                                ax = sta;
-                                ay = stb;
+                                lastX = pointX;
+                                lastY = pointY;
                             }
 
 
@@ -704,7 +704,7 @@ namespace CyclopsLoggerAndroid
                     }
                     _lineCoords[j] = _lineCoordList[j].ToArray();
                     //try and get the line points
-                    _pointCoords[j] = timeList.ToArray();
+                    _pointCoords[j] = pointList.ToArray();
                 }
             }
             //Calculate scaleSplit port
@@ -753,7 +753,7 @@ namespace CyclopsLoggerAndroid
             }
             _scaleSplitX = (float)scaleSplit;
 
-            Interlocked.Exchange(ref ics, 0);
+            Interlocked.Exchange(ref _calculatingScales, 0);
         }
 
         public override bool OnTouchEvent(MotionEvent e)
@@ -822,7 +822,7 @@ namespace CyclopsLoggerAndroid
 
                         _touchLastX = e.GetX();
                         _touchLastY = e.GetY();
-                        if (ics == 0)
+                        if (_calculatingScales == 0)
                         {
                             //Lock ready to read all the data.
                             while (Interlocked.Exchange(ref StaticData.LockObject, 1) == 1)

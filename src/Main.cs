@@ -1723,12 +1723,12 @@ namespace CyclopsLoggerAndroid
         {
             View dialogView = LayoutInflater.Inflate(Resource.Layout.ExtraDialog, null);
 
-            infoView importantData = new infoView(this);
-            ((RelativeLayout)dialogView.FindViewById(Resource.Id.holder)).AddView(importantData);
-            ((ImageButton)dialogView.FindViewById(Resource.Id.up)).Touch += (s, e) => { importantData.SetDir(0); };
-            ((ImageButton)dialogView.FindViewById(Resource.Id.left)).Touch += (s, e) => { importantData.SetDir(3); };
-            ((ImageButton)dialogView.FindViewById(Resource.Id.right)).Touch += (s, e) => { importantData.SetDir(1); };
-            ((ImageButton)dialogView.FindViewById(Resource.Id.down)).Touch += (s, e) => { importantData.SetDir(2); };
+            infoView dotView = new infoView(this);
+            ((RelativeLayout)dialogView.FindViewById(Resource.Id.holder)).AddView(dotView);
+            ((ImageButton)dialogView.FindViewById(Resource.Id.up)).Touch += (s, e) => { dotView.SetDir(0); };
+            ((ImageButton)dialogView.FindViewById(Resource.Id.left)).Touch += (s, e) => { dotView.SetDir(3); };
+            ((ImageButton)dialogView.FindViewById(Resource.Id.right)).Touch += (s, e) => { dotView.SetDir(1); };
+            ((ImageButton)dialogView.FindViewById(Resource.Id.down)).Touch += (s, e) => { dotView.SetDir(2); };
 
             byte[] mesB = new byte[]{0x57,0x72,0x69,0x74,0x74,0x65,0x6e,0x20,0x62,  
    0x79,0x20,0x4a,0x61,0x6e,0x65,0x20,0x44,0x6f,  
@@ -1741,10 +1741,10 @@ namespace CyclopsLoggerAndroid
             ab.SetTitle(mes);
             ab.SetView(dialogView);
             ab.SetCancelable(false);
-            ab.SetPositiveButton(Resource.String.ok, (s, e) => { importantData.Stop(); });
+            ab.SetPositiveButton(Resource.String.ok, (s, e) => { dotView.Stop(); });
 
             ab.Show();
-            importantData.Start();
+            dotView.Start();
         }
 
         private void ShowAboutDialog()

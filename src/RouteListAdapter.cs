@@ -51,15 +51,15 @@ namespace CyclopsLoggerAndroid
                                                                     {
                 RouteList[route].LocationList[location].Name = txtName.Text;
 
-                double numVal1 = 0;
-                if (!double.TryParse(txtEmis.Text, out numVal1)) numVal1 = 1;
+                double emissivity = 0;
+                if (!double.TryParse(txtEmis.Text, out emissivity)) emissivity = 1;
 
-                double numVal2 = 0;
-                if (!double.TryParse(txtWind.Text, out numVal2)) numVal2 = 1;
+                double windowCompensation = 0;
+                if (!double.TryParse(txtWind.Text, out windowCompensation)) windowCompensation = 1;
 
-                RouteList[route].LocationList[location].Emissivity = numVal1;
+                RouteList[route].LocationList[location].Emissivity = emissivity;
                 RouteList[route].LocationList[location].Id = location;
-                RouteList[route].LocationList[location].WindowCompensation = numVal2;
+                RouteList[route].LocationList[location].WindowCompensation = windowCompensation;
                 RouteList[route].LocationList[location].WindowCompEnabled = cbWind.Checked;
                 RouteList[route].LocationList[location].Notes = txtNotes.Text;
                 RouteList[route].LocationList[location].AlphaTag = txtTag.Text;
@@ -209,15 +209,15 @@ namespace CyclopsLoggerAndroid
                 {
                     return;
                 }
-                Android.Graphics.Bitmap max = ((BitmapDrawable)_context.Resources.GetDrawable(Resource.Drawable.cyclops64x64)).Bitmap;
-                double ratio = ((double)(max.Width) / (double)(max.Height));
+                Android.Graphics.Bitmap icon = ((BitmapDrawable)_context.Resources.GetDrawable(Resource.Drawable.cyclops64x64)).Bitmap;
+                double ratio = ((double)(icon.Width) / (double)(icon.Height));
                 int width = (int)(64 * ratio);
-                max = Android.Graphics.Bitmap.CreateScaledBitmap(max, width, 64, false);
+                icon = Android.Graphics.Bitmap.CreateScaledBitmap(icon, width, 64, false);
 
                 View layout = inflater.Inflate(Resource.Layout.DialogRouteSend, null);
                 AlertDialog.Builder builder = new AlertDialog.Builder(_context);
                 builder.SetTitle(Resource.String.dlgtitSendRoute);
-                builder.SetIcon(new BitmapDrawable(max));
+                builder.SetIcon(new BitmapDrawable(icon));
                 builder.SetView(layout);
                 builder.SetPositiveButton(Resource.String.dlgbtnclose,(s,e)=>{});
                 AlertDialog dialog = builder.Create();
