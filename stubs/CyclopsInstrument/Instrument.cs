@@ -1,5 +1,5 @@
 // Stand-in of the Land Cyclops pyrometer: NOT the real instrument. It speaks the Cyclops serial protocol
-// over one TCP connection at a time on 127.0.0.1, exactly as the app's CyclopsDevice.cs and BluedoidComms.cs
+// over one TCP connection at a time on 127.0.0.1, exactly as the app's CyclopsDevice.cs and BluetoothCyclopsComms.cs
 // read and write it (see DESIGN.md, "Stand-in of the instrument"). Usable in-process from the tests.
 using System;
 using System.Collections.Generic;
